@@ -1,0 +1,119 @@
+using Newtonsoft.Json;
+namespace NorreRio.Models;
+
+/// <summary>
+/// Divisions starts empty rather than null, so callers can iterate it without a check.
+/// </summary>
+public class Company
+{
+    public List<Division> Divisions { get; set; } = [];
+    public string? CompanyName { get; set; }
+    public string? CompanyKey { get; set; }
+    public string? SubscriptionStartDate { get; set; }
+    public string? SubscriptionEndDate { get; set; }
+    public string? SubscriptionStatus { get; set; }
+    public string? DatabasePath { get; set; }
+    public bool UseApi { get; set; }
+    public bool ProcessLeave { get; set; }
+    public bool can_sync_payroll_postings { get; set; }
+    /// <summary>
+    /// Year and month for full sync; 0 when the JSON leaves them out.
+    /// </summary>
+    public int full_sync_yearx { get; set; }
+    public int full_sync_monthx { get; set; }
+    public bool full_sync { get; set; }
+    public bool reset { get; set; }
+}
+
+//Company display model
+public class CompanyDisplay
+{
+    public string? CompanyName { get; set; }
+    public string? SubscriptionStatus { get; set; }
+    public string? SubscriptionStartDate { get; set; }
+    public string? SubscriptionEndDate { get; set; }
+}
+
+/// <summary>
+/// server_allowed defaults to true, so a response that leaves it out counts as allowed.
+/// </summary>
+public class CompanySubscriptionStatus
+{
+    public bool server_allowed { get; set; } = true;
+    public string? Product { get; set; }
+    public string? SubscriptionStartDate { get; set; }
+    public string? SubscriptionEndDate { get; set; }
+    public string? SubscriptionStatus { get; set; }
+    public bool full_sync { get; set; }
+    public bool reset { get; set; }
+    public bool can_sync_payroll_postings { get; set; }
+    public int full_sync_yearx { get; set; }
+    public int full_sync_monthx { get; set; }
+    public string? server_message { get; set; }
+}
+
+//DeletedRecord Display
+public class DeletedRecord
+{
+    /// <summary>
+    /// Holds keys from several source tables; fields that do not apply to DeletedFromTable stay
+    /// null.
+    /// </summary>
+    public int ID { get; set; }
+    public string? DeletedFromTable { get; set; }
+    public string? LeaveApplicationID { get; set; }
+    public int? MelreriaID { get; set; }
+    public string? EmployeeKey { get; set; }
+    public string? CompanyKey { get; set; }
+    public string? DivisionKey { get; set; }
+    public string? Num { get; set; }
+    public int? Code { get; set; }
+    public int? Yearz { get; set; }
+    public int? Monthz { get; set; }
+}
+
+//Division Models 
+public class Division
+{
+    public string? DivisionName { get; set; }
+    public string? DivisionKey { get; set; }
+    public string? CompanyKey { get; set; }
+    public bool UseApi { get; set; }
+    /// <summary>
+    /// Non-nullable year and month; absent values read as 0.
+    /// </summary>
+    public int YEARZ { get; set; }
+    public int MONTHZ { get; set; }
+    public bool Locked { get; set; }
+}
+
+//Division Display
+public class DivisionDisplay
+{
+    public string? CompanyName { get; set; }
+    public string? DivisionName { get; set; }
+    public bool ApiAllowed { get; set; }
+}
+
+public class GoalCategoriesResponse
+{
+    public bool success { get; set; }
+    public int count { get; set; }
+    public List<GoalCategory> goal_categories { get; set; } = [];
+}
+
+public class GoalTypesResponse
+{
+    public bool success { get; set; }
+    public int count { get; set; }
+    public List<GoalType> goal_types { get; set; } = [];
+}
+
+/// <summary>
+/// Pairs a service id with the desktop Melreria id.
+/// </summary>
+public class MelreriaIdUpdate
+{
+    public int id { get; set; }
+    public int Melreria_id { get; set; }
+}

@@ -1,0 +1,71 @@
+namespace NorreRio.Models
+{
+    /// <summary>
+    /// Full key of a benefit posting to delete. The fields are in lower case and none are nullable,
+    /// unlike BenefitPostingDeleteRequest.
+    /// </summary>
+    public class DeleteBenefitPostingDto
+    {
+        public string CompanyKey { get; set; }
+        public string DivisionKey { get; set; }
+        public string EmployeeKey { get; set; }
+        public string num { get; set; }
+        public int yearz { get; set; }
+        public int monthz { get; set; }
+        public int code { get; set; }
+    }
+
+    /// <summary>
+    /// Has the same shape as DeleteBenefitPostingDto, but targets a transaction posting.
+    /// </summary>
+    public class DeleteTranDto
+    {
+        public string CompanyKey { get; set; }
+        public string DivisionKey { get; set; }
+        public string EmployeeKey { get; set; }
+        public string num { get; set; }
+        public int yearz { get; set; }
+        public int monthz { get; set; }
+        public int code { get; set; }
+    }
+
+    /// <summary>
+    /// Deletes by a numeric id alone. With no company key included, the id on its own picks the
+    /// row.
+    /// </summary>
+    public class DeleteByIdDto
+    {
+        public int id { get; set; }
+    }
+
+    /// <summary>
+    /// A deleted transaction posting as an id plus its full key, so the matching local row can be
+    /// found.
+    /// </summary>
+    public class DeletedTranDto
+    {
+        public int id { get; set; }
+        public string CompanyKey { get; set; }
+        public string DivisionKey { get; set; }
+        public string EmployeeKey { get; set; }
+        public string NUM { get; set; }
+        public int YEARZ { get; set; }
+        public int MONTHZ { get; set; }
+        public int CODE { get; set; }
+    }
+
+    /// <summary>
+    /// A deleted benefit posting in the same shape as DeletedTranDto.
+    /// </summary>
+    public class DeletedBenefitPostingDto
+    {
+        public int id { get; set; }
+        public string CompanyKey { get; set; }
+        public string DivisionKey { get; set; }
+        public string EmployeeKey { get; set; }
+        public string NUM { get; set; }
+        public int YEARZ { get; set; }
+        public int MONTHZ { get; set; }
+        public int CODE { get; set; }
+    }
+}
