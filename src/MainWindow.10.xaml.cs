@@ -4,28 +4,20 @@ using System.Linq;
 using System.Windows;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using System.Windows.Forms;
 using System.Data.OleDb;
 using Application = System.Windows.Application;
-using NorreRio.Properties;
 using NorreRio.Models;
 using Newtonsoft.Json;
 using System.Text.Json;
 using System.Net.Http;
-using NorreRio.Functions.FileProcess;
-using NorreRio.Functions.CvsDocScan;
-using NorreRio.Functions;
 using System.Net;
 using NorreRio.Helpers;
-using Updater;
 
 namespace NorreRio
 {
     public partial class MainWindow : System.Windows.Window
     {
         #region Declarations
-        private MelreriaApiHelper _melreriaApiHelper;
-        private FastapiAppHelper _fastapiAppHelper;
         #endregion
 
         #region Receipts and Accounts

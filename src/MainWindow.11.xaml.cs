@@ -2,9 +2,7 @@ using System.Security.Principal;
 using System.Windows;
 using System.Windows.Threading;
 using NorreRio.Models;
-using static NorreRio.Classes.EventLogger.EventLogs;
 
-using Forms = System.Windows.Forms;
 
 namespace NorreRio
 {
@@ -44,12 +42,12 @@ namespace NorreRio
 
                         // 2) Build indexes from all Online rows
                         var onlineByApi = onlineAll
-                            .Where(o => o.API_ID is int > 0)
+                            .Where(o => o.API_ID is > 0)
                             .ToDictionary(o => o.API_ID!.Value, o => o);
                         // ToDictionary throws if two Online rows share an API_ID or a MESSAGE_ID.
                         // The catch below then skips the whole division.
                         var onlineByMsg = onlineAll
-                            .Where(o => o.MESSAGE_ID is int > 0)
+                            .Where(o => o.MESSAGE_ID is > 0)
                             .ToDictionary(o => o.MESSAGE_ID!.Value, o => o);
 
                         // 3) Build matched pairs (by API first, then MESSAGE_ID)

@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -417,7 +416,7 @@ namespace NorreRio
                         $"BENEFIT POSTINGS - Clearing online rows for {company.CompanyName} " +
                         $"from {company.full_sync_yearx}/{company.full_sync_monthx:00} forward");
 
-                    await _fastapiAppHelper.DeleteBenefitPostingsPeriodAsync(
+                    await _fastapiAppHelper.DeleteBenefitPostingPeriodAsync(
                         company.CompanyKey,
                         company.full_sync_yearx,
                         company.full_sync_monthx);
@@ -432,7 +431,7 @@ namespace NorreRio
                             division.DivisionKey,
                             mode);
 
-                        var onlineRecords = await _fastapiAppHelper.GetBenefitPostingsAsync(
+                        var onlineRecords = await _fastapiAppHelper.GetUnsyncedBenefitPostingsAsync(
                             company.CompanyKey,
                             division.DivisionKey,
                             mode);
@@ -440,11 +439,11 @@ namespace NorreRio
                         if (syncMode == PayrollSyncMode.DesktopCurrentPeriodFull)
                         {
                             accessRecords = accessRecords
-                                .Where(x => x.yearz == division.YEARZ && x.monthz == division.MONTHZ)
+                                .Where(x => x.YEARZ == division.YEARZ && x.MONTHZ == division.MONTHZ)
                                 .ToList();
 
                             onlineRecords = onlineRecords
-                                .Where(x => x.yearz == division.YEARZ && x.monthz == division.MONTHZ)
+                                .Where(x => x.YEARZ == division.YEARZ && x.MONTHZ == division.MONTHZ)
                                 .ToList();
 
                             LogActivity(
@@ -455,14 +454,14 @@ namespace NorreRio
                         {
                             accessRecords = accessRecords
                                 .Where(x =>
-                                    x.yearz > company.full_sync_yearx ||
-                                    (x.yearz == company.full_sync_yearx && x.monthz >= company.full_sync_monthx))
+                                    x.YEARZ > company.full_sync_yearx ||
+                                    (x.YEARZ == company.full_sync_yearx && x.MONTHZ >= company.full_sync_monthx))
                                 .ToList();
 
                             onlineRecords = onlineRecords
                                 .Where(x =>
-                                    x.yearz > company.full_sync_yearx ||
-                                    (x.yearz == company.full_sync_yearx && x.monthz >= company.full_sync_monthx))
+                                    x.YEARZ > company.full_sync_yearx ||
+                                    (x.YEARZ == company.full_sync_yearx && x.MONTHZ >= company.full_sync_monthx))
                                 .ToList();
 
                             LogActivity(
@@ -487,38 +486,27 @@ namespace NorreRio
                             {
                                 CompanyKey = ap.CompanyKey,
                                 DivisionKey = ap.DivisionKey,
-                                num = ap.num,
-                                yearz = ap.yearz,
-                                monthz = ap.monthz,
-                                quarters = ap.quarters,
-                                exemption = ap.exemption,
-                                comp_pen = ap.comp_pen,
-                                emp_pen = ap.emp_pen,
-                                insurance = ap.insurance,
-                                pension_provider = ap.pension_provider,
-                                pension_provider2 = ap.pension_provider2,
-                                ahl_relief = ap.ahl_relief,
-                                acc_code = ap.acc_code,
-                                pay_point = ap.pay_point,
-                                department = ap.department,
-                                posting_group = ap.posting_group,
+                                NUM = ap.NUM,
+                                YEARZ = ap.YEARZ,
+                                MONTHZ = ap.MONTHZ,
+                                CODE = ap.CODE,
                                 last_modified = UtcOrNow(
-                                    ap.WORK_BENEFIT_LAST_MODIFIED)
+                                    ap.BENEFIT_POSTING_LAST_MODIFIED)
                             }).ToList();
                         }
                         else
                         {
                             // Benefit postings are keyed by employee number, year, month and
-                            // account code, so one employee can have several postings in a period.
+                            // benefit code, so one employee can have several postings in a period.
                             // Duplicate online keys keep the first row.
                             var onlineMap = onlineRecords
-                                .GroupBy(x => BuildBenefitPostingKey(x.num, x.yearz, x.monthz, x.acc_code))
+                                .GroupBy(x => BuildPostingKey(x.NUM, x.YEARZ, x.MONTHZ, x.CODE))
                                 .ToDictionary(g => g.Key, g => g.First());
 
                             payload = accessRecords
                                 .Where(ap =>
                                 {
-                                    var rowKey = BuildBenefitPostingKey(ap.num, ap.yearz, ap.monthz, ap.acc_code);
+                                    var rowKey = BuildPostingKey(ap.NUM, ap.YEARZ, ap.MONTHZ, ap.CODE);
                                     onlineMap.TryGetValue(rowKey, out var current);
 
                                     // A desktop row is sent when it has no online counterpart or
@@ -528,7 +516,7 @@ namespace NorreRio
                                         return true;
 
                                     var desktopModified =
-                                        UtcOrMin(ap.WORK_BENEFIT_LAST_MODIFIED);
+                                        UtcOrMin(ap.BENEFIT_POSTING_LAST_MODIFIED);
 
                                     var onlineModified =
                                         UtcOrMin(current.last_modified);
@@ -539,23 +527,12 @@ namespace NorreRio
                                 {
                                     CompanyKey = ap.CompanyKey,
                                     DivisionKey = ap.DivisionKey,
-                                    num = ap.num,
-                                    yearz = ap.yearz,
-                                    monthz = ap.monthz,
-                                    quarters = ap.quarters,
-                                    exemption = ap.exemption,
-                                    comp_pen = ap.comp_pen,
-                                    emp_pen = ap.emp_pen,
-                                    insurance = ap.insurance,
-                                    pension_provider = ap.pension_provider,
-                                    pension_provider2 = ap.pension_provider2,
-                                    ahl_relief = ap.ahl_relief,
-                                    acc_code = ap.acc_code,
-                                    pay_point = ap.pay_point,
-                                    department = ap.department,
-                                    posting_group = ap.posting_group,
+                                    NUM = ap.NUM,
+                                    YEARZ = ap.YEARZ,
+                                    MONTHZ = ap.MONTHZ,
+                                    CODE = ap.CODE,
                                     last_modified = UtcOrNow(
-                                        ap.WORK_BENEFIT_LAST_MODIFIED)
+                                        ap.BENEFIT_POSTING_LAST_MODIFIED)
                                 }).ToList();
                         }
 
@@ -565,7 +542,7 @@ namespace NorreRio
                         {
                             await _fastapiAppHelper.UpdateBenefitPostingsAsync(payload);
                             LogActivity($"Uploaded {payload.Count} benefit postings for {company.CompanyName}, division {division.DivisionName}");
-                            await _melreriaApiHelper.ResetBenefitPostingsAsync(company.CompanyKey, division.DivisionKey);
+                            await _melreriaApiHelper.ResetBenefitPostingAsync(company.CompanyKey, division.DivisionKey);
                         }
                         else
                         {
@@ -617,7 +594,7 @@ namespace NorreRio
                         $"TRANS POSTINGS - Clearing online rows for {company.CompanyName} " +
                         $"from {company.full_sync_yearx}/{company.full_sync_monthx:00} forward");
 
-                    await _fastapiAppHelper.DeleteTranPostingsPeriodAsync(
+                    await _fastapiAppHelper.DeleteTranPeriodAsync(
                         company.CompanyKey,
                         company.full_sync_yearx,
                         company.full_sync_monthx);
@@ -632,7 +609,7 @@ namespace NorreRio
                             division.DivisionKey,
                             mode);
 
-                        var onlineRecords = await _fastapiAppHelper.GetTranPostingsAsync(
+                        var onlineRecords = await _fastapiAppHelper.GetUnsyncedTranPostingsAsync(
                             company.CompanyKey,
                             division.DivisionKey,
                             mode);
@@ -642,7 +619,7 @@ namespace NorreRio
                             // && binds tighter than ||, so this reads as "year is 0, or (year and
                             // month match)". Year-0 rows are kept whatever their month.
                             payrollRecords = payrollRecords.Where(x =>
-                                    x.yearz == 0 || x.yearz == division.YEARZ && x.monthz == division.MONTHZ)
+                                    x.YEARZ == 0 || x.YEARZ == division.YEARZ && x.MONTHZ == division.MONTHZ)
                                 .ToList();
 
                             onlineRecords = onlineRecords.Where(x =>
@@ -659,9 +636,9 @@ namespace NorreRio
                             // example, with a start of 2024/03, rows for 0/any, 2024/03 and
                             // 2025/01 are kept.
                             payrollRecords = payrollRecords.Where(x =>
-                                    x.yearz == 0 ||
-                                    x.yearz > company.full_sync_yearx ||
-                                    (x.yearz == company.full_sync_yearx && x.monthz >= company.full_sync_monthx))
+                                    x.YEARZ == 0 ||
+                                    x.YEARZ > company.full_sync_yearx ||
+                                    (x.YEARZ == company.full_sync_yearx && x.MONTHZ >= company.full_sync_monthx))
                                 .ToList();
 
                             onlineRecords = onlineRecords.Where(x =>
@@ -683,60 +660,43 @@ namespace NorreRio
 
                         List<TranPostingOnlineDto> payload;
 
-                        // In forward-full mode the component-type filter below is not applied, so
-                        // every desktop row in the range is sent.
                         if (syncMode == PayrollSyncMode.OnlinePeriodForwardFull)
                         {
                             payload = payrollRecords.Select(ap => new TranPostingOnlineDto
                             {
                                 CompanyKey = ap.CompanyKey,
                                 DivisionKey = ap.DivisionKey,
-                                num = ap.num,
-                                yearz = ap.yearz,
-                                monthz = ap.monthz,
-                                quarters = ap.quarters,
-                                trantype_key = ap.trantype_key,
-                                is_deduction = ap.is_deduction,
-                                amount = ap.amount,
-                                acc_code = ap.acc_code,
-                                description = ap.description,
-                                pay_point = ap.pay_point,
-                                department = ap.department,
-                                posting_group = ap.posting_group,
-                                last_modified = UtcOrNow(ap.DMGR6040_Last_Modified)
+                                NUM = ap.NUM,
+                                YEARZ = ap.YEARZ,
+                                MONTHZ = ap.MONTHZ,
+                                CODE = ap.CODE,
+                                POSTING_AMOUNT = ap.POSTING_AMOUNT,
+                                DEPARTMENT = ap.DEPARTMENT,
+                                last_modified = UtcOrNow(ap.TRAN_LAST_MODIFIED)
                             }).ToList();
                         }
                         else
                         {
-                            // can_sync_payroll_postings is passed per row to decide which
-                            // component types may sync, instead of skipping the whole company as
-                            // the master data upload does.
-                            payrollRecords = payrollRecords.Where(x =>
-                                CanSyncComponentType(x.comp_typex, company.can_sync_payroll_postings)
-                            ).ToList();
-                            // The key includes transaction type and the deduction flag, so an
-                            // earning and a deduction with the same type key are treated as
-                            // separate rows.
                             var onlineMap = onlineRecords
-                                .GroupBy(x => BuildTranPostingKey(x.NUM, x.YEARZ, x.MONTHZ, x.TRANTYPE_KEY, x.IS_DEDUCTION))
+                                .GroupBy(x => BuildPostingKey(x.NUM, x.YEARZ, x.MONTHZ, x.CODE))
                                 .ToDictionary(g => g.Key, g => g.First());
 
                             payload = payrollRecords.Where(ap =>
                                 {
-                                    var rowKey = BuildTranPostingKey(ap.num, ap.yearz, ap.monthz, ap.trantype_key, ap.is_deduction);
+                                    var rowKey = BuildPostingKey(ap.NUM, ap.YEARZ, ap.MONTHZ, ap.CODE);
                                     onlineMap.TryGetValue(rowKey, out var current);
 
                                     if (current == null)
                                         return true;
 
-                                    if (!current.DMGR6040_Last_Modified.HasValue)
+                                    if (!current.last_modified.HasValue)
                                         return true;
 
                                     var desktopModified =
-                                        UtcOrMin(ap.DMGR6040_Last_Modified);
+                                        UtcOrMin(ap.TRAN_LAST_MODIFIED);
 
                                     var onlineModified =
-                                        UtcOrMin(current.DMGR6040_Last_Modified);
+                                        UtcOrMin(current.last_modified);
 
                                     return desktopModified > onlineModified;
                                 })
@@ -744,32 +704,22 @@ namespace NorreRio
                                 {
                                     CompanyKey = ap.CompanyKey,
                                     DivisionKey = ap.DivisionKey,
-                                    num = ap.num,
-                                    yearz = ap.yearz,
-                                    monthz = ap.monthz,
-                                    quarters = ap.quarters,
-                                    trantype_key = ap.trantype_key,
-                                    is_deduction = ap.is_deduction,
-                                    amount = ap.amount,
-                                    acc_code = ap.acc_code,
-                                    description = ap.description,
-                                    pay_point = ap.pay_point,
-                                    department = ap.department,
-                                    posting_group = ap.posting_group,
-                                    last_modified = UtcOrNow(ap.DMGR6040_Last_Modified)
+                                    NUM = ap.NUM,
+                                    YEARZ = ap.YEARZ,
+                                    MONTHZ = ap.MONTHZ,
+                                    CODE = ap.CODE,
+                                    POSTING_AMOUNT = ap.POSTING_AMOUNT,
+                                    DEPARTMENT = ap.DEPARTMENT,
+                                    last_modified = UtcOrNow(ap.TRAN_LAST_MODIFIED)
                                 }).ToList();
                         }
-
-                        // The field mapping runs on the final payload in every mode. The empty
-                        // check below applies to the mapped list.
-                        payload = ApplyFieldMapping(company, payload);
 
                         // The flags are reset only after the upload call returns.
                         if (payload.Any())
                         {
-                            await _fastapiAppHelper.UpdateTranPostingsAsync(payload);
+                            await _fastapiAppHelper.UpdateTranAsync(payload);
                             LogActivity($"Uploaded {payload.Count} trans postings for {company.CompanyName}, division {division.DivisionName}");
-                            await _melreriaApiHelper.ResetTranPostingsAsync(company.CompanyKey, division.DivisionKey);
+                            await _melreriaApiHelper.ResetTranPostingAsync(company.CompanyKey, division.DivisionKey);
                         }
                         else
                         {

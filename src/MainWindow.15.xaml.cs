@@ -16,8 +16,6 @@ namespace NorreRio
     {
         #region Sync Helper Methods
 
-        private MelreriaApiHelper _melreriaApiHelper;
-        private FastapiAppHelper _fastapiAppHelper;
 
         private async Task SynchronizeAssignmentClientsAsync(
             List<Company> companies,

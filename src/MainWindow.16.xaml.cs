@@ -11,7 +11,6 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.Timers;
-using Hardcodet.Wpf.TaskbarNotification;
 using NorreRio.Models;
 using System.Windows.Controls;
 

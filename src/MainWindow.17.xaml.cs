@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -10,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using NorreRio.Models;
-using UniformType = NorreRio.Models.UniformType;
 
 namespace NorreRio;
 
@@ -159,7 +157,7 @@ public partial class MainWindow : Window
     /// and unsaved rows fall back to the trimmed upper-case name. For example, id 0 with category "
     /// Sales " gives "NEW:SALES".
     /// </summary>
-    internal static string GetGoalCategoryKey(Models.GoalCategory row)
+    internal static string Key(Models.GoalCategory row)
         => row.Melreria_id is > 0 ? $"WG:{row.Melreria_id}"
          : row.id is > 0 ? $"API:{row.id}"
          : $"NEW:{row.CATEGORY?.Trim().ToUpperInvariant()}";
@@ -168,7 +166,7 @@ public partial class MainWindow : Window
     /// Same precedence as the category key. A new type is identified by name plus category, so an
     /// equal name under different categories stays distinct, e.g. "NEW:TARGET|3".
     /// </summary>
-    internal static string GetGoalTypeKey(Models.GoalType row) =>
+    internal static string Key(Models.GoalType row) =>
    row.Melreria_id is > 0 ? $"WG:{row.Melreria_id}" :
    row.id is > 0 ? $"API:{row.id}" :
    $"NEW:{row.GOAL_NAME?.Trim().ToUpperInvariant()}|{row.CATEGORY?.ToString() ?? "NULL"}";
@@ -186,25 +184,24 @@ public partial class MainWindow : Window
     /// Strictly greater after truncation, so stamps equal to the second count as not newer and
     /// nothing is pushed. A null stamp becomes DateTime.MinValue and so loses to any set stamp.
     /// </summary>
-    internal static bool IsLocalReviewNewer(Models.EmployeeGoalReview a, Models.EmployeeGoalReview o) =>
+    internal static bool IsAccessWinner(Models.EmployeeGoalReview a, Models.EmployeeGoalReview o) =>
     TruncateToSeconds(a.EMPLOYEE_GOALS_REVIEWS_Last_Modified ?? DateTime.MinValue)
       > TruncateToSeconds(o.last_modified ?? DateTime.MinValue);
 
     /// <summary>
     /// A missing local review always makes the portal side newer, so portal-only reviews are taken.
     /// </summary>
-    internal static bool IsPortalReviewNewer(Models.EmployeeGoalReview? a, Models.EmployeeGoalReview o) =>
+    internal static bool IsOnlineWinner(Models.EmployeeGoalReview? a, Models.EmployeeGoalReview o) =>
         a == null ||
         TruncateToSeconds(a.EMPLOYEE_GOALS_REVIEWS_Last_Modified ?? DateTime.MinValue) <
         TruncateToSeconds(o.last_modified ?? DateTime.MinValue);
 
     /// <summary>
-    /// Decides, in delta mode, whether a suggestion is pushed from the local row to the portal
-    /// side. The online-modified stamp is the last point both sides agreed, and the portal row
+    /// Decides whether a portal suggestion is taken down to the local row. The online-modified stamp is the last point both sides agreed, and the portal row
     /// counts as newer only when its stamp is later. A missing online stamp lets any portal stamp
     /// count as newer. isDeltaMode is not read.
     /// </summary>
-    internal static bool ShouldPushSuggestionDelta(Models.Suggestion? a, Models.Suggestion o, bool isDeltaMode)
+    internal static bool ShouldDownloadSuggestion(Models.Suggestion? a, Models.Suggestion o, bool isDeltaMode)
     {
         // normalise → drop sub-second precision
         var waseT = TruncateToSeconds(a?.Online_SUGGESTIONS_Modified);
@@ -232,7 +229,7 @@ public partial class MainWindow : Window
     /// method still returns true. A local row with no portal row and no online stamp also returns
     /// true.
     /// </summary>
-    internal static bool ShouldPushSuggestionFull(Models.Suggestion a, Models.Suggestion? o, bool isDeltaMode)
+    internal static bool ShouldUploadSuggestion(Models.Suggestion a, Models.Suggestion? o, bool isDeltaMode)
     {
         var waseT = TruncateToSeconds(a.Online_SUGGESTIONS_Modified);
         var dbExpertT = TruncateToSeconds(a.SUGGESTIONS_Last_Modified);
@@ -265,7 +262,7 @@ public partial class MainWindow : Window
     /// The local message stamp takes priority over the online one. With neither set the result is
     /// DateTime.MinValue, which sorts before every real stamp.
     /// </summary>
-    internal static DateTime GetNoticeLastModified(Models.Notices n) =>
+    internal static DateTime Maths(Models.Notices n) =>
         TruncateToSeconds(n.MESSAGE_Last_Modified ?? n.Online_MESSAGE_Modified ?? DateTime.MinValue);
 
 }

@@ -80,6 +80,12 @@ public partial class MainWindow
 
             foreach (var division in company.Divisions)
             {
+                bool ShouldIncludeInDesktopCurrentPeriodSync(TranPostings p) =>
+                    p.YEARZ == division.YEARZ && p.MONTHZ == division.MONTHZ;
+                bool ShouldIncludeInOnlineForwardPeriodSync(TranPostings p) =>
+                    p.YEARZ > company.full_sync_yearx ||
+                    (p.YEARZ == company.full_sync_yearx && p.MONTHZ >= company.full_sync_monthx);
+
                 try
                 {
                     var desktopPostings = await _melreriaApiHelper.GetTranPostingsAsync(

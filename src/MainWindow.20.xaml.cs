@@ -12,16 +12,18 @@ using System.Windows;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NorreRio.Models;
-using ProcessModel = NorreRio.Models.Process;
-using Forms = System.Windows.Forms;
-using Hardcodet.Wpf.TaskbarNotification;
 using System.Windows.Threading;
 
 namespace NorreRio
 {
     public partial class MainWindow : Window
     {
-        private async Task UpdateBenefitPostingsAsync()
+        private async Task UpdateBenefitPostingsAsync(
+            List<Company> companies,
+            string syncDateTime,
+            bool isManualSync,
+            HashSet<string> onlineFullSyncKeys,
+            HashSet<string> resetKeys)
         {
             LogActivity("BENEFIT POSTING - Synchronizing data (two-way)...");
 

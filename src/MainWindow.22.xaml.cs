@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -12,17 +11,6 @@ using NorreRio.Models;
 
 namespace NorreRio
 {
-    public partial class MainWindow : Window
-    {
-        private enum PayrollSyncMode
-        {
-            Incremental,
-            DesktopCurrentPeriodFull,
-            OnlinePeriodForwardFull,
-            Reset
-        }
-    }
-
     /// <summary>
     /// Per-user settings store with a roaming location that takes priority and an EXE-folder
     /// fallback. Loading always returns settings that carry a ServerId and the MachineId of the

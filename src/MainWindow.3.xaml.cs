@@ -6,7 +6,6 @@ using System.Reflection.Emit;
 using System.Windows;
 using System.Windows.Threading;
 using NorreRio.Models;
-using Hardcodet.Wpf.TaskbarNotification;
 using System.Linq;
 using Newtonsoft.Json;
 using System.Net.Http;
@@ -21,8 +20,6 @@ namespace NorreRio
     /// </summary>
     public partial class MainWindow : Window
     {
-        private MelreriaApiHelper _melreriaApiHelper;
-        private FastapiAppHelper _fastapiAppHelper;
         private async Task UploadEmployeesAsync(List<Company> companies, string syncDateTime, bool isManualSync, HashSet<string> onlineFullSyncKeys, HashSet<string> resetKeys)
         {
             LogActivity("EMPLOYEES - Uploading records (two-way sync)...");

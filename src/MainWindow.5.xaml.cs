@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Http;
 using System.Security.AccessControl;
 using System.Windows;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NorreRio.Models;
@@ -12,8 +11,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using static NorreRio.Program;
-using Updater;
 using Path = System.IO.Path;
 using System.Windows.Media.Animation;
 

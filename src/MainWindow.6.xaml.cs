@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using NorreRio.Models;
 using Newtonsoft.Json;

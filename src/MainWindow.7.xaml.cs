@@ -86,9 +86,8 @@ namespace NorreRio
                                     API_ID = o.id
                                 }).ToList();
 
-                                // With alwaysMarkSynced false, the insert may leave rows flagged
-                                // as unsynced.
-                                await _melreriaApiHelper.AddAdvancesBatchAsync(dwnEntries, company.DatabasePath, syncDateTime, alwaysMarkSynced: false);
+                                // The insert may leave rows flagged as unsynced.
+                                await _melreriaApiHelper.AddAdvancesBatchAsync(dwnEntries, company.DatabasePath, syncDateTime);
                                 // After the insert, the online sync flags are cleared for these
                                 // rows. They still carry the Melreria_id they had before the
                                 // insert, which is null or 0.
@@ -338,7 +337,7 @@ namespace NorreRio
                                 API_ID = o.id
                             }).ToList();
 
-                            await _melreriaApiHelper.AddAdvancesBatchAsync(download2, company.DatabasePath, syncDateTime, alwaysMarkSynced: false);
+                            await _melreriaApiHelper.AddAdvancesBatchAsync(download2, company.DatabasePath, syncDateTime);
                             LogActivity($"Downloaded {download2.Count} advances into Access.");
                             await _fastapiAppHelper.ResetAdvancesSyncAsync(resetClient);
                         }

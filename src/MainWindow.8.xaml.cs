@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Collections.Generic;
 using System.Windows.Threading;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32; // Needed for Registry access
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -32,8 +31,6 @@ namespace NorreRio
 
     public partial class MainWindow : Window
     {
-        private MelreriaApiHelper _melreriaApiHelper;
-        private FastapiAppHelper _fastapiAppHelper;
 
         /// <summary>
         /// Goal progress is one-way only, from Access to online, compared by GoalProgressID. Each

@@ -12,10 +12,8 @@ using System.Windows.Threading;
 using System.Windows.Interop;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Hardcodet.Wpf.TaskbarNotification;
 using NorreRio.Helpers;
 using NorreRio.Models;
-using HttpClientHelper = NorreRio.Helpers.HttpClientHelper;
 using System.Windows.Media.Animation;
 using System.ComponentModel.Design;
 using System.Threading.Tasks;
@@ -457,8 +455,7 @@ namespace NorreRio
                                 itemsToDownload, company.DatabasePath, syncDateTime);
 
                             downloadedCount = itemsToDownload.Count;
-                            // Both branches of the conditional give DivisionName.
-                            LogActivity($"Downloaded {downloadedCount} suggestions to Access for {company.CompanyName}/{(division.CompanyName is null ? division.DivisionName : division.DivisionName)}");
+                            LogActivity($"Downloaded {downloadedCount} suggestions to Access for {company.CompanyName}/{division.DivisionName}");
 
                             // === Backmap downloads to Online by API_ID ===
                             var newDownloadApiIds = itemsToDownload
@@ -531,7 +528,7 @@ namespace NorreRio
                                         // using the same last_modified values.
                                         await _fastapiAppHelper.UpdateSuggestionsAsync(mapUpdates); // upserts Access_SUGGESTION_ID
                                         var resetList = (mapUpdates)
-                                            .Select(s => new ResetOnlineSuggestions { api_id = s.id!.Value, last_modified = s.last_modified })
+                                            .Select(s => new ResetOnlineSuggestions { API_ID = s.id!.Value, last_modified = s.last_modified })
                                             .ToList();
                                         await _fastapiAppHelper.ResetSuggestionsSyncAsync(resetList);
                                     }
@@ -741,7 +738,7 @@ namespace NorreRio
                                 .Where(s => s.id.GetValueOrDefault() > 0)
                                 .Select(s => new ResetOnlineSuggestions
                                 {
-                                    api_id = s.id!.Value,
+                                    API_ID = s.id!.Value,
                                     last_modified = s.last_modified
                                 }).ToList();
                             // An empty list makes no call.

@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Newtonsoft.Json;
 using NorreRio.Helpers;
 using NorreRio.Models;
-using static NorreRio.Helpers.DateTimeHelper;
 
 namespace NorreRio
 {
@@ -45,13 +44,13 @@ namespace NorreRio
                 Interval = _stickDelay
             };
             // Fires after 10 idle seconds. Auto-follow is turned back on, but the view jumps to
-            // the end only if the user is already within 3 px of the bottom.
+            // the end only if the user is already within 3 lines of the bottom.
             _stickResumeTimer.Tick += (_, __) =>
             {
                 _stickResumeTimer!.Stop();
                 _autoStick = true;
 
-                if (IsUserViewingBottom(ActivityLogTextBox, bottomThresholdPx: 3))
+                if (IsUserViewingBottom(ActivityLogTextBox, toleranceLines: 3))
                 {
                     ActivityLogTextBox.CaretIndex = ActivityLogTextBox.Text.Length;
                     ActivityLogTextBox.ScrollToEnd();
@@ -391,9 +390,9 @@ namespace NorreRio
                 UpdateProgress(92);
                 await SynchronizeMasterDataAsync(companies, syncDateTime, isManualSync, onlineFullSyncKeys, resetKeys);
                 UpdateProgress(94);
-                await SynchronizeBenefitPostingsAsync(companies, syncDateTime, isManualSync, onlineFullSyncKeys, resetKeys);
+                await UpdateBenefitPostingsAsync(companies, syncDateTime, isManualSync, onlineFullSyncKeys, resetKeys);
                 UpdateProgress(95);
-                await SynchronizeTranPostingsAsync(companies, syncDateTime, isManualSync, onlineFullSyncKeys, resetKeys);
+                await SyncPayrollTranPostings(companies, isManualSync, onlineFullSyncKeys, resetKeys, syncDateTime);
 
                 UpdateProgress(98);
                 // Unused divisions are removed only after every other step has run, so a division

@@ -8,7 +8,6 @@ using System.Net.Http.Json;
 using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
-using System.Windows.Forms;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -50,14 +49,14 @@ namespace NorreRio
                         var accessReviews = await _melreriaApiHelper.GetEmployeeGoalsReviews(
                             company.CompanyKey,
                             division.DivisionKey,
-                            mode: reviewsModeAccess
+                            code: reviewsModeAccess
                         );
 
                         // Online: manual=true -> Sync_Status_Online='*', else '~'
                         var onlineReviews = await _fastapiAppHelper.GetUnsyncedEmployeeGoalsReviewsAsync(
                             company.CompanyKey,
                             division.DivisionKey,
-                            mode: isManualForThisCompany ? "*" : "~"
+                            syncmode: isManualForThisCompany ? "*" : "~"
                         );
 
                         // ToDictionary throws on a duplicate key. Two rows with the same REVIEW_ID

@@ -9,5 +9,6 @@ namespace NorreRio.Models
         public string? DivisionKey { get; set; }
         public string? EmployeeKey { get; set; }
         public int API_ID { get; set; }
+        public DateTime? last_modified { get; set; }
     }
 }
