@@ -16,6 +16,7 @@ namespace NorreRio
         private HttpClient _httpClient;
         private MelreriaApiHelper _melreriaApiHelper;
         private FastapiAppHelper _fastapiAppHelper;
+        private FastapiAppHelper _http => _fastapiAppHelper;
         private DispatcherTimer? _updateTimer;
         private bool _autoStick = true;
         private readonly TimeSpan _stickDelay = TimeSpan.FromSeconds(10); // idle time before resuming follow
@@ -189,7 +190,10 @@ namespace NorreRio
             Incremental,              // scheduled sync
             DesktopCurrentPeriodFull, // manual sync
             OnlinePeriodForwardFull,  // company requested a full sync online
-            Reset                     // company requested a reset
+            Reset,                    // company requested a reset
+            Automatic,
+            Manual,
+            Bidirectional
         }
 
         /// <summary>
