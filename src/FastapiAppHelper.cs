@@ -4132,4 +4132,158 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
             throw new HttpRequestException(
                 $"Goal type reset failed: {response.StatusCode} - {responseContent}");
     }
+
+    // ── Calls of the direct posting run (MainWindow.19) ─────────────────────
+
+    /// <summary>
+    /// The server's current date and time, as the text it sends (surrounding quotes removed).
+    /// </summary>
+    public async Task<string?> GetCurrentDateTimeAsync()
+    {
+        var content = new StringContent("{}", Encoding.UTF8, "application/json");
+        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/current-datetime/", content);
+
+        string responseContent = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new HttpRequestException($"current-datetime/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
+        }
+
+        return responseContent.Trim().Trim('"');
+    }
+
+    /// <summary>
+    /// Uploads benefit postings through benefit-postings/update/ in batches of batchSize. When
+    /// onlyTheseKeys is set, only rows whose keyMatcher key is in it are sent.
+    /// </summary>
+    public Task<BulkUpsertResult?> BulkUpsertBenefitPostingsAsync(List<BenefitPostingOnlineDto> rows, int batchSize, CancellationToken cancellationToken, HashSet<string>? onlyTheseKeys, Func<BenefitPostingOnlineDto, string> keyMatcher)
+        => BulkUpsertAsync(rows, batchSize, cancellationToken, onlyTheseKeys, keyMatcher, UpdateBenefitPostingsAsync);
+
+    /// <summary>
+    /// Uploads tran postings through tran/update/, batched and filtered like the benefit upload.
+    /// </summary>
+    public Task<BulkUpsertResult?> BulkUpsertTransactionsAsync(List<TranPostingOnlineDto> rows, int batchSize, CancellationToken cancellationToken, HashSet<string>? onlyTheseKeys, Func<TranPostingOnlineDto, string> keyMatcher)
+        => BulkUpsertAsync(rows, batchSize, cancellationToken, onlyTheseKeys, keyMatcher, UpdateTranAsync);
+
+    /// <summary>
+    /// The update endpoints report no counts of their own, so every row sent counts as upserted;
+    /// a failed batch throws and leaves the retry to the caller.
+    /// </summary>
+    private static async Task<BulkUpsertResult?> BulkUpsertAsync<T>(List<T> rows, int batchSize, CancellationToken cancellationToken, HashSet<string>? onlyTheseKeys, Func<T, string> keyMatcher, Func<List<T>, Task> send)
+    {
+        var result = new BulkUpsertResult();
+        foreach (var batch in rows.Where(r => onlyTheseKeys == null || onlyTheseKeys.Contains(keyMatcher(r))).Chunk(batchSize))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            await send(batch.ToList());
+            result.SyncCallMade = true;
+            result.Upserted += batch.Length;
+        }
+        result.SyncRowsUpserted = result.Upserted;
+        return result;
+    }
+
+    /// <summary>
+    /// Sends a benefit posting deleted on the desktop to delete/benefit-posting/.
+    /// </summary>
+    public Task DeleteBenefitPostingAsync(DeletedRecord record) => DeleteBenefitPostingAsync(new BenefitPostingDeleteRequest
+    {
+        CompanyKey = record.CompanyKey,
+        DivisionKey = record.DivisionKey,
+        EmployeeKey = record.EmployeeKey,
+        NUM = record.Num,
+        YEARZ = record.Yearz,
+        MONTHZ = record.Monthz,
+        CODE = record.Code
+    });
+
+    /// <summary>
+    /// Sends a tran posting deleted on the desktop to delete/tran/.
+    /// </summary>
+    public Task DeleteTransactionAsync(DeletedRecord record) => DeleteTranAsync(new TranDeleteRequest
+    {
+        CompanyKey = record.CompanyKey,
+        DivisionKey = record.DivisionKey,
+        EmployeeKey = record.EmployeeKey,
+        NUM = record.Num,
+        YEARZ = record.Yearz,
+        MONTHZ = record.Monthz,
+        CODE = record.Code
+    });
+
+    /// <summary>
+    /// Benefit postings deleted online in any division of the company (no DivisionKey sent).
+    /// </summary>
+    public Task<List<DeletedBenefitPostingDto>> GetBenefitPostingDeletionsAsync(string? companyKey)
+        => GetDeletedBenefitPostingsAsync(companyKey, null);
+
+    /// <summary>
+    /// Tran postings deleted online in any division of the company (no DivisionKey sent).
+    /// </summary>
+    public Task<List<DeletedTranDto>> GetTranPostingDeletionsAsync(string? companyKey)
+        => GetDeletedTranAsync(companyKey, null);
+
+    /// <summary>
+    /// Posting resets requested online for the company. A 404 gives an empty list.
+    /// </summary>
+    public async Task<List<PostingResetDto>> GetPostingResetsAsync(string? companyKey, CancellationToken ct)
+    {
+        var content = new StringContent(JsonConvert.SerializeObject(new { CompanyKey = companyKey }), Encoding.UTF8, "application/json");
+        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/posting-resets/get/", content, ct);
+
+        string responseContent = await response.Content.ReadAsStringAsync(ct);
+        if (response.StatusCode == HttpStatusCode.NotFound)
+            return new List<PostingResetDto>();
+
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new HttpRequestException($"posting-resets/get/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
+        }
+
+        return JsonConvert.DeserializeObject<List<PostingResetDto>>(responseContent) ?? new List<PostingResetDto>();
+    }
+
+    /// <summary>
+    /// The online benefit postings of the company with this online id: all of them when since is
+    /// null, else those changed since then; divisionId null means every division. A 404 gives an
+    /// empty list.
+    /// </summary>
+    public async Task<List<BenefitPostings>> GetBenefitPostingsAsync(int companyId, string? since, int? divisionId, CancellationToken ct)
+    {
+        var request = new { CompanyId = companyId, Since = since, DivisionId = divisionId };
+        var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
+        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/benefit-postings/get/", content, ct);
+
+        string responseContent = await response.Content.ReadAsStringAsync(ct);
+        if (response.StatusCode == HttpStatusCode.NotFound)
+            return new List<BenefitPostings>();
+
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new HttpRequestException($"benefit-postings/get/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
+        }
+
+        return JsonConvert.DeserializeObject<List<BenefitPostings>>(responseContent) ?? new List<BenefitPostings>();
+    }
+
+    /// <summary>
+    /// The online tran postings, chosen like GetBenefitPostingsAsync.
+    /// </summary>
+    public async Task<List<TranPostings>> GetTransactionsAsync(int companyId, string? since, int? divisionId, CancellationToken ct)
+    {
+        var request = new { CompanyId = companyId, Since = since, DivisionId = divisionId };
+        var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
+        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/tran/get/", content, ct);
+
+        string responseContent = await response.Content.ReadAsStringAsync(ct);
+        if (response.StatusCode == HttpStatusCode.NotFound)
+            return new List<TranPostings>();
+
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new HttpRequestException($"tran/get/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
+        }
+
+        return JsonConvert.DeserializeObject<List<TranPostings>>(responseContent) ?? new List<TranPostings>();
+    }
 }

@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using PayrollSync.Services;
@@ -333,10 +332,10 @@ namespace NorreRio
                                             await _http.DeleteBenefitPostingAsync(deletedRecord);
                                             // int.Parse throws on a NUM that is not numeric. The
                                             // catch below then counts that record as an error.
-                                            _access.DeleteProcessedRecord(_access.tableBePostDel, int.Parse(deletedRecord.NUM));
+                                            _access.DeleteProcessedRecord(_access.tableBePostDel, int.Parse(deletedRecord.Num));
                                             beDelUploaded++;
                                             beDelRecords++;
-                                            Log($"     ✅ Processed deleted benefit posting (ID {deletedRecord.NUM} )");
+                                            Log($"     ✅ Processed deleted benefit posting (ID {deletedRecord.Num} )");
                                         }
                                         catch (Exception ex)
                                         {
@@ -572,8 +571,8 @@ namespace NorreRio
                                     {
                                         deletedRecord.CompanyKey = company.CompanyKey;
                                         await _http.DeleteTransactionAsync(deletedRecord);
-                                        _access.DeleteProcessedRecord(_access.tableTranPostDel, int.Parse(deletedRecord.NUM));
-                                        Log($"     ✅ Processed Tran posting deletion (NUM {deletedRecord.NUM}) from Access");
+                                        _access.DeleteProcessedRecord(_access.tableTranPostDel, int.Parse(deletedRecord.Num));
+                                        Log($"     ✅ Processed Tran posting deletion (NUM {deletedRecord.Num}) from Access");
                                         tranDelUploaded++;
                                     }
                                     catch (Exception ex)
@@ -954,6 +953,48 @@ namespace NorreRio
                 ShowNotificationWindow($"❌ Sync failed: {ex.Message}");
             }
         }
-    
+
+        // ── State and helpers of RunSyncAsync ─────────────────────────────────
+
+        private bool _cancelRequested;
+        private bool _isSyncRunning;
+        // Created with the window, so the uploads and the reset fetch always have a token.
+        private CancellationTokenSource? _cancelTokenSource = new();
+        private AppSettings _settings = SettingsManager.LoadSettings();
+        private AccessPostingsRepository? _accessRepository;
+
+        /// <summary>
+        /// The desktop payroll database, read directly: the first database listed in the payroll
+        /// INI file, opened as DatabaseHelper opens it.
+        /// </summary>
+        private AccessPostingsRepository _access => _accessRepository ??= new AccessPostingsRepository(
+            NorreRio.Helpers.DatabaseHelper.GetConnectionString(
+                NorreRio.Helpers.IniFileHelper.ReadIniFile(
+                    System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelreriaPayroll", "MelreriaPayroll.ini"),
+                    LogActivity).FirstOrDefault() ?? "",
+                LogActivity));
+
+        private void Log(string message) => LogActivity(message);
+
+        private void SetProgress(int current, int total) => UpdateProgress(current * 100 / total);
+
+        /// <summary>
+        /// Shows the step on the main progress bar, with the caption as the bar's tooltip.
+        /// </summary>
+        private void SetCurrentStep(int step, int totalSteps, string text)
+        {
+            UpdateProgress(step * 100 / totalSteps);
+            SyncProgressBar.ToolTip = text;
+        }
+
+        private void ShowNotificationWindow(string message) =>
+            MyNotifyIcon.ShowNotification("NorreRio", message, H.NotifyIcon.Core.NotificationIcon.Error);
+
+        /// <summary>
+        /// The companies of this run come from the desktop database with no online full-sync or
+        /// reset requests, so only isManualSync decides the mode.
+        /// </summary>
+        private PayrollSyncMode DeterminePayrollSyncMode(Company company, bool isManualSync) =>
+            GetPayrollSyncMode(company, isManualSync, [], []);
     }
 }

@@ -772,7 +772,9 @@ namespace NorreRio
 
                 // preserve
                 ServerId = currentSettings.ServerId,
-                MachineId = currentSettings.MachineId
+                MachineId = currentSettings.MachineId,
+                BatchSize = currentSettings.BatchSize,
+                RetryCount = currentSettings.RetryCount
             };
 
             SettingsManager.SaveSettings(settingsToSave);

@@ -83,6 +83,11 @@ namespace NorreRio
             return $"{num}|{yearz}|{monthz}|{code}";
         }
 
+        private static string BuildPostingKey(string num, int yearz, int monthz, string code)
+        {
+            return $"{num}|{yearz}|{monthz}|{code}";
+        }
+
         /// <summary>
         /// Uploads posting periods for every company and division that allows payroll sync. Unlike
         /// the other record types, nothing is compared with the online copy. Every record returned

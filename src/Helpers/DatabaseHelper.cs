@@ -115,5 +115,14 @@ namespace NorreRio.Helpers
 
             return provider;
         }
+
+        /// <summary>
+        /// The connection string GetCompanyDetails opens, for code that reads the same database
+        /// directly.
+        /// </summary>
+        public static string GetConnectionString(string basePath, Action<string> logActivity)
+        {
+            return $"Provider={GetOleDbProvider(logActivity)};Data Source={Path.Combine(basePath, "melreria_data.mdb")};Jet OLEDB:Database Password=<database-password>";
+        }
     }
 }

@@ -23,6 +23,29 @@ public class Company
     public int full_sync_monthx { get; set; }
     public bool full_sync { get; set; }
     public bool reset { get; set; }
+    /// <summary>
+    /// The online company id and the last completed update, read from the desktop database for
+    /// the direct posting run (MainWindow.19); the members after them are that run's per-company
+    /// summary.
+    /// </summary>
+    public int id { get; set; }
+    public DateTime? update_completed { get; set; }
+    public int branch_sync_posting_count { get; set; }
+    public int be_post_upserted { get; set; }
+    public bool sync_benefits_call_made { get; set; }
+    public int sync_benefits_rows_upserted { get; set; }
+    public string? branch_update_error { get; set; }
+    public int benefit_deletions_found { get; set; }
+    public int benefit_deletions_uploaded { get; set; }
+    public int benefit_deletions_errors { get; set; }
+    public int tran_post_upserted { get; set; }
+    public bool sync_trans_call_made { get; set; }
+    public int sync_trans_rows_upserted { get; set; }
+    public int tran_deletions_found { get; set; }
+    public int tran_deletions_uploaded { get; set; }
+    public int tran_deletions_skipped { get; set; }
+    public int tran_deletions_errors { get; set; }
+    public string? download_error_message { get; set; }
 }
 
 //Company display model

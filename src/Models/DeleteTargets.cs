@@ -52,6 +52,10 @@ namespace NorreRio.Models
         public int YEARZ { get; set; }
         public int MONTHZ { get; set; }
         public int CODE { get; set; }
+        /// <summary>
+        /// When the posting was deleted online; null when the service leaves it out.
+        /// </summary>
+        public DateTime? DELETED_AT { get; set; }
     }
 
     /// <summary>
@@ -67,5 +71,6 @@ namespace NorreRio.Models
         public int YEARZ { get; set; }
         public int MONTHZ { get; set; }
         public int CODE { get; set; }
+        public DateTime? DELETED_AT { get; set; }
     }
 }

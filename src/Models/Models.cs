@@ -18,6 +18,12 @@ namespace NorreRio.Models
         /// </summary>
         public string ServerId { get; set; } = "";
         public string? MachineId { get; set; }
+        /// <summary>
+        /// Rows per upload, delete or write batch, and calls per retried step, of the direct
+        /// posting run (MainWindow.19). A file without them keeps these defaults.
+        /// </summary>
+        public int BatchSize { get; set; } = 500;
+        public int RetryCount { get; set; } = 5;
     }
 
     /// <summary>
