@@ -296,5 +296,21 @@ internal static class PortalApi
         });
         // No full-sync request is ever set here (the subscription check refuses), so there is none to clear.
         api.On("reset-full-sync/", b => Reply.Ok());
+
+        // The direct posting run (MainWindow.19): the server's clock, the posting resets requested
+        // online, and the postings of a company addressed by its online id (table "companies":
+        // {id, CompanyKey}), all of them or those changed after Since.
+        api.On("current-datetime/", b => Reply.Ok(JsonValue.Create(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"))));
+        api.Fetch("posting-resets/get/", "posting-resets");
+        foreach (var (path, table) in new[] { ("benefit-postings/get/", "benefit-postings"), ("tran/get/", "tran") })
+            api.On(path, b =>
+            {
+                var company = tables.Get("companies").FirstOrDefault(c => J.S(c, "id") == J.S(b, "CompanyId"));
+                if (company == null) return Reply.NotFound;
+                var since = J.S(b, "Since") is string text ? DateTime.Parse(text) : DateTime.MinValue;
+                return Reply.Ok(new JsonArray(tables.Get(table)
+                    .Where(r => J.Same(r, company, "CompanyKey") && (J.S(r, "last_modified") is not string m || DateTime.Parse(m) > since))
+                    .Select(r => (JsonNode)J.Shape(r)).ToArray()));
+            });
     }
 }
