@@ -4132,4 +4132,42 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
             throw new HttpRequestException(
                 $"Goal type reset failed: {response.StatusCode} - {responseContent}");
     }
+
+    /// <summary>
+    /// Sends Melreria TrMaster rows under "Tran" with the run's time and token, and returns the
+    /// number of rows the service reports synced (0 when it reports none).
+    /// </summary>
+    public async Task<int> ReceiveTranAsync(List<TranMasterSyncDto> records, string syncDateTime, string syncToken)
+    {
+        var json = JsonConvert.SerializeObject(new { SyncDateTime = syncDateTime, SyncToken = syncToken, Tran = records });
+        var content = new StringContent(json, Encoding.UTF8, "application/json");
+        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/receive-tran/", content);
+        string responseContent = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode)
+            throw new HttpRequestException($"receive-tran/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
+        return JsonConvert.DeserializeObject<RecordsResponse<object>>(responseContent)?.count ?? 0;
+    }
+
+    /// <summary>
+    /// Uploads transactions deleted in the Melreria files, sent as a bare array.
+    /// </summary>
+    public async Task UploadDeletedTranAsync(List<DeletedTranDto> records)
+    {
+        var content = new StringContent(JsonConvert.SerializeObject(records), Encoding.UTF8, "application/json");
+        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/deleted-tran/upload/", content);
+        string responseContent = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode)
+            throw new HttpRequestException($"deleted-tran/upload/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
+    }
+
+    /// <summary>
+    /// Sends the number of working days of one division's period.
+    /// </summary>
+    public async Task UpdateWorkingDaysAsync(string companyKey, string divisionKey, int yearz, int monthz, int workingDays)
+    {
+        var request = new { CompanyKey = companyKey, DivisionKey = divisionKey, YEARZ = yearz, MONTHZ = monthz, WorkingDays = workingDays };
+        var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
+        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/working-days/update/", content);
+        response.EnsureSuccessStatusCode();
+    }
 }

@@ -13,7 +13,6 @@ using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json; // Cloud DTO binding
 using System.Configuration;
-using Hardcodet.Wpf.TaskbarNotification;
 using NorreRio.Services;
 using NorreRio.Models;
 
@@ -412,5 +411,54 @@ namespace NorreRio
             if (allDeletions.Count > 0)
                 await new PayrollSync(_http).SendDeletedTransactionsToCloud(allDeletions);
         }
+
+        // The Melreria files, the local SQL mirror (a SQLite file in the user folder) and the
+        // cloud import of the upload above.
+        private MelreriaFileRepository? _melreriaFileRepository;
+        private MelreriaFileRepository _repo => _melreriaFileRepository ??= new MelreriaFileRepository(LogActivity);
+        private LocalSqlMirrorApi _api => new LocalSqlMirrorApi(UserDirectory);
+        private MirrorCloudSync _sync => new MirrorCloudSync(_http, System.IO.Path.Combine(UserDirectory, EmployeeFileName));
+
+        /// <summary>
+        /// At most 500 rows go to the cloud in one request.
+        /// </summary>
+        private const int ApiSync_PayrollTransactions_TransactionBatchMax = 500;
+        private const string EmployeeFileName = "Employee.db";
+        private const string TranMasterFileName = MelreriaFileRepository.TranMasterFileName;
+
+        /// <summary>
+        /// The user data folder is the one the settings are saved in.
+        /// </summary>
+        private string UserDirectory => System.IO.Path.GetDirectoryName(SettingsManager.GetPreferredSavePath())!;
+
+        /// <summary>
+        /// The cloud knows this installation by its Server ID.
+        /// </summary>
+        private string? _clientid;
+        private string clientid => _clientid ??= SettingsManager.LoadSettings().ServerId;
+
+        private bool isSetupCloud => !string.IsNullOrWhiteSpace(SettingsManager.LoadSettings().RemoteApiUrl);
+
+        /// <summary>
+        /// Nothing in the program loads or creates a licence, so the bidirectional mode stays
+        /// closed.
+        /// </summary>
+        private readonly LicenseData? licdata = null;
+
+        private Task<int> DataOperations_SendTranMasterToCloudAsync_0(List<TranPostings> batch, string syncDateTime, string syncToken)
+            => _http.ReceiveTranAsync(batch.Select(t => new TranMasterSyncDto(t)).ToList(), syncDateTime, syncToken);
+
+        /// <summary>
+        /// The reset keys of every company's Melreria files.
+        /// </summary>
+        private IEnumerable<string> GetCustomer_WM_Payroll_Sync_Reset()
+            => _repo.DiscoverCompanies()
+                .Where(c => !string.IsNullOrWhiteSpace(c.MelreriaFile))
+                .SelectMany(c => _repo.GetCustomer_WM_Payroll_Sync_Reset(c.MelreriaFile!))
+                .ToList();
+
+        private void WriteWmSyncLog(string message) => LogActivity(message);
+
+        private void LogException(string message, Exception ex) => LogActivity($"{message}: {ex.Message}");
     }
 }

@@ -84,7 +84,7 @@ namespace NorreRio.Helpers
         /// <summary>
         /// Chooses the appropriate OLEDB provider based on process architecture and Access Database Engine detection.
         /// </summary>
-        private static string GetOleDbProvider(Action<string> logActivity)
+        internal static string GetOleDbProvider(Action<string> logActivity)
         {
             string provider = Environment.Is64BitProcess
                 ? "Microsoft.ACE.OLEDB.12.0"

@@ -23,6 +23,10 @@ public class Company
     public int full_sync_monthx { get; set; }
     public bool full_sync { get; set; }
     public bool reset { get; set; }
+    /// <summary>
+    /// The company's Melreria files lie in its database folder.
+    /// </summary>
+    public string? MelreriaFile { get => DatabasePath; set => DatabasePath = value; }
 }
 
 //Company display model

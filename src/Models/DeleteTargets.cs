@@ -52,6 +52,26 @@ namespace NorreRio.Models
         public int YEARZ { get; set; }
         public int MONTHZ { get; set; }
         public int CODE { get; set; }
+        /// <summary>
+        /// A deleted transaction of a company's Melreria TranDeletions.mdb: OriginalTransactionID is
+        /// the TrMaster row it removed.
+        /// </summary>
+        public string? WmFileName { get; set; }
+        public int DeletionID { get; set; }
+        public int OriginalTransactionID { get; set; }
+        public DateTime? PayrollDate { get; set; }
+        public string? Description { get; set; }
+        public string? PayrollCategory { get; set; }
+        public int? PayrollRun { get; set; }
+        public string? EmployeeNumber { get; set; }
+        public string? OcNumber { get; set; }
+        public decimal? Amount { get; set; }
+        public string? LineType { get; set; }
+        public int? MovementID { get; set; }
+        public bool? PreviousPeriodFlag { get; set; }
+        public bool? RecreatedFlag { get; set; }
+        public string? ClientID { get; set; }
+        public string? InstallationCode { get; set; }
     }
 
     /// <summary>

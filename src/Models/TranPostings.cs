@@ -30,5 +30,12 @@ namespace NorreRio.Models
         public DateTime? TRAN_LAST_MODIFIED { get; set; }
         public DateTime? ONLINE_TRAN_MODIFIED { get; set; }
         public DateTime? last_modified { get; set; }
+        /// <summary>
+        /// Set on rows read from a company's Melreria files: the file each row came from, and the
+        /// TrMaster row id.
+        /// </summary>
+        public string? DatabaseNameTrMaster { get; set; }
+        public string? DatabaseNameTranPosting { get; set; }
+        public int TransactionID { get; set; }
     }
 }
