@@ -46,6 +46,10 @@ public class Company
     public int tran_deletions_skipped { get; set; }
     public int tran_deletions_errors { get; set; }
     public string? download_error_message { get; set; }
+    /// <summary>
+    /// The company's Melreria files lie in its database folder.
+    /// </summary>
+    public string? MelreriaFile { get => DatabasePath; set => DatabasePath = value; }
 }
 
 //Company display model
