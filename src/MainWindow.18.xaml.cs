@@ -19,8 +19,9 @@ using System.Windows.Documents;
 using System.Windows.Shapes;
 using NorreRio.Services;
 using NorreRio.Helpers;
-using NorreRio.Services.Interfaces;
-using NorreRio.Services.Implementations;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Data.SqlClient;
 
 namespace NorreRio
 {
@@ -49,8 +50,8 @@ SELECT
     su.[AUTOKEY]        AS Suggestions_ID,
     su.[EMPLOYEE]       AS Employee,     
     py.EmployeeKey,
-    suc.[Name]          AS Category,        -- NEW: Category Name
-    su.[SUGGESTION]     AS Suggestion_Note, 
+    suc.[Name]          AS SuggestionCategory, -- NEW: Category Name
+    su.[SUGGESTION]     AS SUGGESTION, 
     STRING_AGG(sfl.[FILE_PATH], ',') WITHIN GROUP (ORDER BY sfl.[AUTOKEY]) AS Files,
     su.API_ID,
     su.isUploading
@@ -1161,7 +1162,7 @@ SELECT * FROM @Result;";
                     }
 
                     var cmaps = CapturedMap.FromJObject(map);
-                    var suggestionText = suggestion.Suggestion;
+                    var suggestionText = suggestion.SUGGESTION;
                     if (suggestionText.Length > 500)
                     {
                         suggestionText = suggestionText[..500];
@@ -1184,7 +1185,7 @@ SELECT * FROM @Result;";
                         }
                     };
 
-                    var empId = int.Parse(map![cmaps.EmployeeNo]?.ToString() ?? string.Empty);
+                    var empId = int.Parse(cmaps.EmployeeNo);
 
                     // Use per-row SUGG_TYPE if present, default false
                     bool isComplaint = false;
@@ -1201,7 +1202,7 @@ SELECT * FROM @Result;";
                         ["full_name"]  = CommonData.JobDetailsItemSource?.FirstOrDefault(j => j.EmployeeNo == empId)?.FirstName,
                         ["department"] = destinationDep,
                         ["subject"] = isComplaint ? "Complaint from employee" : "Suggestion from employee",
-                        ["feedback"] = suggestion.Suggestion,
+                        ["feedback"] = suggestion.SUGGESTION,
                         ["feedback_type"] = isComplaint ? "Compliment" : "Complaint",
                         ["category"] = suggestion.SuggestionCategory,
                         ["employee_number"] = cmaps.EmployeeNo,
@@ -1592,5 +1593,160 @@ SELECT @AffectedUsers AS RowsAffected;";
         }
 
         private static string EscapeSqlText(object value) => value?.ToString()?.Replace("'", "''") ?? string.Empty;
+
+        // Send state: the loop skips rows while paused or once either token source is cancelled.
+        private SendProgressMode _spMode;
+        private readonly CancellationTokenSource _spCts = new();
+        private CancellationTokenSource? _cts;
+
+        /// <summary>
+        /// The department picked for suggestions that carry none; nothing picks one yet.
+        /// </summary>
+        private string? singleSelectedDepartment;
+
+        private string? _lastErrorPayload;
+
+        /// <summary>
+        /// Writes the event to the activity log, with its payload when one is given; without one,
+        /// includePriorPayload repeats the payload of the last event that had one. The callers
+        /// always pass 0 for rowId.
+        /// </summary>
+        private Task LogError(string code, string message, string? payload = null, long rowId = 0, bool includePriorPayload = true)
+        {
+            if (!string.IsNullOrEmpty(payload))
+                _lastErrorPayload = payload;
+            else if (includePriorPayload)
+                payload = _lastErrorPayload;
+
+            LogActivity(string.IsNullOrEmpty(payload) ? $"{code}: {message}" : $"{code}: {message}{Environment.NewLine}{payload}");
+            return Task.CompletedTask;
+        }
+
+        private void UpdateSummaryResult(string message)
+        {
+            txtSummary.Text = message;
+            txtResult.Text = message;
+        }
+
+        private string CaptureFullPayloadSnapshotJson(object row) => JsonConvert.SerializeObject(row);
+
+        private static string ComputeMd5Lower(string text) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
+
+        /// <summary>
+        /// Trims string values and turns a literal "null" or "undefined" into a JSON null.
+        /// </summary>
+        private JObject NormalizeRawNastyPayloadValue(JObject snapshot)
+        {
+            foreach (var property in snapshot.Properties().Where(p => p.Value.Type == JTokenType.String).ToList())
+            {
+                var text = ((string)property.Value!).Trim();
+                property.Value = text is "null" or "NULL" or "undefined" ? JValue.CreateNull() : new JValue(text);
+            }
+            return snapshot;
+        }
+
+        /// <summary>
+        /// The SQL type name of a column of a local table ("dbo.SUGGESTIONS"), or null when the
+        /// column does not exist.
+        /// </summary>
+        private async Task<string?> GetTableColumnTypeAsync(string table, string column) =>
+            (await SqlHelper.QueryAsync<string>(
+                "SELECT TYPE_NAME(user_type_id) FROM sys.columns WHERE object_id = OBJECT_ID(@table) AND name = @column;",
+                new SqlParameter("@table", table), new SqlParameter("@column", column))).FirstOrDefault();
+
+        /// <summary>
+        /// A column of the row's local record that the model does not carry. Only suggestions are
+        /// read this way (dbo.SUGGESTIONS by AUTOKEY); null when the column does not exist.
+        /// </summary>
+        private async Task<object?> GetTableColumnValueAsync(Type rowType, object row, string column)
+        {
+            if (rowType != typeof(Suggestion) || ((Suggestion)row).Suggestions_ID is not int key
+                || await GetTableColumnTypeAsync("dbo.SUGGESTIONS", column) == null)
+                return null;
+
+            // The column name is checked against sys.columns above.
+            var values = await SqlHelper.QueryAsync<object>($"SELECT [{column}] FROM dbo.SUGGESTIONS WHERE AUTOKEY = @key;",
+                new SqlParameter("@key", key));
+            return values.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Queues one row per record in dbo.SYNC_SEND_QUEUE under the stage
+        /// "POST_REFRESH_SEND_" + tableKey, marked with this refresh session, so a retry can tell
+        /// which records the refresh picked. The table is created on first use.
+        /// </summary>
+        private async Task StageQueueRows(string tableKey, List<object> rows, string refreshSessionId)
+        {
+            foreach (var row in rows)
+            {
+                var recordKey = row switch
+                {
+                    Suggestion s => $"{s.Suggestions_ID}",
+                    Notices n => $"{n.Notice_ID}",
+                    Notice_Employees ne => $"{ne.Notice_ID}|{ne.EmployeeKey}",
+                    _ => ""
+                };
+
+                await SqlHelper.ExecuteNonQueryAsync(@"
+IF OBJECT_ID(N'dbo.SYNC_SEND_QUEUE') IS NULL
+    CREATE TABLE dbo.SYNC_SEND_QUEUE (
+        Stage nvarchar(64) NOT NULL,
+        RecordKey nvarchar(200) NOT NULL,
+        RefreshSessionId nvarchar(64) NOT NULL,
+        QueuedAtUtc datetime2 NOT NULL,
+        PRIMARY KEY (Stage, RecordKey));
+MERGE dbo.SYNC_SEND_QUEUE AS q
+USING (SELECT @stage AS Stage, @recordKey AS RecordKey) AS r
+   ON q.Stage = r.Stage AND q.RecordKey = r.RecordKey
+WHEN MATCHED THEN UPDATE SET RefreshSessionId = @session, QueuedAtUtc = SYSUTCDATETIME()
+WHEN NOT MATCHED THEN INSERT (Stage, RecordKey, RefreshSessionId, QueuedAtUtc)
+    VALUES (@stage, @recordKey, @session, SYSUTCDATETIME());",
+                    new SqlParameter("@stage", "POST_REFRESH_SEND_" + tableKey),
+                    new SqlParameter("@recordKey", recordKey),
+                    new SqlParameter("@session", refreshSessionId));
+            }
+        }
+
+        /// <summary>
+        /// Removes the queue rows of every POST_REFRESH_SEND stage whose record has been sent
+        /// (its DATA_CHANGED is back to 0); nothing to do before the queue table exists.
+        /// </summary>
+        private async Task CleanupLegacySentCompanionRows()
+        {
+            await SqlHelper.ExecuteNonQueryAsync(@"
+IF OBJECT_ID(N'dbo.SYNC_SEND_QUEUE') IS NULL RETURN;
+DELETE q FROM dbo.SYNC_SEND_QUEUE q
+JOIN dbo.SUGGESTIONS s ON q.Stage = 'POST_REFRESH_SEND_SUGGESTIONS' AND q.RecordKey = CONVERT(nvarchar(200), s.AUTOKEY)
+WHERE s.DATA_CHANGED = 0;
+DELETE q FROM dbo.SYNC_SEND_QUEUE q
+JOIN dbo.NOTICE n ON q.Stage = 'POST_REFRESH_SEND_NOTICES' AND q.RecordKey = CONVERT(nvarchar(200), n.Notice__key)
+WHERE n.DATA_CHANGED = 0;
+DELETE q FROM dbo.SYNC_SEND_QUEUE q
+JOIN dbo.NOTICE_EMPLOYEE ne ON q.Stage = 'POST_REFRESH_SEND_NOTICE_EMPLOYEES' AND q.RecordKey = CONCAT(ne.NOTICE_key, '|', ne.EMPLOYEEPK)
+WHERE ne.DATA_CHANGED = 0;");
+        }
+
+        /// <summary>
+        /// Keeps the API's id rows that belong to a sent suggestion, matched by desktop id or else
+        /// by API id, and fills a missing API id, desktop id or employee key from that suggestion.
+        /// The mode does not change the matching.
+        /// </summary>
+        private Task<IEnumerable<SuggestionIdResponse>> ReconcileSuggestionsWithApiAsync(List<Suggestion> sent, List<SuggestionIdResponse> response, SyncMode mode)
+        {
+            var reconciled = new List<SuggestionIdResponse>();
+            foreach (var row in response)
+            {
+                var match = sent.FirstOrDefault(s => row.Suggestion_ID > 0 && s.Suggestions_ID == row.Suggestion_ID)
+                            ?? sent.FirstOrDefault(s => row.API_ID > 0 && s.API_ID == row.API_ID);
+                if (match == null)
+                    continue;
+
+                if (row.API_ID < 1) row.API_ID = match.API_ID.GetValueOrDefault();
+                if (row.Suggestion_ID < 1) row.Suggestion_ID = match.Suggestions_ID.GetValueOrDefault();
+                if (string.IsNullOrEmpty(row.EmployeeKey)) row.EmployeeKey = match.EmployeeKey ?? "";
+                reconciled.Add(row);
+            }
+            return Task.FromResult<IEnumerable<SuggestionIdResponse>>(reconciled);
+        }
     }
 }

@@ -772,7 +772,9 @@ namespace NorreRio
 
                 // preserve
                 ServerId = currentSettings.ServerId,
-                MachineId = currentSettings.MachineId
+                MachineId = currentSettings.MachineId,
+                DatabaseName = currentSettings.DatabaseName,
+                UserDefinedPOSTMapBody = currentSettings.UserDefinedPOSTMapBody
             };
 
             SettingsManager.SaveSettings(settingsToSave);

@@ -18,6 +18,14 @@ namespace NorreRio.Models
         /// </summary>
         public string ServerId { get; set; } = "";
         public string? MachineId { get; set; }
+        /// <summary>
+        /// Local SQL Server database of the SQL-bridge send, on LocalServer.
+        /// </summary>
+        public string? DatabaseName { get; set; }
+        /// <summary>
+        /// JSON template for the signatures of a suggestion POST; see JSONMapper.ApplySignatures.
+        /// </summary>
+        public string? UserDefinedPOSTMapBody { get; set; }
     }
 
     /// <summary>

@@ -61,5 +61,22 @@ namespace NorreRio.Models
         public int? API_ID { get; set; }
         public DateTime? last_modified { get; set; }
         public int? original_id { get; set; }
+        /// <summary>
+        /// The SQL-bridge send's name for NUM, the employee number; only NUM goes into JSON.
+        /// </summary>
+        public string? Employee { get => NUM; set => NUM = value; }
+        public bool ShouldSerializeEmployee() => false;
+        /// <summary>
+        /// The SQL-bridge send's name for Suggestions_ID, the desktop AUTOKEY; only Suggestions_ID
+        /// goes into JSON.
+        /// </summary>
+        public int? AUTOKEY { get => Suggestions_ID; set => Suggestions_ID = value; }
+        public bool ShouldSerializeAUTOKEY() => false;
+        public string? SuggestionCategory { get; set; }
+        public string? Department { get; set; }
+        public bool? isUploading { get; set; }
+        public bool? NoAction { get; set; }
+        public bool? NewSubmission { get; set; }
+        public bool? ImportantUpdateFromTheOtherSide { get; set; }
     }
 }
