@@ -774,7 +774,9 @@ namespace NorreRio
                 ServerId = currentSettings.ServerId,
                 MachineId = currentSettings.MachineId,
                 BatchSize = currentSettings.BatchSize,
-                RetryCount = currentSettings.RetryCount
+                RetryCount = currentSettings.RetryCount,
+                DatabaseName = currentSettings.DatabaseName,
+                UserDefinedPOSTMapBody = currentSettings.UserDefinedPOSTMapBody
             };
 
             SettingsManager.SaveSettings(settingsToSave);

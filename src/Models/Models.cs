@@ -24,6 +24,14 @@ namespace NorreRio.Models
         /// </summary>
         public int BatchSize { get; set; } = 500;
         public int RetryCount { get; set; } = 5;
+        /// <summary>
+        /// Local SQL Server database of the SQL-bridge send, on LocalServer.
+        /// </summary>
+        public string? DatabaseName { get; set; }
+        /// <summary>
+        /// JSON template for the signatures of a suggestion POST; see JSONMapper.ApplySignatures.
+        /// </summary>
+        public string? UserDefinedPOSTMapBody { get; set; }
     }
 
     /// <summary>
