@@ -55,6 +55,9 @@ internal static class PortalApi
         ["employee-goal-grades"] = new("Melreria_id"),
         ["goal-categories"] = new("id", "Melreria_id", "id"),
         ["goal-types"] = new("id", "Melreria_id", "id"),
+        ["tran-master"] = new("DatabaseNameTrMaster,TransactionID"),
+        ["melreria-deleted-tran"] = new("WmFileName,DeletionID"),
+        ["working-days"] = new("YEARZ,MONTHZ"),
     };
 
     /// <summary>
@@ -296,6 +299,11 @@ internal static class PortalApi
         });
         // No full-sync request is ever set here (the subscription check refuses), so there is none to clear.
         api.On("reset-full-sync/", b => Reply.Ok());
+
+        // The Melreria-file upload (MainWindow.21): TrMaster rows, their deletions, working days.
+        api.Upsert("receive-tran/", "tran-master", "Tran");
+        api.Upsert("deleted-tran/upload/", "melreria-deleted-tran");
+        api.Upsert("working-days/update/", "working-days");
 
         // The direct posting run (MainWindow.19): the server's clock, the posting resets requested
         // online, and the postings of a company addressed by its online id (table "companies":

@@ -23,7 +23,7 @@ public sealed class Store
     public Store()
     {
         Local = new Tables(this, Melreria.Specs, "hrmaster");
-        Portal = new Tables(this, PortalApi.Specs, "employees");
+        Portal = new Tables(this, PortalApi.Specs.Concat(SyncService.Specs).ToDictionary(), "employees");
     }
 
     /// <summary>

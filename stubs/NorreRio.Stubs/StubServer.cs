@@ -55,6 +55,7 @@ public sealed class StubServer : IDisposable
         var routes = new Dictionary<string, Func<JsonNode?, Reply>>();
         Melreria.Map(new Api(store.Local, LocalPath, routes));
         PortalApi.Map(new Api(store.Portal, PortalPath + "/", routes));
+        SyncService.Map(new Api(store.Portal, SyncService.BasePath, routes));
 
         var app = builder.Build();
         // Exactly the listed paths, POST only; anything else is 404.
