@@ -53,15 +53,16 @@ internal sealed class Api(Tables tables, string basePath, Dictionary<string, Fun
 
     /// <summary>
     /// Stores a batch (a bare array, the array under wrap, or one object) as not changed on this
-    /// side. ingest: "a>b" renames a field of the sent row, "a+b" copies it.
+    /// side. ingest: "a>b" renames a field of the sent row, "a+b" copies it. newChanged: rows the
+    /// batch inserts count as changed, for "~" to return them.
     /// </summary>
-    public void Upsert(string path, string table, string? wrap = null, string? ingest = null) => On(path, b =>
+    public void Upsert(string path, string table, string? wrap = null, string? ingest = null, bool newChanged = false) => On(path, b =>
     {
-        var rows = Store(table, b, wrap, ingest);
+        var rows = Store(table, b, wrap, ingest, newChanged);
         return Reply.Ok(new JsonObject { ["count"] = rows.Count });
     });
 
-    public List<JsonObject> Store(string table, JsonNode? body, string? wrap, string? ingest)
+    public List<JsonObject> Store(string table, JsonNode? body, string? wrap, string? ingest, bool newChanged = false)
     {
         var rows = J.Objects(wrap != null && body is JsonObject o ? o[wrap] : body).Select(J.Clone).ToList();
         foreach (var row in rows)
@@ -72,7 +73,13 @@ internal sealed class Api(Tables tables, string basePath, Dictionary<string, Fun
                 if (op.Contains('>')) row.Remove(from);
                 row[to] = v.DeepClone();
             }
-        return rows.Select(r => tables.Upsert(table, r, changed: false)).ToList();
+        return rows.Select(r =>
+        {
+            var before = tables.Get(table).Count;
+            var row = tables.Upsert(table, r, changed: false);
+            if (newChanged && tables.Get(table).Count > before) row["needs_sync"] = true;
+            return row;
+        }).ToList();
     }
 
     /// <summary>

@@ -99,6 +99,13 @@ internal static class Melreria
         ("goaltypesupdate", "goaltypes", null), ("saveapipostingsynctime", "postingsynctimes", null),
     };
 
+    /// <summary>
+    /// Downloads whose callers re-read "~" (goal types always, goal categories and assignment
+    /// clients in incremental runs) to learn the ids given to the rows just inserted: the desktop
+    /// flags the rows it creates, so they come back for "~".
+    /// </summary>
+    private static readonly HashSet<string> NewRowsChanged = ["goalcategoriesupdate", "goaltypesupdate", "assignmentclientsupdate"];
+
     /// <summary>Delete path → table, body=row field pairs (see J.Match), 200 even when none matched.</summary>
     private static readonly (string Path, string Table, string Match, bool Always200)[] Deletes =
     {
@@ -122,7 +129,7 @@ internal static class Melreria
     {
         foreach (var path in Fetches) api.Fetch(path, path);
         foreach (var (path, table) in Resets) api.ResetAll(path, table);
-        foreach (var (path, table, ingest) in Upserts) api.Upsert(path, table, ingest: ingest);
+        foreach (var (path, table, ingest) in Upserts) api.Upsert(path, table, ingest: ingest, newChanged: NewRowsChanged.Contains(path));
         foreach (var (path, table, match, always200) in Deletes) api.Delete(path, table, match, always200);
 
         // Clears the leave flags of rows not modified after copied_time (all rows when
