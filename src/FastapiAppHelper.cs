@@ -4226,65 +4226,42 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
     /// <summary>
     /// Posting resets requested online for the company. A 404 gives an empty list.
     /// </summary>
-    public async Task<List<PostingResetDto>> GetPostingResetsAsync(string? companyKey, CancellationToken ct)
-    {
-        var content = new StringContent(JsonConvert.SerializeObject(new { CompanyKey = companyKey }), Encoding.UTF8, "application/json");
-        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/posting-resets/get/", content, ct);
-
-        string responseContent = await response.Content.ReadAsStringAsync(ct);
-        if (response.StatusCode == HttpStatusCode.NotFound)
-            return new List<PostingResetDto>();
-
-        if (!response.IsSuccessStatusCode)
-        {
-            throw new HttpRequestException($"posting-resets/get/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
-        }
-
-        return JsonConvert.DeserializeObject<List<PostingResetDto>>(responseContent) ?? new List<PostingResetDto>();
-    }
+    public Task<List<PostingResetDto>> GetPostingResetsAsync(string? companyKey, CancellationToken ct)
+        => PostForListAsync<PostingResetDto>("posting-resets/get/", new { CompanyKey = companyKey }, ct);
 
     /// <summary>
     /// The online benefit postings of the company with this online id: all of them when since is
     /// null, else those changed since then; divisionId null means every division. A 404 gives an
     /// empty list.
     /// </summary>
-    public async Task<List<BenefitPostings>> GetBenefitPostingsAsync(int companyId, string? since, int? divisionId, CancellationToken ct)
-    {
-        var request = new { CompanyId = companyId, Since = since, DivisionId = divisionId };
-        var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
-        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/benefit-postings/get/", content, ct);
-
-        string responseContent = await response.Content.ReadAsStringAsync(ct);
-        if (response.StatusCode == HttpStatusCode.NotFound)
-            return new List<BenefitPostings>();
-
-        if (!response.IsSuccessStatusCode)
-        {
-            throw new HttpRequestException($"benefit-postings/get/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
-        }
-
-        return JsonConvert.DeserializeObject<List<BenefitPostings>>(responseContent) ?? new List<BenefitPostings>();
-    }
+    public Task<List<BenefitPostings>> GetBenefitPostingsAsync(int companyId, string? since, int? divisionId, CancellationToken ct)
+        => PostForListAsync<BenefitPostings>("benefit-postings/get/", new { CompanyId = companyId, Since = since, DivisionId = divisionId }, ct);
 
     /// <summary>
     /// The online tran postings, chosen like GetBenefitPostingsAsync.
     /// </summary>
-    public async Task<List<TranPostings>> GetTransactionsAsync(int companyId, string? since, int? divisionId, CancellationToken ct)
+    public Task<List<TranPostings>> GetTransactionsAsync(int companyId, string? since, int? divisionId, CancellationToken ct)
+        => PostForListAsync<TranPostings>("tran/get/", new { CompanyId = companyId, Since = since, DivisionId = divisionId }, ct);
+
+    /// <summary>
+    /// Posts the request and reads the list it answers: a 404 gives an empty list, any other
+    /// failure throws.
+    /// </summary>
+    private async Task<List<T>> PostForListAsync<T>(string path, object request, CancellationToken ct)
     {
-        var request = new { CompanyId = companyId, Since = since, DivisionId = divisionId };
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
-        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/tran/get/", content, ct);
+        var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/{path}", content, ct);
 
         string responseContent = await response.Content.ReadAsStringAsync(ct);
         if (response.StatusCode == HttpStatusCode.NotFound)
-            return new List<TranPostings>();
+            return new List<T>();
 
         if (!response.IsSuccessStatusCode)
         {
-            throw new HttpRequestException($"tran/get/ failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
+            throw new HttpRequestException($"{path} failed: {(int)response.StatusCode} {response.StatusCode}. Response: {responseContent}");
         }
 
-        return JsonConvert.DeserializeObject<List<TranPostings>>(responseContent) ?? new List<TranPostings>();
+        return JsonConvert.DeserializeObject<List<T>>(responseContent) ?? new List<T>();
     }
 
     /// <summary>
