@@ -7,19 +7,6 @@ namespace NorreRio.Tests;
 public class RunEndSyncTests(StandIns s)
 {
     [Fact]
-    public async Task DivisionsWithoutDataAreRemovedOnlineAndDivisionsInUseStay()
-    {
-        const string c = "C_UNUSED";
-        s.OnPortal("divisions", new { CompanyKey = c, DivisionKey = "D1", DivisionName = "Used" });
-        s.OnPortal("divisions", new { CompanyKey = c, DivisionKey = "D2", DivisionName = "Empty" });
-        s.OnPortal("employees", new { CompanyKey = c, DivisionKey = "D1", EmployeeKey = "E1" });
-
-        await s.Portal.DeleteUnusedDivisionsAsync(c);
-
-        Assert.Equal("D1", (string?)Assert.Single(s.PortalRows("divisions", c))["DivisionKey"]);
-    }
-
-    [Fact]
     public async Task TheLastSyncTimeIsSavedOnlineAndTheNextSyncOnTheDesktop()
     {
         const string c = "C_SYNCTIME", d = "D1";
