@@ -960,7 +960,8 @@ namespace NorreRio
         private bool _isSyncRunning;
         // Created with the window, so the uploads and the reset fetch always have a token.
         private CancellationTokenSource? _cancelTokenSource = new();
-        private AppSettings _settings = SettingsManager.LoadSettings();
+        private AppSettings? _loadedSettings;
+        private AppSettings _settings => _loadedSettings ??= SettingsManager.LoadSettings();
         private AccessPostingsRepository? _accessRepository;
 
         /// <summary>
