@@ -81,9 +81,9 @@ public partial class MainWindow
             foreach (var division in company.Divisions)
             {
                 bool ShouldIncludeInDesktopCurrentPeriodSync(TranPostings p) =>
-                    p.YEARZ == division.YEARZ && p.MONTHZ == division.MONTHZ;
+                    p.YEARZ == 0 || p.YEARZ == division.YEARZ && p.MONTHZ == division.MONTHZ;
                 bool ShouldIncludeInOnlineForwardPeriodSync(TranPostings p) =>
-                    p.YEARZ > company.full_sync_yearx ||
+                    p.YEARZ == 0 || p.YEARZ > company.full_sync_yearx ||
                     (p.YEARZ == company.full_sync_yearx && p.MONTHZ >= company.full_sync_monthx);
 
                 try
