@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -3143,13 +3144,13 @@ last_modified = p.last_modified   // matches DB, no transformation
     }
 
     /// <summary>
-    /// Records on the server when this division last synced. The string is parsed again here, so
-    /// its format decides whether the stored time is the real sync time.
+    /// Records on the server when this division last synced. The run stamp is read in the
+    /// callers' yyyyMMdd_HHmmss form; text in any other form records the time of this call.
     /// </summary>
     public async Task UpdateDivisionLastSyncAsync(string companyKey, string divisionKey, string synced_At)
     {
         // Parse and format the exact DateTime string
-        if (!DateTime.TryParse(synced_At, out DateTime parsedSyncTime))
+        if (!DateTime.TryParseExact(synced_At, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedSyncTime))
         {
             // The fallback is local time now, not UTC, so a failed parse records the moment of
             // this call.
@@ -4133,7 +4134,7 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
                 $"Goal type reset failed: {response.StatusCode} - {responseContent}");
     }
 
-    // ── Calls of the direct posting run (MainWindow.19) ─────────────────────
+    // ── Calls of the direct posting run and the Melreria-file upload ─────────
 
     /// <summary>
     /// The server's current date and time, as the text it sends (surrounding quotes removed).
