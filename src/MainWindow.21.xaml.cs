@@ -440,7 +440,7 @@ namespace NorreRio
         private bool isSetupCloud => !string.IsNullOrWhiteSpace(SettingsManager.LoadSettings().RemoteApiUrl);
 
         /// <summary>
-        /// Nothing in the program loads or creates a licence, so the bidirectional mode stays
+        /// Nothing in the program loads or creates a license, so the bidirectional mode stays
         /// closed.
         /// </summary>
         private readonly LicenseData? licdata = null;

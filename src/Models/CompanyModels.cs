@@ -25,7 +25,7 @@ public class Company
     public bool reset { get; set; }
     /// <summary>
     /// The online company id and the last completed update, read from the desktop database for
-    /// the direct posting run (MainWindow.19); the members after them are that run's per-company
+    /// the direct posting run; the members after them are that run's per-company
     /// summary.
     /// </summary>
     public int id { get; set; }

@@ -1,7 +1,7 @@
 namespace NorreRio.Models
 {
     /// <summary>
-    /// Licence state: IsValid is positive when the licence is valid. Nothing in the program
+    /// License state: IsValid is positive when the license is valid. Nothing in the program
     /// creates one.
     /// </summary>
     public class LicenseData

@@ -20,7 +20,7 @@ namespace NorreRio.Models
         public string? MachineId { get; set; }
         /// <summary>
         /// Rows per upload, delete or write batch, and calls per retried step, of the direct
-        /// posting run (MainWindow.19). A file without them keeps these defaults.
+        /// posting run. A file without them keeps these defaults.
         /// </summary>
         public int BatchSize { get; set; } = 500;
         public int RetryCount { get; set; } = 5;

@@ -7,7 +7,7 @@ namespace NorreRio.Services
 {
     /// <summary>
     /// Reads the companies straight from the desktop database, without the online subscription
-    /// check. Only the direct posting run (MainWindow.19) uses it, and nothing starts that run.
+    /// check. Only the direct posting run uses it, and nothing starts that run.
     /// </summary>
     public class CompaniesRepository
     {

@@ -258,7 +258,7 @@ internal static class PortalApi
         api.ResetAll("goal-types/reset-sync/", "goal-types");
         var tables = api.Tables;
 
-        // The licence check. The stand-in holds no subscriptions: every company is answered with
+        // The license check. The stand-in holds no subscriptions: every company is answered with
         // no subscription status, which the program reads as "No valid subscription found".
         api.On("get-latest-subscription/", b => Reply.Ok(new JsonObject
         {
@@ -300,12 +300,12 @@ internal static class PortalApi
         // No full-sync request is ever set here (the subscription check refuses), so there is none to clear.
         api.On("reset-full-sync/", b => Reply.Ok());
 
-        // The Melreria-file upload (MainWindow.21): TrMaster rows, their deletions, working days.
+        // The Melreria-file upload: TrMaster rows, their deletions, working days.
         api.Upsert("receive-tran/", "tran-master", "Tran");
         api.Upsert("deleted-tran/upload/", "melreria-deleted-tran");
         api.Upsert("working-days/update/", "working-days");
 
-        // The direct posting run (MainWindow.19): the server's clock, the posting resets requested
+        // The direct posting run: the server's clock, the posting resets requested
         // online, and the postings of a company addressed by its online id (table "companies":
         // {id, CompanyKey}), all of them or those changed after Since.
         api.On("current-datetime/", b => Reply.Ok(JsonValue.Create(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"))));
