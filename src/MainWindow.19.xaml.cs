@@ -970,9 +970,7 @@ namespace NorreRio
         /// </summary>
         private AccessPostingsRepository _access => _accessRepository ??= new AccessPostingsRepository(
             NorreRio.Helpers.DatabaseHelper.GetConnectionString(
-                NorreRio.Helpers.IniFileHelper.ReadIniFile(
-                    System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelreriaPayroll", "MelreriaPayroll.ini"),
-                    LogActivity).FirstOrDefault() ?? "",
+                NorreRio.Helpers.IniFileHelper.ReadIniFile(NorreRio.Helpers.IniFileHelper.PayrollIniFilePath, LogActivity).FirstOrDefault() ?? "",
                 LogActivity));
 
         private void Log(string message) => LogActivity(message);

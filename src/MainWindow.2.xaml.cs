@@ -22,9 +22,7 @@ public partial class MainWindow : Window
     {
         LogActivity("COMPANIES AND SUBSCRIPTIONS - Retrieving company and division data...");
 
-        var iniFilePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "MelreriaPayroll", "MelreriaPayroll.ini");
+        var iniFilePath = IniFileHelper.PayrollIniFilePath;
 
         var databasePaths = IniFileHelper.ReadIniFile(iniFilePath, LogActivity);
         var settings = SettingsManager.LoadSettings();

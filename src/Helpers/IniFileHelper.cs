@@ -7,6 +7,13 @@ namespace NorreRio.Helpers
     public static class IniFileHelper
     {
         /// <summary>
+        /// The payroll INI file that lists the desktop databases.
+        /// </summary>
+        public static string PayrollIniFilePath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "MelreriaPayroll", "MelreriaPayroll.ini");
+
+        /// <summary>
         /// Returns section names in file order, duplicates included. A read failure is logged and
         /// returns the sections gathered so far, often none.
         /// </summary>

@@ -37,9 +37,7 @@ namespace NorreRio.Services
         /// </summary>
         public List<Company> DiscoverCompanies()
         {
-            var iniFilePath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "MelreriaPayroll", "MelreriaPayroll.ini");
+            var iniFilePath = IniFileHelper.PayrollIniFilePath;
             var companies = new List<Company>();
             foreach (var databasePath in IniFileHelper.ReadIniFile(iniFilePath, _logActivity!))
             {

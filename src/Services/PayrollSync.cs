@@ -61,11 +61,9 @@ namespace NorreRio
             foreach (var company in Repo.DiscoverCompanies().Where(c => !string.IsNullOrWhiteSpace(c.MelreriaFile)))
             {
                 string wmFile = company.MelreriaFile!;
-                var rows = Repo.GetTranPostingsPayrollSync(wmFile);
+                var rows = ChangedTrMasterRows(wmFile);
                 if (rows.Length > 0)
                 {
-                    foreach (var row in rows)
-                        row.DatabaseNameTrMaster = wmFile;
                     await WmSyncResetHttp.PostAsync("transactions/push", rows.Select(r => new TranMasterSyncDto(r)).ToList());
                     Repo.UpdateTransactionSyncedByFile(rows.Select(r => r.TransactionID), wmFile);
                     pushed += rows.Length;
@@ -87,12 +85,18 @@ namespace NorreRio
         {
             var rows = new List<TranPostings>();
             foreach (var company in companies.Where(c => !string.IsNullOrWhiteSpace(c.MelreriaFile)))
-            {
-                var fileRows = Repo.GetTranPostingsPayrollSync(company.MelreriaFile!);
-                foreach (var row in fileRows)
-                    row.DatabaseNameTrMaster = company.MelreriaFile;
-                rows.AddRange(fileRows);
-            }
+                rows.AddRange(ChangedTrMasterRows(company.MelreriaFile!));
+            return rows;
+        }
+
+        /// <summary>
+        /// The changed TrMaster rows of one file, each tagged with it.
+        /// </summary>
+        private static TranPostings[] ChangedTrMasterRows(string wmFile)
+        {
+            var rows = Repo.GetTranPostingsPayrollSync(wmFile);
+            foreach (var row in rows)
+                row.DatabaseNameTrMaster = wmFile;
             return rows;
         }
 
