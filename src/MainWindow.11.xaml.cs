@@ -32,6 +32,9 @@ namespace NorreRio
                     // "*" fetches the full set and "~" the narrower set. Only the Access read and
                     // the narrow Online read follow this mode; onlineAll is always read with "*".
                     string onlineMode = companyRequestsFullSync ? "*" : "~";
+                    // Set once every step of the division has succeeded. The finally block clears
+                    // the sync flags only then.
+                    bool divisionSynced = false;
 
                     try
                     {
@@ -266,7 +269,6 @@ namespace NorreRio
                             }
 
                             // Access sync flags are cleared only after the upload and back-fill.
-                            // The finally block repeats this when an earlier step throws.
                             await _melreriaApiHelper.ResetNoticesAsync(company.CompanyKey, division.DivisionKey);
                         }
 
@@ -294,8 +296,7 @@ namespace NorreRio
                             LogActivity($"Downloaded {uploadToAccess.Count} records into Access.");
 
                             // Online flags are reset only after the Access write completes. If
-                            // that write throws, the reset is skipped and the finally block
-                            // handles the "~" rows.
+                            // that write throws, the reset is skipped and the rows stay pending.
                             await _fastapiAppHelper.ResetNoticesSyncAsync(resetOnline);
 
                             // back-fill Online with the Access rows just downloaded
@@ -305,7 +306,8 @@ namespace NorreRio
                                 .ToHashSet();
 
                             // Access is read again in full to send each downloaded row's
-                            // MESSAGE_ID back to Online, keyed by its API_ID.
+                            // MESSAGE_ID back to Online, keyed by its API_ID. The upload writes
+                            // every field it sends, so the notice's content is sent too.
                             if (downloadCreatesOnlineIds.Any())
                             {
                                 var fullFromAccess = await _melreriaApiHelper.GetNoticesAsync(company.CompanyKey, division.DivisionKey, "*");
@@ -317,6 +319,10 @@ namespace NorreRio
                                         DivisionKey = a.DivisionKey,
                                         API_ID = a.API_ID,
                                         MESSAGE_ID = a.MESSAGE_ID,
+                                        DATEZ = a.DATEZ?.Date,
+                                        DESC = a.DESC,
+                                        MESSAGE_SUBJECT = a.MESSAGE_SUBJECT,
+                                        MESSAGE = a.MESSAGE,
                                         MESSAGE_Last_Modified = Maths(a)
                                     })
                                     .ToList();
@@ -329,6 +335,7 @@ namespace NorreRio
                         {
                             LogActivity($"No changes for {company.CompanyName}/{division.DivisionName}");
                         }
+                        divisionSynced = true;
                     }
                     catch (Exception ex)
                     {
@@ -339,14 +346,14 @@ namespace NorreRio
                     }
                     finally
                     {
-                        // ensure flags cleared even on exceptions
-                        try { await _melreriaApiHelper.ResetNoticesAsync(company.CompanyKey, division.DivisionKey); } catch { }
+                        // Flags are cleared only when the division synced; after an error they
+                        // stay set, so the pending changes are taken up again next run.
+                        try { if (divisionSynced) await _melreriaApiHelper.ResetNoticesAsync(company.CompanyKey, division.DivisionKey); } catch { }
                         // Any Online rows still marked "~" are reset here. Errors in both cleanup
-                        // steps are swallowed, so a failed reset never hides the original error or
-                        // stops the loop.
+                        // steps are swallowed, so a failed reset never stops the loop.
                         try
                         {
-                            var marked = await _fastapiAppHelper.GetUnsyncedNoticesAsync(company.CompanyKey, division.DivisionKey, "~");
+                            var marked = divisionSynced ? await _fastapiAppHelper.GetUnsyncedNoticesAsync(company.CompanyKey, division.DivisionKey, "~") : null;
                             if (marked?.Any() == true)
                             {
                                 await _fastapiAppHelper.ResetNoticesSyncAsync(

@@ -33,6 +33,12 @@ namespace NorreRio
 
                 foreach (var division in company.Divisions)
                 {
+                    // The online ids of the rows this run could not place in Access (no
+                    // MESSAGE_ID). It stays null unless every step of the division succeeded; the
+                    // finally block clears the sync flags only then, and leaves these rows'
+                    // online flags set.
+                    HashSet<int?>? unplacedOnlineIds = null;
+
                     // Each division is wrapped on its own, so one failing division is logged and
                     // the loop moves on to the next.
                     try
@@ -244,8 +250,7 @@ namespace NorreRio
                             else if (oTime > aTime)
                             {
                                 // An online row without a positive MESSAGE_ID cannot be placed in
-                                // Access and is skipped. Its sync flag is then cleared by the
-                                // finally block.
+                                // Access and is skipped. Its sync flag stays set.
                                 var accAccMsgId = o.MESSAGE_ID ?? 0; // Online NE has the Access MESSAGE_ID
                                 if (accAccMsgId > 0)
                                 {
@@ -442,8 +447,8 @@ namespace NorreRio
                             if (resetOnline.Any())
                             {
                                 // Online flags are cleared only after the Access write succeeds.
-                                // If the write throws, this step is skipped, and clearing is left
-                                // to the finally block.
+                                // If the write throws, this step is skipped and the rows stay
+                                // pending.
                                 await _fastapiAppHelper.ResetNoticeEmployeesSyncAsync(resetOnline);
                             }
 
@@ -455,7 +460,8 @@ namespace NorreRio
                                     company.CompanyKey, division.DivisionKey, "*");
 
                                 // Only rows whose API_ID came from this download and that now have
-                                // both Access keys are sent back online.
+                                // both Access keys are sent back online. The upload writes every
+                                // field it sends, so the online NOTICE_ID and DATE_SENT go too.
                                 var timestampsToWriteOnline = allAccessNE
                                     .Where(a => a.API_ID.GetValueOrDefault() > 0 && downloadCreatesOnlineIds.Contains(a.API_ID.Value))
                                     .Where(a => a.MESSAGE_ID.GetValueOrDefault() > 0 && a.Melreria_id.GetValueOrDefault() > 0)
@@ -464,7 +470,9 @@ namespace NorreRio
                                         CompanyKey = a.CompanyKey,
                                         DivisionKey = a.DivisionKey,
                                         API_ID = a.API_ID,
+                                        NOTICE_ID = mapOnlineById.GetValueOrDefault(a.API_ID!.Value)?.NOTICE_ID,
                                         MESSAGE_ID = a.MESSAGE_ID,                     // Access notice ID
+                                        DATE_SENT = a.DATE_SENT,
                                         Melreria_id = a.Melreria_id,               // Access NE PK
                                         MESSAGE_EMPLOYEES_Last_Modified = TruncateToSeconds(a.MESSAGE_EMPLOYEES_Last_Modified ?? DateTime.MinValue),
                                         EmployeeKey = a.EmployeeKey
@@ -508,6 +516,7 @@ namespace NorreRio
                         {
                             LogActivity($"No notice employees changes for {company.CompanyName}/{division.DivisionName}");
                         }
+                        unplacedOnlineIds = onlineNE.Where(o => o.MESSAGE_ID.GetValueOrDefault() == 0).Select(o => o.API_ID).ToHashSet();
                     }
                     catch (Exception ex)
                     {
@@ -516,20 +525,22 @@ namespace NorreRio
                     }
                     finally
                     {
-                        // Always clear Access Sync flags for this division
+                        // Clear Access Sync flags for this division once it synced
                         try
                         {
-                            await _melreriaApiHelper.ResetNoticeEmployeesAsync(company.CompanyKey, division.DivisionKey);
+                            if (unplacedOnlineIds != null)
+                                await _melreriaApiHelper.ResetNoticeEmployeesAsync(company.CompanyKey, division.DivisionKey);
                         }
                         catch { /* swallow */ }
 
-                        // Clear any Online sync flags still pending for this division
+                        // Clear any Online sync flags still pending for this division once it synced
                         try
                         {
                             // The "~" filter is passed through as given. Whatever it returns is
-                            // cleared, so online rows left unprocessed are not offered again.
-                            var stillPending = await _fastapiAppHelper
-                                .GetUnsyncedNoticeEmployeesAsync(company.CompanyKey, division.DivisionKey, "~");
+                            // cleared, except the rows that could not be placed in Access.
+                            var stillPending = unplacedOnlineIds == null ? null : (await _fastapiAppHelper
+                                .GetUnsyncedNoticeEmployeesAsync(company.CompanyKey, division.DivisionKey, "~"))
+                                .Where(o => !unplacedOnlineIds.Contains(o.API_ID)).ToList();
 
                             if (stillPending != null && stillPending.Any())
                             {

@@ -68,9 +68,9 @@ namespace NorreRio
                                 onlineIdsToReset.Add(s.id.Value);
 
                         // ---- BUILD MAPS ONCE ---------------------------------------------------
-                        var accessBySugId = accessSuggestions
-                            .Where(s => s.Suggestions_ID.GetValueOrDefault() > 0)
-                            .ToDictionary(s => s.Suggestions_ID.Value, s => s);
+                        var accessByApiId = accessSuggestions
+                            .Where(s => s.API_ID.GetValueOrDefault() > 0)
+                            .ToDictionary(s => s.API_ID!.Value, s => s);
 
                         // ToDictionary throws on a duplicate key. Two Access rows with the same
                         // Suggestions_ID and EmployeeKey send the whole division to the catch
@@ -102,12 +102,12 @@ namespace NorreRio
                         }
 
                         var pairedBy = new List<(Suggestion A, Suggestion O)>();
-                        // The second pairing matches the online id against the Access
-                        // Suggestions_ID key. This links rows whose online id equals the Access
-                        // Suggestions_ID, so a row can appear in both pairing lists.
+                        // The second pairing matches the online id against the API_ID an Access
+                        // row keeps of its online record, so a row can appear in both pairing
+                        // lists.
                         foreach (var kv in onlineById)
                         {
-                            if (accessBySugId.TryGetValue(kv.Key, out var a)) pairedBy.Add((a, kv.Value));
+                            if (accessByApiId.TryGetValue(kv.Key, out var a)) pairedBy.Add((a, kv.Value));
                         }
 
                         // Pairing uses Suggestion reference identity, through the default
@@ -290,11 +290,11 @@ namespace NorreRio
                             var A = pair.A; var O = pair.O;
                             if (ShouldUploadSuggestion(A, O, isDelta))
                             {
-                                // id comes from the Access API_ID, which may be null even though
-                                // an online partner was matched by key.
+                                // id comes from the matched online row, so the upload updates
+                                // that record even while the Access row has no API_ID yet.
                                 itemsToUpload.Add(new Suggestion
                                 {
-                                    id = A.API_ID,
+                                    id = O.id,
                                     Suggestions_ID = A.Suggestions_ID,
                                     CompanyKey = A.CompanyKey,
                                     DivisionKey = A.DivisionKey,
@@ -342,7 +342,7 @@ namespace NorreRio
                             var A = pair.A; var O = pair.O;
                             if (ShouldUploadSuggestion(A, O, isDelta))
                             {
-                                // Unlike the first pairing, id comes from the matched online row,
+                                // As in the first pairing, id comes from the matched online row,
                                 // so the upload updates that online record.
                                 itemsToUpload.Add(new Suggestion
                                 {
@@ -423,20 +423,21 @@ namespace NorreRio
                         // De-dupe downloads by payload
                         var seenDl = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-                        // The key is Suggestions_ID|EmployeeKey|trimmed SUGGESTION|trimmed
-                        // FOLLOWUP_DETAILS, compared case-insensitively. The first entry wins. For
-                        // example, "12|E7|Fix door|" and "12|e7|fix door |" collapse to one. Rows
-                        // with a null Suggestions_ID share an empty first segment.
+                        // The key is the online id|Suggestions_ID|EmployeeKey|trimmed
+                        // SUGGESTION|trimmed FOLLOWUP_DETAILS, compared case-insensitively. The
+                        // first entry wins. For example, "57|12|E7|Fix door|" and
+                        // "57|12|e7|fix door |" collapse to one; two online rows with the same
+                        // text keep their own ids and are both downloaded.
                         itemsToDownload = itemsToDownload.Where(x => seenDl.Add(
-                            $"{x.Suggestions_ID}|{x.EmployeeKey}|{(x.SUGGESTION ?? "").Trim()}|{(x.FOLLOWUP_DETAILS ?? "").Trim()}"
+                            $"{x.API_ID}|{x.Suggestions_ID}|{x.EmployeeKey}|{(x.SUGGESTION ?? "").Trim()}|{(x.FOLLOWUP_DETAILS ?? "").Trim()}"
                         )).ToList();
 
                         // De-dupe uploads by payload
                         var seenUl = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-                        // Same key and first-wins rule for uploads. Order matters: items queued
-                        // earlier, such as manual-sync new items, win over later updates with the
-                        // same payload.
+                        // The same key without the online id, and the same first-wins rule, for
+                        // uploads. Order matters: items queued earlier, such as manual-sync new
+                        // items, win over later updates with the same payload.
                         itemsToUpload = itemsToUpload.Where(x => seenUl.Add(
                             $"{x.Suggestions_ID}|{x.EmployeeKey}|{(x.SUGGESTION ?? "").Trim()}|{(x.FOLLOWUP_DETAILS ?? "").Trim()}"
                         )).ToList();
