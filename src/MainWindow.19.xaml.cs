@@ -135,8 +135,7 @@ namespace NorreRio
                 var companies = coRepo.GetActiveCompanies() ?? new List<Company>();
                 var warnings = new List<string>();
                 string syncDateTime = "";
-                // A failed server time is not fatal. syncDateTime stays empty, and that empty
-                // value is what scheduled downloads then pass as their since-time.
+                // A failed server time is not fatal: syncDateTime is only logged.
                 try
                 {
                     // Uses the generic retry, which does not check _cancelRequested between
@@ -246,13 +245,13 @@ namespace NorreRio
 
                             Log($"  📤 Automated sync: uploading {onlinePostings.Count} total postings");
                         }
+                        postingPrepCount = onlinePostings.Count;
 
                         Log($"  📊 Uploading {onlinePostings.Count} total postings to online");
 
-                        // Upload rows are matched on EmployeeKey, year, month and code. The key
-                        // set below is built from NUM in the same slot, so rows are only selected
-                        // when those two values agree.
-                        string onlineFullSyncKey(BenefitPostingOnlineDto x) => BuildPostingKey(x.EmployeeKey ?? "", x.YEARZ, x.MONTHZ, x.CODE);
+                        // Upload rows are matched on NUM, year, month and code, the same key the
+                        // set below is built from.
+                        string onlineFullSyncKey(BenefitPostingOnlineDto x) => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE);
 
                         // Rows on or after the company's full-sync month are taken. With a cutoff
                         // of 2023/4, 2023/4, 2023/12 and 2024/1 are included and 2023/3 is not.
@@ -281,15 +280,13 @@ namespace NorreRio
                         int bePostUpserted = (upsertResult?.Upserted ?? 0) + (upsertResult?.Updated ?? 0);
                         Log($"  ✅ Uploaded: {upsertResult?.Upserted ?? 0} new, {upsertResult?.Updated ?? 0} updated");
                             
-                        // postingPrepCount is never raised above zero in this method, so zero is
-                        // what gets stored.
                         company.branch_sync_posting_count = postingPrepCount;
                         company.be_post_upserted = bePostUpserted;
 
                         company.sync_benefits_call_made = upsertResult?.SyncCallMade ?? false;
                         company.sync_benefits_rows_upserted = upsertResult?.SyncRowsUpserted ?? 0;
-                        // The tran upload below writes this same field, so after both stages it
-                        // holds the tran result.
+                        // The tran upload below writes this same field only when it reports an
+                        // error of its own.
                         company.branch_update_error = upsertResult?.SyncError ?? "";
 
                         Log($"  📌 Progress indicator: {onlinePostings.Count} Benefit Postings uploaded");
@@ -505,12 +502,12 @@ namespace NorreRio
 
                             Log($"  📤 Automated sync: uploading {onlinePostings.Count} total postings");
                         }
+                        postingPrepCount = onlinePostings.Count;
 
                         Log($"  📊 Uploading {onlinePostings.Count} total postings to online");
 
-                        // The same NUM and EmployeeKey pairing as the benefit upload applies to
-                        // this key.
-                        string fullSyncKey(TranPostingOnlineDto x) => BuildPostingKey(x.EmployeeKey ?? "", x.YEARZ, x.MONTHZ, x.CODE);
+                        // Matched on the same NUM key as the benefit upload.
+                        string fullSyncKey(TranPostingOnlineDto x) => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE);
 
                         var onlineFullSyncKeys = new HashSet<string>(
                             _access.GetTranPostings(company.CompanyKey)
@@ -536,8 +533,9 @@ namespace NorreRio
 
                         company.sync_trans_call_made = upsertResult?.SyncCallMade ?? false;
                         company.sync_trans_rows_upserted = upsertResult?.SyncRowsUpserted ?? 0;
-                        // Overwrites the benefit stage's error in the same field.
-                        company.branch_update_error = upsertResult?.SyncError ?? "";
+                        // A tran upload with no error keeps the benefit stage's error.
+                        if (!string.IsNullOrEmpty(upsertResult?.SyncError))
+                            company.branch_update_error = upsertResult.SyncError;
 
                         Log($"  📌 Progress indicator: {onlinePostings.Count} Tran Postings uploaded");
 
@@ -688,6 +686,11 @@ namespace NorreRio
                     Log($" ⚠️ Failed to get benefit reset records: {ex.Message}");
                 }
 
+                // A scheduled run downloads only the rows changed since the company's last
+                // completed update; a manual run, or a company never updated, gets the full set.
+                // Only the full set clears or prunes local rows.
+                string? since = isManualSync ? null : company.update_completed?.ToString("s");
+
                 // ============ DOWNLOAD BENEFIT POSTINGS ============
                 try
                 {
@@ -702,11 +705,10 @@ namespace NorreRio
                         var divisions = divRepo.GetCompanyDivisions(company.CompanyKey);
                         Log($"   Found {divisions.Count} divisions for this company");
 
-                        // The online key set is read once for the company. A manual run passes
-                        // null as the since-time and so gets the full set, which the prune below
-                        // needs. A scheduled run gets only rows changed since syncDateTime.
+                        // The online key set is read once for the company. With no since-time it
+                        // is the full set, which the prune below needs.
                         var serverFullSyncKeys = new HashSet<string>(
-                            (await _http.GetBenefitPostingsAsync(company.id, isManualSync ? null : syncDateTime, divisionId: null, _cancelTokenSource?.Token ?? default))
+                            (await _http.GetBenefitPostingsAsync(company.id, since, divisionId: null, _cancelTokenSource?.Token ?? default))
                                 .Where(x => x.YEARZ > company.full_sync_yearx ||
                                             (x.YEARZ == company.full_sync_yearx && x.MONTHZ >= company.full_sync_monthx))
                                 .Select(x => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE)),
@@ -729,12 +731,6 @@ namespace NorreRio
 
                             try
                             {
-                                // Local rows for the division's period are cleared before the
-                                // download, so a failure after this point leaves the period empty
-                                // until a later sync.
-                                int benefitDeleted = await ExecuteWithRetryAsync(() => _access.DeleteBenefitPostingsForCompany(company.CompanyKey, division.DivisionKey, division.YEARZ, division.MONTHZ, _settings.BatchSize));
-                                Log($"  🗑️ Deleted {benefitDeleted} old benefit postings");
-
                                 Log($" Downloading Benefit Postings for {company.CompanyKey}/{division.DivisionKey}...");
                                 // Download API and filter by company and division
                                 SetCurrentStep(2, totalSteps, "Downloading Benefit Postings");
@@ -742,10 +738,16 @@ namespace NorreRio
                                 // Download from API
                                 var postings = await ExecuteWithRetryAsync(() => _http.GetBenefitPostingsAsync(
                                     company.id,
-                                    isManualSync ? null : syncDateTime,
+                                    since,
                                     divisionId: null,
                                     _cancelTokenSource?.Token ?? default
                                 ));
+
+                                // Local rows for the division's period are cleared only after the
+                                // download, and only when it is the full set; changed rows alone
+                                // replace their local copies below.
+                                int benefitDeleted = since == null ? await ExecuteWithRetryAsync(() => _access.DeleteBenefitPostingsForCompany(company.CompanyKey, division.DivisionKey, division.YEARZ, division.MONTHZ, _settings.BatchSize)) : 0;
+                                Log($"  🗑️ Deleted {benefitDeleted} old benefit postings");
 
                                 // Filter for this division
                                 var filteredPostings = postings
@@ -799,9 +801,10 @@ namespace NorreRio
                         if (!_cancelRequested && _access.ExecuteUpdateQuery($"UPDATE Company SET use_local = FALSE WHERE company_key = '{company.CompanyKey?.Replace("'", "''")}'"))
                             Log($" 🤘 Metal — updated use_local to FALSE for {company.CompanyKey}");
 
-                        // Pruning is skipped when the online set is empty. Otherwise an empty or
-                        // failed response would remove every local row in the full-sync window.
-                        if (serverFullSyncKeys.Count > 0)
+                        // Pruning needs the full online set, and is skipped when that set is empty.
+                        // Otherwise an empty or failed response would remove every local row in
+                        // the full-sync window.
+                        if (since == null && serverFullSyncKeys.Count > 0)
                         {
                             string postKey(BenefitPostings x) => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE);
 
@@ -810,9 +813,7 @@ namespace NorreRio
                                             (x.YEARZ == company.full_sync_yearx && x.MONTHZ >= company.full_sync_monthx))
                                 .ToList();
 
-                            // Local rows in the window whose key is missing online are removed. On
-                            // a scheduled run the online set holds only changed rows, so unchanged
-                            // local rows also fall outside it.
+                            // Local rows in the window whose key is missing online are removed.
                             var onlineOnlyRows = localRows.Where(x => !serverFullSyncKeys.Contains(postKey(x))).ToList();
                             int pruned = _access.DeleteBenefitPostingRowsByPostingKeys(company.CompanyKey, onlineOnlyRows, batchSize: _settings.BatchSize);
                             Log($"  🧹 Full-sync prune online ghosts: removed {pruned} Access BP rows missing on online");
@@ -836,10 +837,9 @@ namespace NorreRio
                         var divisionsTran = divRepoTran.GetCompanyDivisions(company.CompanyKey);
                         Log($"   Found {divisionsTran.Count} divisions for this company");
 
-                        // Same since-time rule as serverFullSyncKeys: the full set on manual runs,
-                        // changes only on scheduled runs.
+                        // Same since-time rule as serverFullSyncKeys.
                         var serverTranFullSyncKeys = new HashSet<string>(
-                            (await _http.GetTransactionsAsync(company.id, isManualSync ? null : syncDateTime, divisionId: null, _cancelTokenSource?.Token ?? default))
+                            (await _http.GetTransactionsAsync(company.id, since, divisionId: null, _cancelTokenSource?.Token ?? default))
                                 .Where(x => x.YEARZ > company.full_sync_yearx ||
                                             (x.YEARZ == company.full_sync_yearx && x.MONTHZ >= company.full_sync_monthx))
                                 .Select(x => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE)),
@@ -860,21 +860,21 @@ namespace NorreRio
 
                             try
                             {
-                                // Clears the division's period before the download, with the same
-                                // exposure if a later step fails.
-                                int tranDeleted = await ExecuteWithRetryAsync(() => _access.DeleteTranPostingsForCompany(company.CompanyKey, division.DivisionKey, division.YEARZ, division.MONTHZ, _settings.BatchSize));
-                                Log($"  🗑️ Deleted {tranDeleted} old Tran postings");
-
                                 Log($" Downloading Tran Postings for {company.CompanyKey}/{division.DivisionKey}...");
                                 // Download API and filter by company and division
                                 SetCurrentStep(2, totalSteps, "Downloading Tran Postings");
 
                                 var postings = await ExecuteWithRetryAsync(() => _http.GetTransactionsAsync(
                                     company.id,
-                                    isManualSync ? null : syncDateTime,
+                                    since,
                                     divisionId: null,
                                     _cancelTokenSource?.Token ?? default
                                 ));
+
+                                // Clears the division's period after the download, on the same
+                                // rule as the benefit download.
+                                int tranDeleted = since == null ? await ExecuteWithRetryAsync(() => _access.DeleteTranPostingsForCompany(company.CompanyKey, division.DivisionKey, division.YEARZ, division.MONTHZ, _settings.BatchSize)) : 0;
+                                Log($"  🗑️ Deleted {tranDeleted} old Tran postings");
 
                                 var filteredPostings = postings
                                     .Where(p => string.Equals(p.DivisionKey, division.DivisionKey, StringComparison.OrdinalIgnoreCase))
@@ -924,9 +924,8 @@ namespace NorreRio
                         if (!_cancelRequested && _access.ExecuteUpdateQuery($"UPDATE Company SET use_local = FALSE WHERE company_key = '{company.CompanyKey?.Replace("'", "''")}'"))
                             Log($" 🤘 Metal — updated use_local to FALSE for {company.CompanyKey}");
 
-                        // An empty online set skips the prune, for the same reason as the benefit
-                        // prune.
-                        if (serverTranFullSyncKeys.Count > 0)
+                        // Pruned on the same rule as the benefit postings.
+                        if (since == null && serverTranFullSyncKeys.Count > 0)
                         {
                             string postKey(TranPostings x) => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE);
 

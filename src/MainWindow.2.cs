@@ -185,9 +185,9 @@ public partial class MainWindow
                         // Missing rows and null timestamps become the minimum date, and both sides
                         // are cut to whole seconds so sub-second drift does not make an unchanged
                         // row look newer. For example, 10:00:05.900 and 10:00:05.100 compare
-                        // equal.
+                        // equal. The online side's edit time is its last_modified.
                         DateTime accessModified = TruncateToSeconds(UtcOrMin(accessRow?.TRAN_LAST_MODIFIED));
-                        DateTime onlineModified = TruncateToSeconds(UtcOrMin(onlineRow?.TRAN_LAST_MODIFIED));
+                        DateTime onlineModified = TruncateToSeconds(UtcOrMin(onlineRow?.last_modified));
 
                         // Upload to online when Access is newer, or row is new in Access
                         if (accessRow is not null && (onlineRow is null || accessModified > onlineModified))
@@ -323,9 +323,9 @@ public partial class MainWindow
                             foreach (var posting in deletedTranPostings)
                             {
                                 // Each of the three steps per marker has its own try block, so one
-                                // failing step does not stop the others or the remaining markers.
-                                // The online marker is cleared even when the desktop delete fails,
-                                // so that deletion is not retried.
+                                // failing step does not stop the remaining markers. When the desktop
+                                // delete fails, both markers are kept, so the deletion is retried on
+                                // the next run.
                                 try
                                 {
                                     await _melreriaApiHelper.DeleteTranAsync(new TranDeleteRequest
@@ -348,6 +348,7 @@ public partial class MainWindow
                                         company.DatabasePath,
                                         syncDateTime,
                                         $"Delete Access tran posting failed for {posting.NUM}/{posting.YEARZ}/{posting.MONTHZ}/{posting.CODE}: {ex.Message}");
+                                    continue;
                                 }
 
                                 try

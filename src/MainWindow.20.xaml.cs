@@ -161,8 +161,9 @@ namespace NorreRio
                                 // A missing timestamp becomes the minimum value, so a row with no
                                 // modification time loses to any dated row on the other side. If
                                 // neither side has a time, both compare equal and nothing moves.
+                                // The online side's edit time is its last_modified.
                                 var accessModified = TruncateToSeconds(UtcOrMin(access?.BENEFIT_POSTING_LAST_MODIFIED));
-                                var onlineModified = TruncateToSeconds(UtcOrMin(online?.BENEFIT_POSTING_LAST_MODIFIED));
+                                var onlineModified = TruncateToSeconds(UtcOrMin(online?.last_modified));
 
                                 // Desktop wins when the row exists only locally or its timestamp
                                 // is strictly newer. Equal timestamps after truncation to seconds
@@ -303,9 +304,9 @@ namespace NorreRio
                         {
                             foreach (var deletedPosting in deletedPostings)
                             {
-                                // Each of the three steps has its own try. Because of this, the
-                                // online marker and the desktop marker are still cleared even if
-                                // the local delete failed, and that deletion is then not retried.
+                                // Each of the three steps has its own try. When the local delete
+                                // fails, the online marker and the desktop marker are both kept, so
+                                // the deletion is retried on the next run.
                                 try
                                 {
                                     await _melreriaApiHelper.DeleteBenefitAsync(new BenefitPostingDeleteRequest
@@ -323,6 +324,7 @@ namespace NorreRio
                                 {
                                     LogActivity($"Error deleting Access benefit posting {deletedPosting.NUM}/{deletedPosting.YEARZ}/{deletedPosting.MONTHZ}/{deletedPosting.CODE}: {ex.Message}");
                                     LogErrorToFile(company.DatabasePath, syncDateTime, $"Delete Access benefit posting failed for {deletedPosting.NUM}/{deletedPosting.YEARZ}/{deletedPosting.MONTHZ}/{deletedPosting.CODE}: {ex.Message}");
+                                    continue;
                                 }
 
                                 try

@@ -201,11 +201,19 @@ namespace NorreRio
             return totalTransactionsSynced;
         }
 
-        private void btnUploadUsersToCloud_Click(object sender, RoutedEventArgs e)
+        private async void btnUploadUsersToCloud_Click(object sender, RoutedEventArgs e)
         {
             if (isSetupCloud)
             {
-                APIUploadPending();
+                try
+                {
+                    await APIUploadPending();
+                }
+                catch (Exception ex)
+                {
+                    LogException("Upload to cloud failed", ex);
+                    ShowNotificationWindow($"Upload failed: {ex.Message}");
+                }
             }
         }
 
