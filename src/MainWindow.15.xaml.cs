@@ -124,8 +124,8 @@ namespace NorreRio
                             // API_ID already stored locally. This stops a second local insert for
                             // a record downloaded on an earlier run whose ID was never reported
                             // back.
-                            if (match == null && onlineRow.API_ID is > 0)
-                                accessByApiId.TryGetValue(onlineRow.API_ID!.Value, out match);
+                            if (match == null && onlineRow.ID is > 0)
+                                accessByApiId.TryGetValue(onlineRow.ID!.Value, out match);
 
                             var accessModified = TruncateToSeconds(
                                 match?.ASSIGNMENT_CLIENTS_LAST_MODIFIED ?? DateTime.MinValue

@@ -37,6 +37,7 @@ namespace NorreRio
                     bool personal_ok = false;
                     bool job_ok = false;
                     bool family_ok = false;
+                    bool employees_ok = false;
 
                     try
                     {
@@ -116,6 +117,8 @@ namespace NorreRio
 
                                         if (uploadResult == null)
                                             throw new Exception("Employee upload completed without returning a result.");
+
+                                        employees_ok = true;
 
                                         LogActivity($"Uploaded {uploadResult.ProcessedCount} " +
                                                     $"employee records to online for {company.CompanyName}, {division.DivisionName}");
@@ -204,6 +207,7 @@ namespace NorreRio
                                 }
                                 else
                                 {
+                                    employees_ok = true;
                                     LogActivity($"No new or updated employee records to upload " +
                                                 $"for {company.CompanyName}, {division.DivisionName}");
                                 }
@@ -281,8 +285,7 @@ namespace NorreRio
                         {
                             LogActivity($"PERSONAL DATA - Uploading {toUploadPersonal.Count} records for {company.CompanyName}, {division.DivisionName}");
                             // A failed batch is logged and the remaining batches still run; the
-                            // success flag is set if any single batch succeeds, not only when all
-                            // do.
+                            // success flag is set only when every batch succeeds.
                             await UploadInBatchesWithRetry(toUploadPersonal, batchSize: 50,
                                 uploadFunc: async batch => await _fastapiAppHelper.UpdatePersonalAsync(batch, syncWatermarkUtc),
                                 onSuccessFlag: () => personal_ok = true,
@@ -314,10 +317,14 @@ namespace NorreRio
                         // =================================
                         try
                         {
-                            // Flags are reset even when some uploads above failed, because those
-                            // failures were caught and logged rather than rethrown. A 404 here is
-                            // ignored silently.
-                            await _melreriaApiHelper.ResetHRMasterAsync(company.CompanyKey, division.DivisionKey);
+                            // Flags are reset only when the employee upload and every dependent
+                            // upload that had records succeeded, so failed data stays marked for
+                            // the next run. A 404 here is ignored silently.
+                            if (employees_ok
+                                && (toUploadPersonal.Count == 0 || personal_ok)
+                                && (toUploadJob.Count == 0 || job_ok)
+                                && (toUploadFamily.Count == 0 || family_ok))
+                                await _melreriaApiHelper.ResetHRMasterAsync(company.CompanyKey, division.DivisionKey);
                         }
                         catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
                         {
@@ -387,6 +394,7 @@ namespace NorreRio
             Division division,
             string syncDateTime)
         {
+            bool allBatchesOk = true;
             for (int i = 0; i < source.Count; i += batchSize)
             {
                 // Batches are taken in order of the source list; with 120 records and a batch size
@@ -395,15 +403,17 @@ namespace NorreRio
                 try
                 {
                     await RetryAsync(() => uploadFunc(batch), maxAttempts: 2, delayMs: 1000);
-
-                    onSuccessFlag();
                 }
                 catch (Exception ex)
                 {
+                    allBatchesOk = false;
                     LogActivity($"Error uploading {label} batch: {ex.Message}");
                     LogErrorToFile(company.DatabasePath, syncDateTime, $"{label} upload error: {ex.Message}");
                 }
             }
+
+            if (allBatchesOk)
+                onSuccessFlag();
         }
         /// <summary>
         /// Uploads local leave records that are new or newer than their online match, then asks

@@ -423,7 +423,7 @@ namespace NorreRio
                                 // Only a strictly newer online time is downloaded. With online
                                 // 10:00:05 and local 10:00:05 the row is skipped; with online
                                 // 10:00:06 it is taken.
-                                return DateTime.SpecifyKind((DateTime)onlineApp.last_modified, DateTimeKind.Utc) > localModified;
+                                return DateTime.SpecifyKind(onlineApp.last_modified ?? DateTime.MinValue, DateTimeKind.Utc) > localModified;
                             })
                             .Select(ol => new LeaveApplication
                             {
@@ -504,7 +504,7 @@ namespace NorreRio
                                         }
                                         catch (HttpRequestException ex)
                                         {
-                                            LogActivity($"Failed to reset sync for employee {leaveApp.Num}: {ex.Message}");
+                                            LogActivity($"Failed to reset sync for employee {leaveApplication.Num}: {ex.Message}");
                                         }
                                     }
                                     catch (Exception ex)

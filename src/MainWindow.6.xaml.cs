@@ -29,7 +29,7 @@ namespace NorreRio
 
                 foreach (var division in company.Divisions)
                 {
-                    string fullSyncFlag = isManualForThisCompany ? "*" : "*";
+                    string fullSyncFlag = isManualForThisCompany ? "*" : "~";
 
                     try
                     {

@@ -40,6 +40,7 @@ namespace NorreRio
                 foreach (var division in company.Divisions)
                 {
                     LogActivity($"Advances sync for {company.CompanyName}/{division.DivisionName}");
+                    bool divisionSynced = false;
                     try
                     {
                         var accessAdvances = await _melreriaApiHelper.GetAdvancesAsync(company.CompanyKey, division.DivisionKey, mode);
@@ -107,10 +108,11 @@ namespace NorreRio
                                 var usedAccess = new HashSet<int>();
 
                                 // The insert does not hand back the new ids, so each new desktop
-                                // row is found by its content. Identical requests fall into one
-                                // group and are paired newest with newest. For example, two online
-                                // rows and three matching desktop rows give two pairs, and the
-                                // oldest desktop row is left unpaired.
+                                // row is found by its content; a desktop row already linked to
+                                // another online row is never taken. Identical requests fall into
+                                // one group and are paired newest with newest. For example, two
+                                // online rows and three matching desktop rows give two pairs, and
+                                // the oldest desktop row is left unpaired.
                                 foreach (var grp in newOnline.GroupBy(o => (o.EmployeeKey, o.Yearz, o.Monthz, o.Amount, o.Approved, o.Denied)))
                                 {
                                     var accs = accessAdvances
@@ -121,6 +123,7 @@ namespace NorreRio
                                                     a.Approved == grp.Key.Approved &&
                                                     a.Denied == grp.Key.Denied &&
                                                     a.Melreria_id.GetValueOrDefault() > 0 &&
+                                                    (a.API_ID.GetValueOrDefault() == 0 || grp.Any(o => o.id == a.API_ID)) &&
                                                     !usedAccess.Contains(a.Melreria_id!.Value))
                                         .OrderByDescending(a => a.Advance_Last_Modified ?? DateTime.MinValue)
                                         .ToList();
@@ -283,8 +286,7 @@ namespace NorreRio
                         foreach (var onl in extraOnline)
                         {
                             // A locked period skips the download and leaves the sync flag
-                            // untouched. The cleanup in finally still clears flags in "~" mode,
-                            // and that affects this row too.
+                            // untouched, so the row is tried again on a later run.
                             if (division.Locked)
                             {
                                 LogActivity(
@@ -348,6 +350,8 @@ namespace NorreRio
                         {
                             LogActivity($"No advance changes to sync for {company.CompanyName}/{division.DivisionName}");
                         }
+
+                        divisionSynced = true;
                     }
                     catch (Exception ex)
                     {
@@ -356,12 +360,15 @@ namespace NorreRio
                     }
                     finally
                     {
-                        // Any online rows still flagged as unsynced in "~" mode have their flags
-                        // cleared, even after an error or a skipped locked download. Errors from
-                        // this cleanup are ignored so the remaining divisions still run.
+                        // Online rows still flagged as unsynced in "~" mode have their flags
+                        // cleared only when the division ran through without an error and was not
+                        // locked, so failed or skipped downloads are tried again. Errors from this
+                        // cleanup are ignored so the remaining divisions still run.
                         try
                         {
-                            var unsync = await _fastapiAppHelper.GetUnsyncedAdvancesAsync(company.CompanyKey, division.DivisionKey, "~");
+                            var unsync = divisionSynced && !division.Locked
+                                ? await _fastapiAppHelper.GetUnsyncedAdvancesAsync(company.CompanyKey, division.DivisionKey, "~")
+                                : null;
                             if (unsync != null && unsync.Any())
                             {
                                 var rs = unsync.Select(o => new SyncResetAdvancesInput

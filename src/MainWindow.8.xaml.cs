@@ -464,13 +464,13 @@ namespace NorreRio
 
                             if (containsNewOnlineRecords)
                             {
-                                // Unlike goal categories, this re-read always uses "~" regardless
-                                // of the sync mode chosen for the company.
+                                // As with goal categories, this re-read uses the sync mode
+                                // chosen for the company.
                                 var refreshedAccessRows =
                                     await _melreriaApiHelper.GetGoalTypes(
                                         company.CompanyKey,
                                         division.DivisionKey,
-                                        "~");
+                                        syncMode);
 
                                 var unresolvedInserts = toDownload
                                     .Where(onlineRow =>
@@ -494,7 +494,7 @@ namespace NorreRio
 
                                 toUpload.Clear();
                                 // The earlier upload candidates are discarded in favour of
-                                // whatever the "~" re-read returns.
+                                // whatever the re-read returns.
                                 toUpload.AddRange(refreshedAccessRows);
                             }
                         }

@@ -21,7 +21,7 @@ namespace NorreRio
         /// <summary>
         /// Two-way sync of goal reviews, run company by company and division by division. A failure
         /// in one division is logged and the loop moves on to the next. Flag resets in the finally
-        /// block run whether the division succeeded or not.
+        /// block run only when the division succeeded.
         /// </summary>
         private async Task SynchronizeEmployeeGoalsReviewsAsync(List<Company> companies, string syncDateTime, bool isManualSync, HashSet<string> onlineFullSyncKeys, HashSet<string> resetKeys)
         {
@@ -39,6 +39,8 @@ namespace NorreRio
 
                 foreach (var division in company.Divisions)
                 {
+                    bool divisionSynced = false;
+                    var skippedApiIds = new HashSet<int>();
                     try
                     {
                         // 1) Load all rows from both sources
@@ -329,6 +331,7 @@ namespace NorreRio
                             {
                                 var badApiIds = string.Join(", ", badNumReviews.Select(m => (m.API_ID ?? 0).ToString()));
                                 LogActivity($"[WARN] Skipping {badNumReviews.Count} review(s) missing NUM for Access. API_ID(s): {badApiIds}");
+                                skippedApiIds.UnionWith(badNumReviews.Where(m => (m.API_ID ?? 0) > 0).Select(m => m.API_ID!.Value));
                                 toDownload = toDownload
                                     .Where(x => !string.IsNullOrWhiteSpace(x.NUM))
                                     .ToList();
@@ -398,7 +401,7 @@ namespace NorreRio
                         {
                             // A missing EmployeeKey aborts the whole division, download included,
                             // unlike the NUM check above, which only skips rows. The finally block
-                            // still resets flags.
+                            // then leaves the flags set.
                             var bad = toUpload
                             .Where(x => string.IsNullOrWhiteSpace(x.EmployeeKey))
                             .ToList();
@@ -426,8 +429,8 @@ namespace NorreRio
                             LogActivity($"Uploaded {uploadedCount} review(s) to Online for {company.CompanyName}/{division.DivisionName}");
 
                             // Access change flags are cleared right after the upload. The finally
-                            // block clears them again, so this call is redundant on success but
-                            // covers nothing on failure.
+                            // block clears them again when the division succeeds, so this call is
+                            // redundant then.
                             await _melreriaApiHelper.ResetEmployeeGoalsReviewsAsync(
                                 company.CompanyKey,
                                 division.DivisionKey
@@ -521,6 +524,8 @@ namespace NorreRio
                         {
                             LogActivity($"No new goal review changes for {company.CompanyName}/{division.DivisionName}");
                         }
+
+                        divisionSynced = true;
                     }
                     catch (Exception ex)
                     {
@@ -530,11 +535,12 @@ namespace NorreRio
                     }
                     finally
                     {
-                        // The finally block always clears the Access flags, even after an error.
-                        // Rows that failed to sync are not retried unless the next run is manual.
+                        // The Access flags are cleared only when the division succeeded, so rows
+                        // that failed to sync are retried on the next run.
                         try
                         {
-                            await _melreriaApiHelper.ResetEmployeeGoalsReviewsAsync(company.CompanyKey, division.DivisionKey);
+                            if (divisionSynced)
+                                await _melreriaApiHelper.ResetEmployeeGoalsReviewsAsync(company.CompanyKey, division.DivisionKey);
                         }
                         catch (HttpRequestException hx) when (hx.StatusCode == System.Net.HttpStatusCode.NotFound)
                         {
@@ -545,23 +551,25 @@ namespace NorreRio
                             LogActivity($"[Reset] ERROR resetting Access flags for {company.CompanyName}/{division.DivisionName}: {ex2.Message}");
                         }
 
-                        // Every online row still flagged "~" is cleared, including rows that were
-                        // skipped or failed this run. A later incremental sync will not see them
-                        // again.
+                        // When the division succeeded, online rows still flagged "~" are cleared,
+                        // except rows skipped for a missing NUM, which a later incremental sync
+                        // sees again.
                         try
                         {
-                            var freshOnline = await _fastapiAppHelper.GetUnsyncedEmployeeGoalsReviewsAsync(
-                                company.CompanyKey,
-                                division.DivisionKey,
-                                "~"
-                            );
+                            var freshOnline = divisionSynced
+                                ? await _fastapiAppHelper.GetUnsyncedEmployeeGoalsReviewsAsync(
+                                    company.CompanyKey,
+                                    division.DivisionKey,
+                                    "~"
+                                )
+                                : null;
 
                             // Rows with neither id nor REVIEW_ID cannot be addressed for a reset
                             // and are dropped.
                             if (freshOnline != null && freshOnline.Any())
                             {
                                 var resetBatch = freshOnline
-                                    .Where(o => (o.id ?? 0) > 0 || (o.REVIEW_ID ?? 0) > 0)
+                                    .Where(o => ((o.id ?? 0) > 0 || (o.REVIEW_ID ?? 0) > 0) && !skippedApiIds.Contains(o.id ?? 0))
                                     .Select(o => new SyncResetInputIDReview
                                     {
                                         CompanyKey = company.CompanyKey,

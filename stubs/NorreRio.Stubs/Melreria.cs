@@ -100,8 +100,8 @@ internal static class Melreria
     };
 
     /// <summary>
-    /// Downloads whose callers re-read "~" (goal types always, goal categories and assignment
-    /// clients in incremental runs) to learn the ids given to the rows just inserted: the desktop
+    /// Downloads whose callers re-read "~" (goal types, goal categories and assignment clients in
+    /// incremental runs) to learn the ids given to the rows just inserted: the desktop
     /// flags the rows it creates, so they come back for "~".
     /// </summary>
     private static readonly HashSet<string> NewRowsChanged = ["goalcategoriesupdate", "goaltypesupdate", "assignmentclientsupdate"];
