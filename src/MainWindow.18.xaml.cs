@@ -104,14 +104,14 @@ GROUP BY
 
                 if (apiData != null)
                 {
-                    suggestionMatches = apiData.Where(a => a.id.GetValueOrDefault() > 0).ToList();
+                    suggestionMatches = apiData.Where(a => a.API_ID.GetValueOrDefault() > 0).ToList();
                 }
             }
 
             bool shouldIncludeNew = mode == SyncMode.Full || mode == SyncMode.NewAndUpdated || mode == SyncMode.Intelligent || mode == SyncMode.RetryFailed || mode == SyncMode.UpdatedOnly;
             if (shouldIncludeNew)
             {
-                newSuggestions.AddRange(data.Where(a => a.API_ID.GetValueOrDefault() < 1 && !existingRecords.Any(x => x.API_ID == a.API_ID)));
+                newSuggestions.AddRange(data.Where(a => a.API_ID.GetValueOrDefault() < 1 && a.Suggestions_ID.GetValueOrDefault() < 1));
                 newSuggestions.AddRange(data.Where(a => a.API_ID.GetValueOrDefault() > 0 && !existingRecords.Any(x => x.API_ID == a.API_ID)));
                 newSuggestions.AddRange(data.Where(a => a.API_ID.GetValueOrDefault() < 1 && a.Suggestions_ID.GetValueOrDefault() > 0 && !suggestionMatches.Any(x => x.Suggestions_ID == a.Suggestions_ID && x.EmployeeKey == a.EmployeeKey)));
             }
@@ -126,7 +126,7 @@ GROUP BY
                 void AddMatchedUpdated((Suggestion Suggestion, Suggestion Match) p, bool important)
                 {
                     var s = p.Suggestion; var match = p.Match;
-                    s.API_ID = match.id;
+                    s.API_ID = match.API_ID;
                     s.NoAction = false;
                     s.NewSubmission = false;
                     s.isUploading = false;
@@ -271,17 +271,6 @@ WHERE
 
             var noticesEmployeesData = await SqlHelper.QueryAsync<Notice_Employees>(noticeEmployeesQuery);
 
-            if (noticesEmployeesData == null || noticesEmployeesData.Count < 1)
-            {
-                if (mode == SyncMode.Full)
-                    txtResult.Text = "No notices to commit.";
-                else if (mode == SyncMode.RetryFailed)
-                    txtResult.Text = "No failed notices to retry.";
-                else
-                    txtResult.Text = "No new or updated notices found.";
-                return (newNotices, updatedNotices);
-            }
-
             // Local entries:
             var localNoticeIds = noticesEmployeesData
                 .Where(d => d.Notice_ID.GetValueOrDefault() > 0)
@@ -299,7 +288,7 @@ WHERE
 
             var apiNoticesQuery = $@"SELECT id AS API_ID, Notice_ID FROM dbo.PERFORMMANAGE_Notices WHERE id IN ({apiNoticesIdsParams});";
 
-            var noticesExistQInApi = await ApiHelper.QueryAsync<ExistingRecord>(
+            var noticesExistQInApi = apiNoticesIds.Count == 0 ? new List<ExistingRecord>() : await ApiHelper.QueryAsync<ExistingRecord>(
                 CommonData.LocalUri + "/querysql",
                 apiNoticesQuery
             ) ?? new List<ExistingRecord>();
@@ -336,6 +325,7 @@ WHERE
             // - local API_ID is missing and business key does NOT exist remotely
             // - PROD API already returned <1 for this local row (your original semantics)
             // - local API_ID > 0 but remote row cannot be found by API_ID (stale local mapping)
+            //   and also no business-key match exists remotely
             bool shouldIncludeNew =
                 mode == SyncMode.Full ||
                 mode == SyncMode.NewAndUpdated ||
@@ -352,16 +342,10 @@ WHERE
                 ));
 
                 newNotices.AddRange(noticesData.Where(a =>
-                    // local row has API id, but PROD did not return this exact API row => create new remote row
-                    a.API_ID.GetValueOrDefault() > 0 && !existingAPINoticesIds.Contains(a.API_ID!.Value)
-                ));
-
-                newNotices.AddRange(noticesData.Where(a =>
-                    // local API id is stale, but business key exists remotely => attach by business key
-                    a.API_ID.GetValueOrDefault() > 0 &&
-                    !existingAPINoticesIds.Contains(a.API_ID!.Value) &&
-                    a.Notice_ID.GetValueOrDefault() > 0 &&
-                    existingBusinessKeys.Contains(a.Notice_ID!.Value)
+                    // local row has API id, but PROD did not return this exact API row
+                    // and there is no business-key match => create new remote row
+                    a.API_ID.GetValueOrDefault() > 0 && !existingAPINoticesIds.Contains(a.API_ID!.Value) &&
+                    !(a.Notice_ID.GetValueOrDefault() > 0 && existingBusinessKeys.Contains(a.Notice_ID!.Value))
                 ));
             }
 
@@ -530,17 +514,17 @@ WHERE
 
             var apiNoticeEmployeesQuery = $@"SELECT id AS API_ID, Notice_Employee_ID FROM dbo.PERFORMMANAGE_Notice_Employees WHERE id IN ({apiNoticeEmployeesIdsParams});";
 
-            var noticesEmployeesExistQInApi = await ApiHelper.QueryAsync<ExistingRecord>(
+            var noticesEmployeesExistQInApi = apiNoticeEmployeesIds.Count == 0 ? new List<ExistingRecord>() : await ApiHelper.QueryAsync<ExistingRecord>(
                 CommonData.LocalUri + "/querysql",
                 apiNoticeEmployeesQuery
             ) ?? new List<ExistingRecord>();
 
-            // 2) For local rows WITHOUT API_ID, try business-key match in PROD: (Notice_ID)
+            // 2) For local rows WITHOUT API_ID, try business-key match in PROD: (Notice_ID, employee)
             List<Notice_Employees> noticeEmployeeMatches = new();
 
             if (localNoticeIds.Count > 0)
             {
-                var noticeEmployeeKeyCheckQuery = $@"SELECT id AS API_ID, Notice_ID, Empl_No AS EmployeeKey FROM dbo.PERFORMMANAGE_Notices WHERE Notice_ID IN ({string.Join(",", localNoticeIds)})";
+                var noticeEmployeeKeyCheckQuery = $@"SELECT id AS API_ID, Notice_ID, Empl_No AS EmployeeKey FROM dbo.PERFORMMANAGE_Notice_Employees WHERE Notice_ID IN ({string.Join(",", localNoticeIds)})";
 
                 var apiNoticeEmployeeMatches = await ApiHelper.QueryAsync<Notice_Employees>(
                     CommonData.LocalUri + "/querysql",
@@ -549,7 +533,7 @@ WHERE
 
                 // Only rows that exist remotely by business key
                 noticeEmployeeMatches = apiNoticeEmployeeMatches
-                    .Where(x => x.id.GetValueOrDefault() > 0)
+                    .Where(x => x.API_ID.GetValueOrDefault() > 0)
                     .ToList();
             }
 
@@ -560,8 +544,8 @@ WHERE
                 .ToHashSet();
 
             var existingBusinessKeys = noticeEmployeeMatches
-                .Where(x => x.id.GetValueOrDefault() > 0)
-                .Select(x => x.id!.Value)
+                .Where(x => x.Notice_ID.GetValueOrDefault() > 0)
+                .Select(x => (x.Notice_ID!.Value, x.EmployeeKey))
                 .ToHashSet();
 
             // Classification:
@@ -583,14 +567,14 @@ WHERE
                 newNoticeEmployees.AddRange(noticesEmployeesData.Where(a =>
                     // local row does not have API id and business key does not exist remotely
                     (a.API_ID is null or < 1 &&
-                     !(a.Notice_ID.GetValueOrDefault() > 0 && existingBusinessKeys.Contains(a.Notice_ID!.Value)))
+                     !(a.Notice_ID.GetValueOrDefault() > 0 && existingBusinessKeys.Contains((a.Notice_ID!.Value, a.EmployeeKey))))
                 ));
 
                 newNoticeEmployees.AddRange(noticesEmployeesData.Where(a =>
                     // local row has API id, but PROD did not return this exact API row
                     // and there is no business-key match => truly create remote row
                     a.API_ID.GetValueOrDefault() > 0 && !existingNoticeEmployeesAPIIds.Contains(a.API_ID!.Value) &&
-                    !(a.Notice_ID.GetValueOrDefault() > 0 && existingBusinessKeys.Contains(a.Notice_ID!.Value))
+                    !(a.Notice_ID.GetValueOrDefault() > 0 && existingBusinessKeys.Contains((a.Notice_ID!.Value, a.EmployeeKey)))
                 ));
             }
 
@@ -624,7 +608,7 @@ WHERE
             // ---- Dependency-aware filtering by NOTICE (Notice_ID on Notice_Employees) ----
             try
             {
-                var noticeApiIds = await ApiHelper.QueryAsync<ApiIdResponse>(CommonData.LocalUri + "/querysql", "SELECT DISTINCT id AS API_ID from dbo.PERFORMMANAGE_Notices WHERE id > 0");
+                var noticeApiIds = await ApiHelper.QueryAsync<ApiIdResponse>(CommonData.LocalUri + "/querysql", "SELECT DISTINCT Notice_ID AS API_ID from dbo.PERFORMMANAGE_Notices WHERE Notice_ID > 0");
                 var noticeLocalIds = await SqlHelper.QueryAsync<long>("SELECT [Notice__key] FROM dbo.NOTICE WHERE [Notice__key] > 0");
 
                 var localNotices = noticeLocalIds.ToList();
@@ -671,10 +655,8 @@ WHERE
                 {
                     var typeNE = item.GetType();
 
-                    // Better to use identity columns for hash snapshots, fallback to business key if API_ID somehow missing
-                    var autoKeyObj = typeNE.GetProperty("API_ID")?.GetValue(item) ??
-                                     typeNE.GetProperty("Notice_ID")?.GetValue(item) ??
-                                     typeNE.GetProperty("id")?.GetValue(item);
+                    // The local row is identified by its notice key and employee key
+                    var autoKeyObj = typeNE.GetProperty("Notice_ID")?.GetValue(item);
 
                     if (autoKeyObj != null && long.TryParse(autoKeyObj.ToString(), out long autoLong))
                     {
@@ -688,9 +670,9 @@ UPDATE dbo.NOTICE_EMPLOYEE
 SET LastSentPayloadHash = '{rowHash}',
     LastSeenPayloadHash = '{rowHash}',
     LastSeenAutoDetectedAtUtc = SYSUTCDATETIME()
-WHERE API_ID = {autoLong};";
+WHERE NOTICE_key = {autoLong} AND EMPLOYEEPK = @employeeKey;";
 
-                            await SqlHelper.ExecuteNonQueryAsync(snapshotUpdateSql);
+                            await SqlHelper.ExecuteNonQueryAsync(snapshotUpdateSql, new SqlParameter("@employeeKey", (object?)item.EmployeeKey ?? DBNull.Value));
                         }
                     }
                 }
@@ -881,6 +863,14 @@ VALUES ";
 
 
             sqlQuery += @"
+DECLARE @Result TABLE (NoticeID int, Notice_ID int);
+MERGE dbo.PERFORMMANAGE_Notices AS p
+USING @Input AS i ON p.Notice_ID = i.Notice_ID
+WHEN MATCHED THEN UPDATE SET Notice_No = i.Notice_No, Notice_Type = i.Notice_Type, Notice_Reason = i.Notice_Reason, Details = i.Details, Hide_Notice = i.Hide_Notice,
+    Noti_From = i.Noti_From, Noti_Date = i.Noti_Date, Noti_Time = i.Noti_Time, User_Status = i.User_Status, Noti_Author = i.Noti_Author
+WHEN NOT MATCHED THEN INSERT (Notice_ID,Notice_No,Notice_Type,Notice_Reason,Details,Hide_Notice,Noti_From,Noti_Date,Noti_Time,User_Status,Noti_Author)
+    VALUES (i.Notice_ID,i.Notice_No,i.Notice_Type,i.Notice_Reason,i.Details,i.Hide_Notice,i.Noti_From,i.Noti_Date,i.Noti_Time,i.User_Status,i.Noti_Author)
+OUTPUT inserted.id, inserted.Notice_ID INTO @Result;
 UPDATE n
     SET n.API_ID = r.NoticeID,
         n.NEW_SENT = n.DATA_CHANGED,
@@ -994,7 +984,7 @@ VALUES ";
 
                 // Define the row values
                 var valuesSql = $@"
-({apiId},{noticeId},'{EscapeSqlText(employeeKeyParam)}',{(Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("Is_Read")?.GetValue(newOrUpdatedNoticeEmployee, null)))},{(Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("Delivered")?.GetValue(newOrUpdatedNoticeEmployee, null)))},'{Convert.ToDateTime(newOrUpdatedNoticeEmployee.GetType().GetProperty("Read_Date")?.GetValue(newOrUpdatedNoticeEmployee, null)):yyyy-MM-dd}','{EscapeSqlText(newOrUpdatedNoticeEmployee.GetType().GetProperty("Read_Time")?.GetValue(newOrUpdatedNoticeEmployee, null))}')";
+({apiId},{Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("Melreria_id")?.GetValue(newOrUpdatedNoticeEmployee, null))},{noticeId},'{EscapeSqlText(employeeKeyParam)}',{(Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("Is_Read")?.GetValue(newOrUpdatedNoticeEmployee, null)))},{(Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("Delivered")?.GetValue(newOrUpdatedNoticeEmployee, null)))},'{Convert.ToDateTime(newOrUpdatedNoticeEmployee.GetType().GetProperty("Read_Date")?.GetValue(newOrUpdatedNoticeEmployee, null)):yyyy-MM-dd}','{EscapeSqlText(newOrUpdatedNoticeEmployee.GetType().GetProperty("Read_Time")?.GetValue(newOrUpdatedNoticeEmployee, null))}')";
 
                 sql += "\n" + valuesSql + ",";
 
@@ -1005,13 +995,20 @@ VALUES ";
 
             // Append final UPDATE + SELECT
             sql += @"
+DECLARE @Result TABLE (NoticeID int, Notice_ID int, EmployeeNumber nvarchar(50));
+MERGE dbo.PERFORMMANAGE_Notice_Employees AS p
+USING @Input AS i ON p.id = i.API_ID
+WHEN MATCHED THEN UPDATE SET Is_Read = i.Is_Read, Delivered = i.Delivered, Read_Date = i.Read_Date, Read_Time = i.Read_Time
+WHEN NOT MATCHED THEN INSERT (Notice_Employee_ID, Notice_ID, Empl_No, Is_Read, Delivered, Read_Date, Read_Time)
+    VALUES (i.Notice_Employee_ID, i.Notice_ID, i.EmployeeNumber, i.Is_Read, i.Delivered, i.Read_Date, i.Read_Time)
+OUTPUT inserted.id, inserted.Notice_ID, inserted.Empl_No INTO @Result;
 UPDATE n
     SET n.API_ID = r.NoticeID,
         n.NEW_SENT = n.DATA_CHANGED,
         n.DATA_CHANGED = 0,
         n.UploadedOn = GETDATE()
 FROM dbo.NOTICE_EMPLOYEE AS n
-INNER JOIN @Result AS r ON n.API_ID = r.Notice_ID;
+INNER JOIN @Result AS r ON n.NOTICE_key = r.Notice_ID AND n.EMPLOYEEPK = r.EmployeeNumber;
 SELECT * FROM @Result;";
 
 
@@ -1176,7 +1173,7 @@ SELECT * FROM @Result;";
                             ["SuggestionsId"] = suggestion.Suggestions_ID,
                             ["EmployeeKey"] = suggestion.EmployeeKey,
                             ["Employee"] = suggestion.Employee,
-                            ["sugType"] = (await GetTableColumnValueAsync(suggestion.GetType(), suggestion, "SUGG_TYPE")) is bool b ? (b ? "Compliment" : "Complaint") : "",
+                            ["sugType"] = (await GetTableColumnValueAsync(suggestion.GetType(), suggestion, "SUGG_TYPE")) is bool b ? (b ? "Complaint" : "Compliment") : "",
                             ["CategoryId"] = categoryVal,
                             ["Note"] = suggestionText,
                             ["CompanyCode"] = cmaps.CompanyCode,
@@ -1203,7 +1200,7 @@ SELECT * FROM @Result;";
                         ["department"] = destinationDep,
                         ["subject"] = isComplaint ? "Complaint from employee" : "Suggestion from employee",
                         ["feedback"] = suggestion.SUGGESTION,
-                        ["feedback_type"] = isComplaint ? "Compliment" : "Complaint",
+                        ["feedback_type"] = isComplaint ? "Complaint" : "Compliment",
                         ["category"] = suggestion.SuggestionCategory,
                         ["employee_number"] = cmaps.EmployeeNo,
                         ["is_anonymous"] = 0,
@@ -1489,7 +1486,7 @@ SELECT @AffectedUsers AS RowsAffected;");
 
         private void ResetOriginalAPIKeyAfterSuggestionSent(IEnumerable<object> patchedAPIIds)
         {
-            var originalKeys = patchedAPIIds.Select(a => "('" + EscapeSqlText(a.GetType().GetProperty("Suggestions_ID")?.GetValue(a, null)) + "', '" +
+            var originalKeys = patchedAPIIds.Select(a => "('" + EscapeSqlText((a.GetType().GetProperty("Suggestions_ID") ?? a.GetType().GetProperty("Suggestion_ID"))?.GetValue(a, null)) + "', '" +
             EscapeSqlText(a.GetType().GetProperty("EmployeeKey")?.GetValue(a, null)) + "')").ToList();
             var updatedKeys = patchedAPIIds.Select(a => "('" + EscapeSqlText(a.GetType().GetProperty("API_ID")?.GetValue(a, null)) + "', '" +
             EscapeSqlText(a.GetType().GetProperty("EmployeeKey")?.GetValue(a, null)) + "')").ToList();
@@ -1520,7 +1517,7 @@ SELECT @AffectedUsers AS RowsAffected;");
                     var clean = key.Trim('(', ')');
                     var split = clean.Split(',');
 
-                    var sqlID = split[0].Trim();
+                    var sqlID = split[0].Trim().Trim('\'');
                     var sqlKey = split[1].Trim();
                     if (sqlKey.Length >= 2 && sqlKey[0] == '\'' && sqlKey[^1] == '\'')
                         sqlKey = sqlKey[1..^1];
@@ -1537,20 +1534,23 @@ SELECT @AffectedUsers AS RowsAffected;");
                 return sqlMd;
             }
 
+            static int IdOf(string key) => int.TryParse(key.Trim('(', ')').Split(',')[0].Trim().Trim('\''), out var id) ? id : 0;
+            var pairs = originalKeys.Zip(updatedKeys, (org, upd) => (ApiId: IdOf(upd), SuggestionId: IdOf(org))).ToList();
+
             var sql = @"
 UPDATE t
 SET t.API_ID = v.API_ID,
     t.NEW_SENT = CASE WHEN t.DATA_CHANGED = 1 THEN 0 ELSE t.NEW_SENT END
 FROM dbo.SUGGESTIONS AS t
 JOIN (VALUES
-    " + string.Join(",\n    ", originalKeys.Zip(updatedKeys, (org, upd) => $"({upd}, {org})")) + @"
+    " + string.Join(",\n    ", pairs.Select((_, i) => $"(@api{i}, @id{i})")) + @"
 ) AS v(API_ID, Suggestions_ID)
   ON t.AUTOKEY = v.Suggestions_ID;
 SELECT @@ROWCOUNT AS RowsAffected;";
 
             try
             {
-                await SqlHelper.ExecuteNonQueryAsync(sql);
+                await SqlHelper.ExecuteNonQueryAsync(sql, pairs.SelectMany((p, i) => new[] { new SqlParameter($"@api{i}", p.ApiId), new SqlParameter($"@id{i}", p.SuggestionId) }).ToArray());
             }
             catch (Exception ex)
             {
@@ -1564,12 +1564,13 @@ DECLARE @AffectedUsers INT;
 
 ;WITH Data AS
 (
-    /* UPDATE: mark sent by matching the returned API key (sent rows or duplicates) */
+    /* UPDATE: mark sent by matching the desktop suggestion key (sent rows or duplicates) */
     SELECT 
         pms.id,
-        pms.SUGGESTIONS_key
+        v.Suggestions_ID AS SUGGESTIONS_key
     FROM dbo.PERFORMMANAGE_Suggestions AS pms
-    WHERE {JoinCondition(updatedKeys)}
+    JOIN {JoinCondition(originalKeys)}
+      ON pms.Suggestion_ID = v.Suggestions_ID
 )
 UPDATE pms
 SET 

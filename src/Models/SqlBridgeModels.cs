@@ -31,6 +31,11 @@ namespace NorreRio.Models
         public long API_ID { get; set; }
         public int? Notice_ID { get; set; }
         public long? id { get; set; }
+        /// <summary>
+        /// The notice sends' column name for API_ID, the portal id; only API_ID goes into JSON.
+        /// </summary>
+        public long NoticeID { get => API_ID; set => API_ID = value; }
+        public bool ShouldSerializeNoticeID() => false;
     }
 
     /// <summary>
