@@ -400,7 +400,7 @@ Api_id = leaveRecord.Api_id,
 Memo = leaveRecord.Memo,
 Reliever = leaveRecord.Reliever,
 Days = leaveRecord.Days,
-last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-dd")
+last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
                 }
             }
         };
@@ -462,6 +462,7 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-dd")
         }
         catch (Exception)
         {
+            throw;
         }
     }
 
@@ -504,12 +505,13 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-dd")
         }
         catch (Exception)
         {
+            throw;
         }
     }
 
     /// <summary>
     /// Asks the server to delete one advance by company, division, employee and API_ID. A 404
-    /// counts as already deleted, and all other errors are dropped without logging.
+    /// counts as already deleted, and all other errors reach the caller.
     /// </summary>
     public async Task DeleteAdvanceRecordAsync(
         string databasePath,
@@ -543,6 +545,7 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-dd")
         }
         catch (Exception)
         {
+            throw;
         }
     }
 
@@ -1232,10 +1235,8 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-
-            // _logActivity is called directly and not through LogActivity, so it needs a non-null
-            // callback here.
-            _logActivity($"Suggestion upload failed: {ex.Message}");
+            LogActivity($"Suggestion upload failed: {ex.Message}");
+            throw;
         }
 
     }
@@ -1381,7 +1382,7 @@ last_modified = p.last_modified   // matches DB, no transformation
 
     /// <summary>
     /// Asks the server to delete one goal-progress row by company, division and API_ID. No employee
-    /// key is sent. A 404 counts as done, and other failures are logged, not thrown.
+    /// key is sent. A 404 counts as done, and other failures are logged and thrown.
     /// </summary>
     public async Task DeleteGoalProgressAsync(
 
@@ -1415,14 +1416,15 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting goal progress record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting goal progress record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
 
     /// <summary>
     /// Asks the server to delete one employee goal. A 404 counts as done; other errors are logged
-    /// and not thrown.
+    /// and thrown.
     /// </summary>
     public async Task DeleteEmployeeGoalAsync(
 
@@ -1457,13 +1459,14 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting goal record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting goal record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
     /// <summary>
     /// Asks the server to delete one goal review. A 404 counts as done; other errors are logged and
-    /// not thrown.
+    /// thrown.
     /// </summary>
     public async Task DeleteEmployeeGoalReviewAsync(
 
@@ -1499,13 +1502,14 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting goal review record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting goal review record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
     /// <summary>
     /// Asks the server to delete one disciplinary record. A 404 counts as done; other errors are
-    /// logged and not thrown.
+    /// logged and thrown.
     /// </summary>
     public async Task DeleteDisciplinaryAsync(
 
@@ -1541,13 +1545,14 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting disciplinary record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting disciplinary record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
     /// <summary>
     /// Asks the server to delete one commendation. A 404 counts as done; other errors are logged
-    /// and not thrown.
+    /// and thrown.
     /// </summary>
     public async Task DeleteCommendationAsync(
 
@@ -1582,13 +1587,14 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting commendation record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting commendation record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
     /// <summary>
     /// Asks the server to delete one suggestion. A 404 counts as done; other errors are logged and
-    /// not thrown.
+    /// thrown.
     /// </summary>
     public async Task DeleteSuggestionAsync(
 
@@ -1623,13 +1629,14 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting suggestion record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting suggestion record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
     /// <summary>
     /// Asks the server to delete one training record. A 404 counts as done; other errors are logged
-    /// and not thrown.
+    /// and thrown.
     /// </summary>
     public async Task DeleteTrainingAsync(
 
@@ -1664,13 +1671,14 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting training record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting training record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
     /// <summary>
     /// Asks the server to delete one contract. A 404 counts as done; other errors are logged and
-    /// not thrown.
+    /// thrown.
     /// </summary>
     public async Task DeleteContractAsync(
 
@@ -1705,7 +1713,8 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting contract record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting contract record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
@@ -2021,7 +2030,8 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting notice record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting notice record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 
@@ -2063,7 +2073,8 @@ last_modified = p.last_modified   // matches DB, no transformation
         }
         catch (Exception ex)
         {
-            _logActivity($"Error deleting notice record ID {API_ID}: {ex.Message}");
+            LogActivity($"Error deleting notice record ID {API_ID}: {ex.Message}");
+            throw;
         }
     }
 

@@ -52,6 +52,9 @@ public class LeaveSyncTests(StandIns s)
         Assert.Equal(6, Assert.Single(await s.Desktop.GetLeaveRecordsAsync(c, d, "~")).Melreria_id);
         var online = Assert.Single(await s.Portal.GetUnsyncedLeaveRecordsAsync(c, d, "*"));
         Assert.Equal((k, 5, "ANNUAL", T1), (online.EmployeeKey, online.Melreria_ID, online.LeaveType, online.last_modified));
+
+        await s.Portal.AddLeaveRecordAsync(new LeaveRecord { EmployeeKey = k, LeaveType = "SICK", Melreria_id = 7, last_modified = T1 });
+        Assert.Equal(T1, (await s.Portal.GetUnsyncedLeaveRecordsAsync(c, d, "*")).Single(a => a.Melreria_ID == 7).last_modified);
     }
 
     [Fact]

@@ -45,8 +45,24 @@ public class PayrollClientFailureTests(StandIns s)
 
         await Assert.ThrowsAsync<HttpRequestException>(() => portal.ResetBenefitPostingsSyncAsync([new PostingSyncResetDto { CompanyKey = c, DivisionKey = D, CODE = 5 }]));
         await Assert.ThrowsAsync<HttpRequestException>(() => portal.UpdateCurrencyAsync([new CurrencyOnlineDto { CompanyKey = c, DivisionKey = D, code = 9 }]));
+        await Assert.ThrowsAsync<HttpRequestException>(() => portal.UpdateSuggestionsAsync([new Suggestion { Suggestions_ID = 4, EmployeeKey = "E1" }]));
         await Assert.ThrowsAsync<HttpRequestException>(() => desktop.UpdateTranPostingsBatchAsync([new TranPostings { CompanyKey = c, DivisionKey = D, CODE = 7 }], "db", "run"));
         Assert.Contains(errors, e => e.Contains("tran postings"));
+    }
+
+    [Fact]
+    public async Task DeletesThatFailThrow()
+    {
+        const string c = "C_DELFAIL";
+        await using var failing = new TinyServer(500);
+        var portal = new FastapiAppHelper(s.Http, failing.Url, _ => { });
+        Action<string> log = _ => { };
+        Action<string, string, string> file = (_, _, _) => { };
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => portal.DeleteEmployeeAsync("E1", "", c, "", log, file));
+        await Assert.ThrowsAsync<HttpRequestException>(() => portal.DeleteLeaveRecordAsync(c + "-L1", 1, "E1", "", c, "", log, file));
+        await Assert.ThrowsAsync<HttpRequestException>(() => portal.DeleteAdvanceRecordAsync("", c, D, "E1", 2, "", log, file));
+        await Assert.ThrowsAsync<HttpRequestException>(() => portal.DeleteContractAsync("", c, D, "E1", 3, "", log, file));
     }
 
     [Fact]
