@@ -1155,7 +1155,7 @@ public class MelreriaApiHelper
                 "HTTP error in GetSuggestionIdMapByApiIds: " + ex.Message);
             return new List<SuggestionIdResponse>();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logErrorToFile?.Invoke("SuggestionSync", DateTime.UtcNow.ToString("s"),
                 "Unexpected error in GetSuggestionIdMapByApiIds: " + ex.Message);

@@ -65,7 +65,7 @@ namespace NorreRio.Helpers
                     // The split is limited to two parts, so '=' inside the value survives, e.g.
                     // "Conn=a=b" gives "a=b".
                     var keyValue = line.Split(new[] { '=' }, 2);
-                    if (keyValue.Length == 2)
+                    if (keyValue.Length == 2 && keyValue[0].Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
                         return keyValue[1].Trim();
                 }
             }

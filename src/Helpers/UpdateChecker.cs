@@ -23,8 +23,8 @@ namespace NorreRio.Helpers
         }
 
         /// <summary>
-        /// Returns true only when the feed lists both a version and a url, and its version sorts
-        /// after CurrentVersion. Network or parse errors return false.
+        /// Returns true only when the feed lists both a version and a url, and its version is
+        /// higher than CurrentVersion. Network or parse errors return false.
         /// </summary>
         public async Task<bool> CheckForUpdatesAsync()
         {
@@ -43,9 +43,9 @@ namespace NorreRio.Helpers
                 }
 
                 _logActivity($"Current version: {CurrentVersion}, Online version: {updateInfo.version}");
-                // Ordinal string comparison, e.g. "3.2" against "3.1": '2' > '1', so an update is
-                // reported.
-                if (string.Compare(updateInfo.version, CurrentVersion, StringComparison.Ordinal) > 0)
+                // Compared as version numbers, so "10.0" is newer than "3.1". A version that does
+                // not parse throws and is handled as a failed check below.
+                if (Version.Parse(updateInfo.version) > Version.Parse(CurrentVersion))
                 {
                     _logActivity("Newer version detected!");
                     return true;

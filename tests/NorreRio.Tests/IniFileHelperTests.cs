@@ -13,7 +13,7 @@ public class IniFileHelperTests
         {
             File.WriteAllLines(path, new[]
             {
-                "[Beta]", "Path=C:\\b", "[Alpha]", "Path=C:\\a=1", "[Beta]",
+                "[Beta]", "Path=C:\\b", "[Alpha]", "PathOld=C:\\old", "Path=C:\\a=1", "[Beta]",
             });
             Assert.Equal(new[] { "Beta", "Alpha", "Beta" }, IniFileHelper.ReadIniFile(path, _ => { }));
             Assert.Equal("C:\\a=1", IniFileHelper.GetIniValue(path, "alpha", "Path"));
