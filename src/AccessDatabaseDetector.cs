@@ -46,14 +46,9 @@ public static class AccessDatabaseDetector
             return ctrKey.GetValue("Platform") as string ?? "Unknown";
         }
 
-        // Legacy Office (MSI-based)
-        using var legacyKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Office");
-        if (legacyKey != null)
-        {
-            return Environment.Is64BitOperatingSystem ? "32-bit" : "64-bit";
-        }
-
-        return "Unknown";
+        // Legacy Office (MSI-based): the caller found the version's InstallRoot key in this
+        // process's registry view, and Office registers it in the view of its own bitness.
+        return Environment.Is64BitProcess ? "64-bit" : "32-bit";
     }
 
     /// <summary>

@@ -32,7 +32,7 @@ namespace NorreRio.Helpers
                     OleDbCommand cmd = new OleDbCommand(
                         "SELECT * FROM Company_Files WHERE [CLOSED] = FALSE", conn);
                     OleDbDataReader reader = cmd.ExecuteReader();
-                    if (reader.Read())
+                    while (reader.Read())
                     {
                         // A NULL key column becomes an empty string, because DBNull.ToString()
                         // returns String.Empty.
@@ -66,7 +66,7 @@ namespace NorreRio.Helpers
                         };
                         company.Divisions.Add(division);
                     }
-                    else
+                    if (companies.Count == 0)
                     {
                         if (logActivity != null)
                             logActivity($"No valid company record found for {label}");

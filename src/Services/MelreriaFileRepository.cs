@@ -32,8 +32,8 @@ namespace NorreRio.Services
         }
 
         /// <summary>
-        /// One company per database listed in the payroll INI file, with its folder as the
-        /// Melreria file.
+        /// The companies of each database listed in the payroll INI file, with the database folder
+        /// as their Melreria file.
         /// </summary>
         public List<Company> DiscoverCompanies()
         {
