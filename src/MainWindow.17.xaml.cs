@@ -137,9 +137,8 @@ public partial class MainWindow : Window
             try
             {
                // The stored time is the current time truncated to seconds, not syncDateTime.
-               // syncDateTime only tags the error log. If the interval box does not parse as an
-               // int, the parse throws, and the failure is logged separately for each division.
-               await _melreriaApiHelper!.SaveApiPostingSyncTimeAsync(company.CompanyKey, division.DivisionKey, TruncateToSeconds(DateTime.Now), int.Parse(SyncIntervalTextBox.Text));
+               // syncDateTime only tags the error log.
+               await _melreriaApiHelper!.SaveApiPostingSyncTimeAsync(company.CompanyKey, division.DivisionKey, TruncateToSeconds(DateTime.Now), (int)_syncTimer.Interval.TotalMinutes);
             }
             catch (Exception ex)
             {

@@ -851,12 +851,6 @@ namespace NorreRio
 
             try
             {
-                // Cleanup
-                _syncTimer?.Stop();
-                _updateTimer?.Stop();
-                _httpClient?.Dispose();
-                MyNotifyIcon?.Dispose();
-
                 // Start the real apphost
                 var psi = new ProcessStartInfo
                 {
@@ -873,6 +867,13 @@ namespace NorreRio
                     LogActivity("Process.Start returned null (launch failed).");
                     return;
                 }
+
+                // Cleanup, only once the new copy is running, so a failed launch leaves this one
+                // working
+                _syncTimer?.Stop();
+                _updateTimer?.Stop();
+                _httpClient?.Dispose();
+                MyNotifyIcon?.Dispose();
 
                 LogActivity("New PID=" + _restartProcess.Id);
                 _restartProcess.EnableRaisingEvents = true;

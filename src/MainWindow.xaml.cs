@@ -168,7 +168,7 @@ namespace NorreRio
         {
             _syncTimer = new DispatcherTimer();
             // The interval in minutes is read once, here at startup. Editing the text box later
-            // does not change the timer, although the next-sync label uses the edited value.
+            // does not change the timer, nor the next-sync time shown and saved.
             _syncTimer.Interval = TimeSpan.FromMinutes(intervalMinutes);
             _syncTimer.Tick += SyncTimer_Tick;
             _syncTimer.Start();
@@ -218,12 +218,13 @@ namespace NorreRio
         }
 
         /// <summary>
-        /// Async void, so callers never see when a run ends or whether it failed. The disabled
-        /// buttons are the only guard against a second run starting while one is in progress, and
-        /// nothing here stops a timer tick from starting one.
+        /// Async void, so callers never see when a run ends or whether it failed. The buttons stay
+        /// disabled while a run is in progress, and a call made meanwhile (a timer tick, the tray
+        /// menu) starts no second run.
         /// </summary>
         private async void PerformSync(string syncDateTime, bool isManualSync)
         {
+            if (!ResyncButton.IsEnabled) return;
             try
             {
                 ResyncButton.IsEnabled = false;
@@ -252,9 +253,7 @@ namespace NorreRio
                     UpdateProgress(0);
                     _lastSyncTime = DateTime.Now;
                     LastSyncLabel.Content = $"Last Sync at:  {_lastSyncTime}";
-                    // int.Parse throws if the interval box holds text that is not a number. In
-                    // that case the outer catch logs an error in place of the abort message.
-                    DateTime nextSyncTimeNoCompanies = _lastSyncTime.AddMinutes(int.Parse(SyncIntervalTextBox.Text));
+                    DateTime nextSyncTimeNoCompanies = _lastSyncTime.Add(_syncTimer.Interval);
                     NextSyncCountdownLabel.Content = $"Next Sync at:  {nextSyncTimeNoCompanies}";
 
                     LogActivity(isManualSync
@@ -277,7 +276,7 @@ namespace NorreRio
                     UpdateProgress(0);
                     _lastSyncTime = DateTime.Now;
                     LastSyncLabel.Content = $"Last Sync at:  {_lastSyncTime}";
-                    DateTime nextSyncTimeNoCompanies = _lastSyncTime.AddMinutes(int.Parse(SyncIntervalTextBox.Text));
+                    DateTime nextSyncTimeNoCompanies = _lastSyncTime.Add(_syncTimer.Interval);
                     NextSyncCountdownLabel.Content = $"Next Sync at:  {nextSyncTimeNoCompanies}";
 
                     LogActivity(isManualSync
@@ -412,7 +411,7 @@ namespace NorreRio
                 UpdateProgress(100);
                 _lastSyncTime = DateTime.Now;
                 LastSyncLabel.Content = $"Last Sync at:  {_lastSyncTime}";
-                DateTime nextSyncTime = _lastSyncTime.AddMinutes(int.Parse(SyncIntervalTextBox.Text));
+                DateTime nextSyncTime = _lastSyncTime.Add(_syncTimer.Interval);
                 NextSyncCountdownLabel.Content = $"Next Sync at:  {nextSyncTime}";
 
                 LogActivity(isManualSync
