@@ -19,7 +19,7 @@ namespace NorreRio.Helpers
         /// </summary>
         public static List<string> ReadIniFile(string iniFilePath, Action<string> logActivity)
         {
-            var tempSection = new List<string>();
+            var sections = new List<string>();
             try
             {
                 if (logActivity != null)
@@ -31,7 +31,7 @@ namespace NorreRio.Helpers
                     if (line.StartsWith("[") && line.EndsWith("]"))
                     {
                         string section = line.Trim('[', ']');
-                        tempSection.Add(section);
+                        sections.Add(section);
                     }
                 }
             }
@@ -40,7 +40,7 @@ namespace NorreRio.Helpers
                 if (logActivity != null)
                     logActivity($"Error reading INI file: {ex.Message}");
             }
-            return tempSection;
+            return sections;
         }
 
         /// <summary>
