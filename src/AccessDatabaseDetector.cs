@@ -18,15 +18,12 @@ public static class AccessDatabaseDetector
             using var key = Registry.LocalMachine.OpenSubKey(regKey);
             if (key != null)
             {
-                // Splitting on backslashes puts the version at index 3, e.g.
-                // "SOFTWARE\Microsoft\Office\16.0\Common\InstallRoot" gives "16.0".
-                string officeVersion = regKey.Split('\\')[3];
-                string bitness = GetOfficeBitness($@"SOFTWARE\Microsoft\Office\ClickToRun\Configuration");
+                string bitness = GetOfficeBitness(@"SOFTWARE\Microsoft\Office\ClickToRun\Configuration");
                 // A version is reported only when bitness is known; otherwise the loop moves on to
                 // the next older version.
                 if (bitness != "Unknown")
                 {
-                    return $"Microsoft Office {GetOfficeFriendlyName(officeVersion)} ({bitness})";
+                    return $"Microsoft Office {GetOfficeFriendlyName(version)} ({bitness})";
                 }
             }
         }
