@@ -620,7 +620,7 @@ namespace NorreRio
                                     // deletion entry is kept and retried on a later run. If the
                                     // local delete succeeds but clearing the entry fails, the
                                     // local delete is requested again next time.
-                                    await _melreriaApiHelper.DeleteRecordAsync(company.CompanyKey, division.DivisionKey, leaveRecord.id);
+                                    await _melreriaApiHelper.DeleteLeaveRecordAsync(company.CompanyKey, division.DivisionKey, leaveRecord.id);
                                     await _fastapiAppHelper.DeleteDeletedLeaveRecordAsync(leaveRecord.id);
                                 }
                                 catch (HttpRequestException e)

@@ -271,7 +271,7 @@ public class MelreriaApiHelper
         resp.EnsureSuccessStatusCode();
     }
 
-    public async Task DeleteRecordAsync(string companyKey, string divisionKey, string id)
+    public async Task DeleteLeaveRecordAsync(string companyKey, string divisionKey, string id)
     {
         var req = new
         {

@@ -47,7 +47,7 @@ public class DeletionSyncTests(StandIns s)
 
         foreach (var marker in await s.Portal.GetDeletedLeaveRecordsAsync(c, d, "*"))
         {
-            await s.Desktop.DeleteRecordAsync(c, d, marker.id!);
+            await s.Desktop.DeleteLeaveRecordAsync(c, d, marker.id!);
             await s.Portal.DeleteDeletedLeaveRecordAsync(marker.id!);
         }
         foreach (var marker in await s.Portal.GetDeletedAdvanceRecordsAsync(c, d, "*"))

@@ -74,7 +74,7 @@ public class PayrollClientFailureTests(StandIns s)
 
         Assert.True(await s.Desktop.DeleteAssignmentClientAsync(c, D, 7));
         Assert.False(await s.Desktop.DeleteAssignmentClientAsync(c, D, 7));
-        await s.Desktop.DeleteRecordAsync(c, D, "404");
+        await s.Desktop.DeleteLeaveRecordAsync(c, D, "404");
         await s.Portal.DeleteAssignmentStatusAsync(c, D, 3);
         await s.Portal.DeleteAssignmentStatusAsync(c, D, 3);
         await s.Portal.DeleteGoalTypeAsync(c, D, 12);
