@@ -218,7 +218,7 @@ public class MelreriaApiHelper
     /// Null properties are dropped from the JSON. Failures are logged and then re-thrown, so the
     /// caller still sees them.
     /// </summary>
-    public async Task AddLeaveApplicationAsync(LeaveApplication leaveApplication, string databasepath, string syncDateTime)
+    public async Task AddLeaveApplicationAsync(LeaveApplication leaveApplication, string databasePath, string syncDateTime)
     {
         var jsonSettings = new JsonSerializerSettings
         {
@@ -236,18 +236,18 @@ public class MelreriaApiHelper
             // HttpRequestException catch below, so one failure produces two log lines.
             if (!response.IsSuccessStatusCode)
             {
-                _logErrorToFile?.Invoke(databasepath, syncDateTime, $"Error adding leave application: {response.StatusCode} - {responseContent}");
+                _logErrorToFile?.Invoke(databasePath, syncDateTime, $"Error adding leave application: {response.StatusCode} - {responseContent}");
                 throw new HttpRequestException($"API Error: {response.StatusCode} - {responseContent}");
             }
         }
         catch (HttpRequestException ex)
         {
-            _logErrorToFile?.Invoke(databasepath, syncDateTime, "HTTP Request Exception: " + ex.Message);
+            _logErrorToFile?.Invoke(databasePath, syncDateTime, "HTTP Request Exception: " + ex.Message);
             throw;
         }
         catch (Exception ex)
         {
-            _logErrorToFile?.Invoke(databasepath, syncDateTime, "Unexpected Error: " + ex.Message);
+            _logErrorToFile?.Invoke(databasePath, syncDateTime, "Unexpected Error: " + ex.Message);
             throw;
         }
     }
@@ -288,10 +288,10 @@ public class MelreriaApiHelper
         resp.EnsureSuccessStatusCode();
     }
 
-    public async Task DeleteAdvanceRecordAsync(string companyKey, string divisionKey, int melreria_id, int api_id)
+    public async Task DeleteAdvanceRecordAsync(string companyKey, string divisionKey, int melreriaId, int apiId)
     {
         // melreria_id and api_id are both sent; the server decides which one identifies the row.
-        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreria_id, api_id = api_id };
+        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreriaId, api_id = apiId };
         var content = new StringContent(JsonConvert.SerializeObject(req), Encoding.UTF8, "application/json");
         var resp = await _httpClient.PostAsync(_baseApiUrl.TrimEnd('/') + "/delete_advance_record", content);
         await resp.Content.ReadAsStringAsync();
@@ -975,7 +975,7 @@ public class MelreriaApiHelper
     }
 
     public async Task UpdateEmployeeGoalsReviewsBatchAsync(
-    List<EmployeeGoalReview> goals,
+    List<EmployeeGoalReview> reviews,
     string databasePath,
     string syncDateTime)
     {
@@ -984,7 +984,7 @@ public class MelreriaApiHelper
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var request = new StringContent(JsonConvert.SerializeObject(goals, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
+        var request = new StringContent(JsonConvert.SerializeObject(reviews, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
 
         try
         {
@@ -1010,7 +1010,7 @@ public class MelreriaApiHelper
     }
 
     public async Task UpdateSuggestionsBatchAsync(
-    List<Suggestion> suggestion,
+    List<Suggestion> suggestions,
     string databasePath,
     string syncDateTime)
     {
@@ -1019,7 +1019,7 @@ public class MelreriaApiHelper
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var request = new StringContent(JsonConvert.SerializeObject(suggestion, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
+        var request = new StringContent(JsonConvert.SerializeObject(suggestions, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
 
         try
         {
@@ -1059,9 +1059,9 @@ public class MelreriaApiHelper
     /// <summary>
     /// Both api_id and id are sent, and either may be null.
     /// </summary>
-    public async Task DeleteSuggestionAsync(string companyKey, string divisionKey, int? api_id, int? id)
+    public async Task DeleteSuggestionAsync(string companyKey, string divisionKey, int? apiId, int? id)
     {
-        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, api_id = api_id, id = id, };
+        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, api_id = apiId, id = id, };
         var content = new StringContent(JsonConvert.SerializeObject(req), Encoding.UTF8, "application/json");
         var resp = await _httpClient.PostAsync(_baseApiUrl.TrimEnd('/') + "/delete_suggestion", content);
         await resp.Content.ReadAsStringAsync();
@@ -1188,7 +1188,7 @@ public class MelreriaApiHelper
     }
 
     public async Task AddNoticesBatchAsync(
-    List<Notices> notice,
+    List<Notices> notices,
     string databasePath,
     string syncDateTime)
     {
@@ -1197,7 +1197,7 @@ public class MelreriaApiHelper
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var request = new StringContent(JsonConvert.SerializeObject(notice, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
+        var request = new StringContent(JsonConvert.SerializeObject(notices, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
 
         try
         {
@@ -1233,9 +1233,9 @@ public class MelreriaApiHelper
     /// <summary>
     /// A 404 means the notice is already absent and is not an error.
     /// </summary>
-    public async Task DeleteNoticeRecordAsync(string companyKey, string divisionKey, int? melreria_id, int? api_id)
+    public async Task DeleteNoticeRecordAsync(string companyKey, string divisionKey, int? melreriaId, int? apiId)
     {
-        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreria_id, api_id = api_id };
+        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreriaId, api_id = apiId };
         var content = new StringContent(JsonConvert.SerializeObject(req), Encoding.UTF8, "application/json");
         var resp = await _httpClient.PostAsync(_baseApiUrl.TrimEnd('/') + "/delete_notice", content);
         await resp.Content.ReadAsStringAsync();
@@ -1243,9 +1243,9 @@ public class MelreriaApiHelper
         resp.EnsureSuccessStatusCode();
     }
 
-    public async Task DeleteNoticeEmployeesRecordAsync(string companyKey, string divisionKey, int? melreria_id, int? api_id)
+    public async Task DeleteNoticeEmployeesRecordAsync(string companyKey, string divisionKey, int? melreriaId, int? apiId)
     {
-        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreria_id, api_id = api_id };
+        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreriaId, api_id = apiId };
         var content = new StringContent(JsonConvert.SerializeObject(req), Encoding.UTF8, "application/json");
         var resp = await _httpClient.PostAsync(_baseApiUrl.TrimEnd('/') + "/delete_notice_employee", content);
         await resp.Content.ReadAsStringAsync();
@@ -1277,7 +1277,7 @@ public class MelreriaApiHelper
     }
 
     public async Task AddNoticeEmployeesBatchAsync(
-    List<Notice_Employees> notice,
+    List<Notice_Employees> noticeEmployees,
     string databasePath,
     string syncDateTime)
     {
@@ -1286,7 +1286,7 @@ public class MelreriaApiHelper
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var request = new StringContent(JsonConvert.SerializeObject(notice, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
+        var request = new StringContent(JsonConvert.SerializeObject(noticeEmployees, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
 
         try
         {
