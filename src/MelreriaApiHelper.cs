@@ -100,12 +100,8 @@ public class MelreriaApiHelper
 
             var respString = await resp.Content.ReadAsStringAsync();
 
-            // Debugging Print
-            var formatted = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(respString), Formatting.Indented);
-
             // A JSON null body deserializes to null and is returned as is.
-            var data = JsonConvert.DeserializeObject<List<LeaveBalance>>(respString);
-            return data;
+            return JsonConvert.DeserializeObject<List<LeaveBalance>>(respString);
         }
         catch (HttpRequestException)
         {
@@ -848,11 +844,7 @@ public class MelreriaApiHelper
 
             var respString = await resp.Content.ReadAsStringAsync();
 
-            // Debugging Print
-            var formatted = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(respString), Formatting.Indented);
-
-            var data = JsonConvert.DeserializeObject<List<Suggestion>>(respString);
-            return data;
+            return JsonConvert.DeserializeObject<List<Suggestion>>(respString);
         }
         catch (HttpRequestException)
         {
