@@ -383,7 +383,7 @@ public class MelreriaApiHelper
 
             response.EnsureSuccessStatusCode();
             // A null JSON body is replaced with an empty list, so this method never returns null.
-            return JsonConvert.DeserializeObject<List<AdvancesData>>(await response.Content.ReadAsStringAsync())
+            return JsonConvert.DeserializeObject<List<AdvancesData>>(body)
                    ?? new List<AdvancesData>();
         }
         catch (HttpRequestException) { return new List<AdvancesData>(); }
@@ -1171,7 +1171,7 @@ public class MelreriaApiHelper
                 return new List<Notices>();
 
             response.EnsureSuccessStatusCode();
-            return JsonConvert.DeserializeObject<List<Notices>>(await response.Content.ReadAsStringAsync())
+            return JsonConvert.DeserializeObject<List<Notices>>(body)
                    ?? new List<Notices>();
         }
         catch (HttpRequestException) { return new List<Notices>(); }
@@ -1261,7 +1261,7 @@ public class MelreriaApiHelper
                 return new List<Notice_Employees>();
 
             response.EnsureSuccessStatusCode();
-            return JsonConvert.DeserializeObject<List<Notice_Employees>>(await response.Content.ReadAsStringAsync())
+            return JsonConvert.DeserializeObject<List<Notice_Employees>>(body)
                    ?? new List<Notice_Employees>();
         }
         catch (HttpRequestException) { return new List<Notice_Employees>(); }
