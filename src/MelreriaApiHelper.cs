@@ -193,8 +193,8 @@ public class MelreriaApiHelper
         var json = JsonConvert.SerializeObject(req, serializerSettings);
         using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-        var endpoint = _baseApiUrl.TrimEnd('/') + "/reset_leave_days";
-        using var resp = await _httpClient.PostAsync(endpoint, content);
+        var url = _baseApiUrl.TrimEnd('/') + "/reset_leave_days";
+        using var resp = await _httpClient.PostAsync(url, content);
         // The body is read before the status check so that a failure can carry the server's
         // explanation in the exception message.
         var body = await resp.Content.ReadAsStringAsync();
@@ -1675,12 +1675,12 @@ public class MelreriaApiHelper
             Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync(
             _baseApiUrl.TrimEnd('/') + "/assignmentclientsupdate", request);
-        var content = await response.Content.ReadAsStringAsync();
+        var responseContent = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
             _logErrorToFile?.Invoke(databasePath, syncDateTime,
-                $"Error updating ASSIGNMENT_CLIENTS: {response.StatusCode} - {content}");
-            throw new HttpRequestException($"API Error: {response.StatusCode} - {content}");
+                $"Error updating ASSIGNMENT_CLIENTS: {response.StatusCode} - {responseContent}");
+            throw new HttpRequestException($"API Error: {response.StatusCode} - {responseContent}");
         }
     }
 
@@ -1704,24 +1704,24 @@ public class MelreriaApiHelper
             Encoding.UTF8, "application/json");
 
         var response = await _httpClient.PostAsync(url, request);
-        var content = await response.Content.ReadAsStringAsync();
+        var responseContent = await response.Content.ReadAsStringAsync();
 
         // Fail on 207, non-2xx or explicit errors in body
         var isMultiStatus = response.StatusCode == System.Net.HttpStatusCode.MultiStatus; // 207
         // A 2xx reply can still report row-level problems. Any occurrence of the text "errors"
         // (quotes included, any case) anywhere in the body counts as a failure, even if the array
         // is empty.
-        var hasErrorJson = !string.IsNullOrWhiteSpace(content) &&
-                           content.Contains("\"errors\"", StringComparison.OrdinalIgnoreCase);
+        var hasErrorJson = !string.IsNullOrWhiteSpace(responseContent) &&
+                           responseContent.Contains("\"errors\"", StringComparison.OrdinalIgnoreCase);
 
         // A 207 is itself a success code, so it has to be tested separately or IsSuccessStatusCode
         // would let a partial update pass.
         if (isMultiStatus || !response.IsSuccessStatusCode || hasErrorJson)
         {
             _logErrorToFile?.Invoke(databasePath, syncDateTime,
-                $"Error updating WORK_ASSIGNMENTS: {response.StatusCode} - {content}");
+                $"Error updating WORK_ASSIGNMENTS: {response.StatusCode} - {responseContent}");
             throw new HttpRequestException(
-                $"WORK_ASSIGNMENTS update failed: {(int)response.StatusCode} {response.StatusCode} - {content}");
+                $"WORK_ASSIGNMENTS update failed: {(int)response.StatusCode} {response.StatusCode} - {responseContent}");
         }
     }
 
@@ -1953,11 +1953,11 @@ public class MelreriaApiHelper
             Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync(
             _baseApiUrl.TrimEnd('/') + "/goalcategoriesupdate", request);
-        var content = await response.Content.ReadAsStringAsync();
+        var responseContent = await response.Content.ReadAsStringAsync();
         // A failure throws without writing to the error log. databasePath and syncDateTime are not
         // used in this method.
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"Goal categories API Error: {response.StatusCode} - {content}");
+            throw new HttpRequestException($"Goal categories API Error: {response.StatusCode} - {responseContent}");
     }
 
     public async Task ResetGoalCategoriesAsync(string companyKey, string divisionKey)
@@ -1995,10 +1995,10 @@ public class MelreriaApiHelper
             Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync(
             _baseApiUrl.TrimEnd('/') + "/goaltypesupdate", request);
-        var content = await response.Content.ReadAsStringAsync();
+        var responseContent = await response.Content.ReadAsStringAsync();
         // Throws without logging; the path and sync-time arguments are not used.
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"Goal types API Error: {response.StatusCode} - {content}");
+            throw new HttpRequestException($"Goal types API Error: {response.StatusCode} - {responseContent}");
     }
 
     public async Task ResetGoalTypesAsync(string companyKey, string divisionKey)
