@@ -100,12 +100,8 @@ public class MelreriaApiHelper
 
             var respString = await resp.Content.ReadAsStringAsync();
 
-            // Debugging Print
-            var formatted = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(respString), Formatting.Indented);
-
             // A JSON null body deserializes to null and is returned as is.
-            var data = JsonConvert.DeserializeObject<List<LeaveBalance>>(respString);
-            return data;
+            return JsonConvert.DeserializeObject<List<LeaveBalance>>(respString);
         }
         catch (HttpRequestException)
         {
@@ -197,8 +193,8 @@ public class MelreriaApiHelper
         var json = JsonConvert.SerializeObject(req, serializerSettings);
         using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-        var endpoint = _baseApiUrl.TrimEnd('/') + "/reset_leave_days";
-        using var resp = await _httpClient.PostAsync(endpoint, content);
+        var url = _baseApiUrl.TrimEnd('/') + "/reset_leave_days";
+        using var resp = await _httpClient.PostAsync(url, content);
         // The body is read before the status check so that a failure can carry the server's
         // explanation in the exception message.
         var body = await resp.Content.ReadAsStringAsync();
@@ -218,7 +214,7 @@ public class MelreriaApiHelper
     /// Null properties are dropped from the JSON. Failures are logged and then re-thrown, so the
     /// caller still sees them.
     /// </summary>
-    public async Task AddLeaveApplicationAsync(LeaveApplication leaveApplication, string databasepath, string syncDateTime)
+    public async Task AddLeaveApplicationAsync(LeaveApplication leaveApplication, string databasePath, string syncDateTime)
     {
         var jsonSettings = new JsonSerializerSettings
         {
@@ -236,18 +232,18 @@ public class MelreriaApiHelper
             // HttpRequestException catch below, so one failure produces two log lines.
             if (!response.IsSuccessStatusCode)
             {
-                _logErrorToFile?.Invoke(databasepath, syncDateTime, $"Error adding leave application: {response.StatusCode} - {responseContent}");
+                _logErrorToFile?.Invoke(databasePath, syncDateTime, $"Error adding leave application: {response.StatusCode} - {responseContent}");
                 throw new HttpRequestException($"API Error: {response.StatusCode} - {responseContent}");
             }
         }
         catch (HttpRequestException ex)
         {
-            _logErrorToFile?.Invoke(databasepath, syncDateTime, "HTTP Request Exception: " + ex.Message);
+            _logErrorToFile?.Invoke(databasePath, syncDateTime, "HTTP Request Exception: " + ex.Message);
             throw;
         }
         catch (Exception ex)
         {
-            _logErrorToFile?.Invoke(databasepath, syncDateTime, "Unexpected Error: " + ex.Message);
+            _logErrorToFile?.Invoke(databasePath, syncDateTime, "Unexpected Error: " + ex.Message);
             throw;
         }
     }
@@ -271,7 +267,7 @@ public class MelreriaApiHelper
         resp.EnsureSuccessStatusCode();
     }
 
-    public async Task DeleteRecordAsync(string companyKey, string divisionKey, string id)
+    public async Task DeleteLeaveRecordAsync(string companyKey, string divisionKey, string id)
     {
         var req = new
         {
@@ -288,10 +284,10 @@ public class MelreriaApiHelper
         resp.EnsureSuccessStatusCode();
     }
 
-    public async Task DeleteAdvanceRecordAsync(string companyKey, string divisionKey, int melreria_id, int api_id)
+    public async Task DeleteAdvanceRecordAsync(string companyKey, string divisionKey, int melreriaId, int apiId)
     {
         // melreria_id and api_id are both sent; the server decides which one identifies the row.
-        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreria_id, api_id = api_id };
+        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreriaId, api_id = apiId };
         var content = new StringContent(JsonConvert.SerializeObject(req), Encoding.UTF8, "application/json");
         var resp = await _httpClient.PostAsync(_baseApiUrl.TrimEnd('/') + "/delete_advance_record", content);
         await resp.Content.ReadAsStringAsync();
@@ -387,7 +383,7 @@ public class MelreriaApiHelper
 
             response.EnsureSuccessStatusCode();
             // A null JSON body is replaced with an empty list, so this method never returns null.
-            return JsonConvert.DeserializeObject<List<AdvancesData>>(await response.Content.ReadAsStringAsync())
+            return JsonConvert.DeserializeObject<List<AdvancesData>>(body)
                    ?? new List<AdvancesData>();
         }
         catch (HttpRequestException) { return new List<AdvancesData>(); }
@@ -848,11 +844,7 @@ public class MelreriaApiHelper
 
             var respString = await resp.Content.ReadAsStringAsync();
 
-            // Debugging Print
-            var formatted = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(respString), Formatting.Indented);
-
-            var data = JsonConvert.DeserializeObject<List<Suggestion>>(respString);
-            return data;
+            return JsonConvert.DeserializeObject<List<Suggestion>>(respString);
         }
         catch (HttpRequestException)
         {
@@ -975,7 +967,7 @@ public class MelreriaApiHelper
     }
 
     public async Task UpdateEmployeeGoalsReviewsBatchAsync(
-    List<EmployeeGoalReview> goals,
+    List<EmployeeGoalReview> reviews,
     string databasePath,
     string syncDateTime)
     {
@@ -984,7 +976,7 @@ public class MelreriaApiHelper
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var request = new StringContent(JsonConvert.SerializeObject(goals, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
+        var request = new StringContent(JsonConvert.SerializeObject(reviews, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
 
         try
         {
@@ -1010,7 +1002,7 @@ public class MelreriaApiHelper
     }
 
     public async Task UpdateSuggestionsBatchAsync(
-    List<Suggestion> suggestion,
+    List<Suggestion> suggestions,
     string databasePath,
     string syncDateTime)
     {
@@ -1019,7 +1011,7 @@ public class MelreriaApiHelper
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var request = new StringContent(JsonConvert.SerializeObject(suggestion, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
+        var request = new StringContent(JsonConvert.SerializeObject(suggestions, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
 
         try
         {
@@ -1059,9 +1051,9 @@ public class MelreriaApiHelper
     /// <summary>
     /// Both api_id and id are sent, and either may be null.
     /// </summary>
-    public async Task DeleteSuggestionAsync(string companyKey, string divisionKey, int? api_id, int? id)
+    public async Task DeleteSuggestionAsync(string companyKey, string divisionKey, int? apiId, int? id)
     {
-        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, api_id = api_id, id = id, };
+        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, api_id = apiId, id = id, };
         var content = new StringContent(JsonConvert.SerializeObject(req), Encoding.UTF8, "application/json");
         var resp = await _httpClient.PostAsync(_baseApiUrl.TrimEnd('/') + "/delete_suggestion", content);
         await resp.Content.ReadAsStringAsync();
@@ -1179,7 +1171,7 @@ public class MelreriaApiHelper
                 return new List<Notices>();
 
             response.EnsureSuccessStatusCode();
-            return JsonConvert.DeserializeObject<List<Notices>>(await response.Content.ReadAsStringAsync())
+            return JsonConvert.DeserializeObject<List<Notices>>(body)
                    ?? new List<Notices>();
         }
         catch (HttpRequestException) { return new List<Notices>(); }
@@ -1188,7 +1180,7 @@ public class MelreriaApiHelper
     }
 
     public async Task AddNoticesBatchAsync(
-    List<Notices> notice,
+    List<Notices> notices,
     string databasePath,
     string syncDateTime)
     {
@@ -1197,7 +1189,7 @@ public class MelreriaApiHelper
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var request = new StringContent(JsonConvert.SerializeObject(notice, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
+        var request = new StringContent(JsonConvert.SerializeObject(notices, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
 
         try
         {
@@ -1233,9 +1225,9 @@ public class MelreriaApiHelper
     /// <summary>
     /// A 404 means the notice is already absent and is not an error.
     /// </summary>
-    public async Task DeleteNoticeRecordAsync(string companyKey, string divisionKey, int? melreria_id, int? api_id)
+    public async Task DeleteNoticeRecordAsync(string companyKey, string divisionKey, int? melreriaId, int? apiId)
     {
-        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreria_id, api_id = api_id };
+        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreriaId, api_id = apiId };
         var content = new StringContent(JsonConvert.SerializeObject(req), Encoding.UTF8, "application/json");
         var resp = await _httpClient.PostAsync(_baseApiUrl.TrimEnd('/') + "/delete_notice", content);
         await resp.Content.ReadAsStringAsync();
@@ -1243,9 +1235,9 @@ public class MelreriaApiHelper
         resp.EnsureSuccessStatusCode();
     }
 
-    public async Task DeleteNoticeEmployeesRecordAsync(string companyKey, string divisionKey, int? melreria_id, int? api_id)
+    public async Task DeleteNoticeEmployeesRecordAsync(string companyKey, string divisionKey, int? melreriaId, int? apiId)
     {
-        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreria_id, api_id = api_id };
+        var req = new { CompanyKey = companyKey, DivisionKey = divisionKey, melreria_id = melreriaId, api_id = apiId };
         var content = new StringContent(JsonConvert.SerializeObject(req), Encoding.UTF8, "application/json");
         var resp = await _httpClient.PostAsync(_baseApiUrl.TrimEnd('/') + "/delete_notice_employee", content);
         await resp.Content.ReadAsStringAsync();
@@ -1269,7 +1261,7 @@ public class MelreriaApiHelper
                 return new List<Notice_Employees>();
 
             response.EnsureSuccessStatusCode();
-            return JsonConvert.DeserializeObject<List<Notice_Employees>>(await response.Content.ReadAsStringAsync())
+            return JsonConvert.DeserializeObject<List<Notice_Employees>>(body)
                    ?? new List<Notice_Employees>();
         }
         catch (HttpRequestException) { return new List<Notice_Employees>(); }
@@ -1277,7 +1269,7 @@ public class MelreriaApiHelper
     }
 
     public async Task AddNoticeEmployeesBatchAsync(
-    List<Notice_Employees> notice,
+    List<Notice_Employees> noticeEmployees,
     string databasePath,
     string syncDateTime)
     {
@@ -1286,7 +1278,7 @@ public class MelreriaApiHelper
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var request = new StringContent(JsonConvert.SerializeObject(notice, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
+        var request = new StringContent(JsonConvert.SerializeObject(noticeEmployees, Formatting.Indented, jsonSettings), Encoding.UTF8, "application/json");
 
         try
         {
@@ -1683,12 +1675,12 @@ public class MelreriaApiHelper
             Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync(
             _baseApiUrl.TrimEnd('/') + "/assignmentclientsupdate", request);
-        var content = await response.Content.ReadAsStringAsync();
+        var responseContent = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
             _logErrorToFile?.Invoke(databasePath, syncDateTime,
-                $"Error updating ASSIGNMENT_CLIENTS: {response.StatusCode} - {content}");
-            throw new HttpRequestException($"API Error: {response.StatusCode} - {content}");
+                $"Error updating ASSIGNMENT_CLIENTS: {response.StatusCode} - {responseContent}");
+            throw new HttpRequestException($"API Error: {response.StatusCode} - {responseContent}");
         }
     }
 
@@ -1712,24 +1704,24 @@ public class MelreriaApiHelper
             Encoding.UTF8, "application/json");
 
         var response = await _httpClient.PostAsync(url, request);
-        var content = await response.Content.ReadAsStringAsync();
+        var responseContent = await response.Content.ReadAsStringAsync();
 
         // Fail on 207, non-2xx or explicit errors in body
         var isMultiStatus = response.StatusCode == System.Net.HttpStatusCode.MultiStatus; // 207
         // A 2xx reply can still report row-level problems. Any occurrence of the text "errors"
         // (quotes included, any case) anywhere in the body counts as a failure, even if the array
         // is empty.
-        var hasErrorJson = !string.IsNullOrWhiteSpace(content) &&
-                           content.Contains("\"errors\"", StringComparison.OrdinalIgnoreCase);
+        var hasErrorJson = !string.IsNullOrWhiteSpace(responseContent) &&
+                           responseContent.Contains("\"errors\"", StringComparison.OrdinalIgnoreCase);
 
         // A 207 is itself a success code, so it has to be tested separately or IsSuccessStatusCode
         // would let a partial update pass.
         if (isMultiStatus || !response.IsSuccessStatusCode || hasErrorJson)
         {
             _logErrorToFile?.Invoke(databasePath, syncDateTime,
-                $"Error updating WORK_ASSIGNMENTS: {response.StatusCode} - {content}");
+                $"Error updating WORK_ASSIGNMENTS: {response.StatusCode} - {responseContent}");
             throw new HttpRequestException(
-                $"WORK_ASSIGNMENTS update failed: {(int)response.StatusCode} {response.StatusCode} - {content}");
+                $"WORK_ASSIGNMENTS update failed: {(int)response.StatusCode} {response.StatusCode} - {responseContent}");
         }
     }
 
@@ -1961,11 +1953,11 @@ public class MelreriaApiHelper
             Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync(
             _baseApiUrl.TrimEnd('/') + "/goalcategoriesupdate", request);
-        var content = await response.Content.ReadAsStringAsync();
+        var responseContent = await response.Content.ReadAsStringAsync();
         // A failure throws without writing to the error log. databasePath and syncDateTime are not
         // used in this method.
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"Goal categories API Error: {response.StatusCode} - {content}");
+            throw new HttpRequestException($"Goal categories API Error: {response.StatusCode} - {responseContent}");
     }
 
     public async Task ResetGoalCategoriesAsync(string companyKey, string divisionKey)
@@ -2003,10 +1995,10 @@ public class MelreriaApiHelper
             Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync(
             _baseApiUrl.TrimEnd('/') + "/goaltypesupdate", request);
-        var content = await response.Content.ReadAsStringAsync();
+        var responseContent = await response.Content.ReadAsStringAsync();
         // Throws without logging; the path and sync-time arguments are not used.
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"Goal types API Error: {response.StatusCode} - {content}");
+            throw new HttpRequestException($"Goal types API Error: {response.StatusCode} - {responseContent}");
     }
 
     public async Task ResetGoalTypesAsync(string companyKey, string divisionKey)
