@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
