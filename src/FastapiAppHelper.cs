@@ -13,7 +13,7 @@ using NorreRio.Models;
 
 public class FastapiAppHelper
 {
-    private readonly System.Net.Http.HttpClient _httpClient;
+    private readonly HttpClient _httpClient;
     private readonly string _baseApiUrl;
     private readonly Action<string> _logActivity;
     public class RecordsResponse<T>
@@ -2389,7 +2389,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/posting-group/get/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<PostingGroups>();
 
         if (!response.IsSuccessStatusCode)
@@ -2417,7 +2417,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/edcode/get/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<EDCodes>();
 
         if (!response.IsSuccessStatusCode)
@@ -2445,7 +2445,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/benefitcode/get/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<BenefitCodes>();
 
         if (!response.IsSuccessStatusCode)
@@ -2474,7 +2474,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/masterdata/get/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<MasterData>();
 
         if (!response.IsSuccessStatusCode)
@@ -2501,7 +2501,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/benefit-postings/get-unsynced/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<BenefitPostings>();
 
         if (!response.IsSuccessStatusCode)
@@ -2528,7 +2528,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/tran/get-unsynced/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<TranPostings>();
 
         if (!response.IsSuccessStatusCode)
@@ -2916,7 +2916,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/department/get/", content);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<DepartmentReadDto>();
 
         string responseContent = await response.Content.ReadAsStringAsync();
@@ -2966,7 +2966,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/pay-point/get/", content);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<PayPointReadDto>();
 
         string responseContent = await response.Content.ReadAsStringAsync();
@@ -3070,7 +3070,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/pension-provider/get/", content);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<PensionProvidersReadDto>();
 
         string responseContent = await response.Content.ReadAsStringAsync();
@@ -3131,7 +3131,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/currency/get/", content);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<CurrencyOnlineDto>();
 
         string responseContent = await response.Content.ReadAsStringAsync();
@@ -3950,7 +3950,7 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
 
         response.EnsureSuccessStatusCode();
 
-        var parsed = JsonConvert.DeserializeObject<FastapiAppHelper.RecordsResponse<DeletedEmployeeGoal>>(responseContent);
+        var parsed = JsonConvert.DeserializeObject<RecordsResponse<DeletedEmployeeGoal>>(responseContent);
         return parsed?.records ?? new List<DeletedEmployeeGoal>();
     }
 
@@ -4001,7 +4001,7 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
 
         response.EnsureSuccessStatusCode();
 
-        var parsed = JsonConvert.DeserializeObject<FastapiAppHelper.RecordsResponse<DeletedGoalType>>(responseContent);
+        var parsed = JsonConvert.DeserializeObject<RecordsResponse<DeletedGoalType>>(responseContent);
         return parsed?.records ?? new List<DeletedGoalType>();
     }
 
@@ -4051,7 +4051,7 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
 
         response.EnsureSuccessStatusCode();
 
-        var parsed = JsonConvert.DeserializeObject<FastapiAppHelper.RecordsResponse<DeletedGoalCategory>>(responseContent);
+        var parsed = JsonConvert.DeserializeObject<RecordsResponse<DeletedGoalCategory>>(responseContent);
         return parsed?.records ?? new List<DeletedGoalCategory>();
     }
 
