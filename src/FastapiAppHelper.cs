@@ -2135,7 +2135,7 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// Builds the upload shape for one notice. Only these fields are sent, and
     /// Online_MESSAGE_Modified stays local.
     /// </summary>
-    private object ToOnlineUpload(Notices n) => new
+    private object ToOnlineNoticeUpload(Notices n) => new
     {
         n.CompanyKey,
         n.DivisionKey,
@@ -2154,7 +2154,7 @@ last_modified = p.last_modified   // matches DB, no transformation
     public async Task UpdateNoticesAsync(List<Notices> notices)
     {
         var notificationList = notices
-    .Select(n => ToOnlineUpload(n))
+    .Select(n => ToOnlineNoticeUpload(n))
     .ToList();
 
         var payload = JsonConvert.SerializeObject(new
@@ -2314,7 +2314,7 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// Builds the upload shape for one notice-employee link. Company and division are not included
     /// in each row.
     /// </summary>
-    private object ToOnlineNEUpload(Notice_Employees ne)
+    private object ToOnlineNoticeEmployeeUpload(Notice_Employees ne)
     {
         return new
         {
@@ -2332,9 +2332,9 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// Uploads notice-employee links under "notice_employees". On failure both the server body and
     /// the sent payload are kept in Exception.Data.
     /// </summary>
-    public async Task UpdateNoticeEmployeesAsync(List<Notice_Employees> notices)
+    public async Task UpdateNoticeEmployeesAsync(List<Notice_Employees> noticeEmployees)
     {
-        var rows = notices.Select(ToOnlineNEUpload).ToList();
+        var rows = noticeEmployees.Select(ToOnlineNoticeEmployeeUpload).ToList();
         var payload = JsonConvert.SerializeObject(new { notice_employees = rows }, Formatting.Indented);
 
         var content = new StringContent(payload, Encoding.UTF8, "application/json");
