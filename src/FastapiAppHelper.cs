@@ -482,14 +482,14 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
         // A blank or whitespace id and employee key are turned into null, so the JSON carries null
         // instead of "" or spaces.
         var cleanId = string.IsNullOrWhiteSpace(id) ? null : id;
-        var cleaneKey = string.IsNullOrWhiteSpace(employeekey) ? null : employeekey;
+        var cleanEmployeeKey = string.IsNullOrWhiteSpace(employeekey) ? null : employeekey;
         try
         {
             var payload = new
             {
                 id = cleanId,
                 melreria_id = melreria_id,
-                employeekey = cleaneKey,
+                employeekey = cleanEmployeeKey,
             };
             var json = JsonConvert.SerializeObject(payload, Formatting.Indented);
             var content = new StringContent(json, Encoding.UTF8, "application/json");
