@@ -654,13 +654,11 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
     /// </summary>
     public async Task DeleteDeletedLeaveRecordAsync(string deletedLeaveRecord_id)
     {
-        string? id = "";
-        var cleanId = string.IsNullOrWhiteSpace(id) ? null : id;
         var payload = new
         {
             id = deletedLeaveRecord_id,
             melreria_id = 0,
-            employeekey = cleanId,
+            employeekey = (string?)null,
         };
 
         var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
