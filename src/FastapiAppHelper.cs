@@ -649,14 +649,14 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
 
     /// <summary>
     /// Removes an entry from the online deleted-leave list once the deletion has been applied
-    /// locally. Only deletedLeaveRecord_id identifies the row, and melreria_id is always sent as
+    /// locally. Only deletedLeaveRecordId identifies the row, and melreria_id is always sent as
     /// 0.
     /// </summary>
-    public async Task DeleteDeletedLeaveRecordAsync(string deletedLeaveRecord_id)
+    public async Task DeleteDeletedLeaveRecordAsync(string deletedLeaveRecordId)
     {
         var payload = new
         {
-            id = deletedLeaveRecord_id,
+            id = deletedLeaveRecordId,
             melreria_id = 0,
             employeekey = (string?)null,
         };
@@ -3155,10 +3155,10 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// Records on the server when this division last synced. The run stamp is read in the
     /// callers' yyyyMMdd_HHmmss form; text in any other form records the time of this call.
     /// </summary>
-    public async Task UpdateDivisionLastSyncAsync(string companyKey, string divisionKey, string synced_At)
+    public async Task UpdateDivisionLastSyncAsync(string companyKey, string divisionKey, string syncedAt)
     {
         // Parse and format the exact DateTime string
-        if (!DateTime.TryParseExact(synced_At, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedSyncTime))
+        if (!DateTime.TryParseExact(syncedAt, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedSyncTime))
         {
             // The fallback is local time now, not UTC, so a failed parse records the moment of
             // this call.
