@@ -1040,14 +1040,14 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
     /// <summary>
     /// Uploads goal progress under "GoalProgress", leaving nulls out.
     /// </summary>
-    public async Task UpdateGoalProgressAsync(List<GoalProgress> updatelist)
+    public async Task UpdateGoalProgressAsync(List<GoalProgress> goalProgress)
     {
         var jsonSettings = new JsonSerializerSettings
         {
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var json = JsonConvert.SerializeObject(new { GoalProgress = updatelist }, Formatting.Indented, jsonSettings);
+        var json = JsonConvert.SerializeObject(new { GoalProgress = goalProgress }, Formatting.Indented, jsonSettings);
         var content = new StringContent(json, Encoding.UTF8, "application/json");
 
         var response = await _httpClient.PostAsync($"{_baseApiUrl}/goal-progress/update/", content);
@@ -1057,11 +1057,11 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
     /// Uploads employee goals. Nulls are serialised as JSON null here, because no NullValueHandling
     /// is set, so the server can tell a cleared field from an absent one.
     /// </summary>
-    public async Task UpdateEmployeeGoalsAsync(List<EmployeeGoal> updatelist)
+    public async Task UpdateEmployeeGoalsAsync(List<EmployeeGoal> goals)
     {
         var payload = new
         {
-            employee_goals = updatelist.Select(p => new
+            employee_goals = goals.Select(p => new
             {
 id = p.id,
 EMPLOYEE_GOAL_ID = p.EMPLOYEE_GOAL_ID,
@@ -1100,11 +1100,11 @@ last_modified = p.last_modified ?? DateTime.UtcNow
     /// Uploads goal reviews with nulls kept in the JSON. On failure the server body goes into both
     /// the message and Data["responseContent"].
     /// </summary>
-    public async Task UpdateEmployeeGoalsReviewsAsync(List<EmployeeGoalReview> updatelist)
+    public async Task UpdateEmployeeGoalsReviewsAsync(List<EmployeeGoalReview> reviews)
     {
         var payload = new
         {
-            employee_goal_reviews = updatelist.Select(p => new
+            employee_goal_reviews = reviews.Select(p => new
             {
 id = p.id,
 REVIEW_ID = p.REVIEW_ID,
@@ -1195,9 +1195,9 @@ last_modified = p.last_modified ?? DateTime.UtcNow
     /// <summary>
     /// Uploads suggestions as a bare JSON array with no wrapper object. Nulls are kept.
     /// </summary>
-    public async Task UpdateSuggestionsAsync(List<Suggestion> updatelist)
+    public async Task UpdateSuggestionsAsync(List<Suggestion> suggestions)
     {
-        var payload = updatelist.Select(p => new
+        var payload = suggestions.Select(p => new
         {
 id = p.id,
 Suggestions_ID = p.Suggestions_ID,
@@ -3349,11 +3349,11 @@ last_modified = p.last_modified   // matches DB, no transformation
 
     // UPDATE
 
-    public async Task UpdateAssignmentClientsAsync(List<AssignmentClient> updatelist)
+    public async Task UpdateAssignmentClientsAsync(List<AssignmentClient> clients)
     {
         var payload = new
         {
-            assignment_clients = updatelist.Select(p => new
+            assignment_clients = clients.Select(p => new
             {
 ID = p.ID ?? p.Melreria_id,
 CompanyKey = p.CompanyKey,
@@ -3385,11 +3385,11 @@ ASSIGNMENT_CLIENTS_LAST_MODIFIED = p.ASSIGNMENT_CLIENTS_LAST_MODIFIED ?? p.last_
     /// <summary>
     /// Uploads work assignments with the same ID and timestamp fallbacks as assignment clients.
     /// </summary>
-    public async Task UpdateWorkAssignmentsAsync(List<WorkAssignment> updatelist)
+    public async Task UpdateWorkAssignmentsAsync(List<WorkAssignment> assignments)
     {
         var payload = new
         {
-            work_assignments = updatelist.Select(p => new
+            work_assignments = assignments.Select(p => new
             {
 ID = p.ID ?? p.Melreria_id,
 CompanyKey = p.CompanyKey,
@@ -3853,9 +3853,9 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
     }
 
     // UPDATE — push goal category changes to cloud
-    public async Task UpdateGoalCategoriesAsync(List<GoalCategory> updatelist)
+    public async Task UpdateGoalCategoriesAsync(List<GoalCategory> categories)
     {
-        var payload = new { goal_categories = updatelist };
+        var payload = new { goal_categories = categories };
 
         var content = new StringContent(
             JsonConvert.SerializeObject(payload),
@@ -3905,9 +3905,9 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
     }
 
     // UPDATE — push goal type changes to cloud
-    public async Task UpdateGoalTypesAsync(List<GoalType> updatelist)
+    public async Task UpdateGoalTypesAsync(List<GoalType> goalTypes)
     {
-        var payload = new { goal_types = updatelist };
+        var payload = new { goal_types = goalTypes };
 
         var content = new StringContent(
             JsonConvert.SerializeObject(payload),
