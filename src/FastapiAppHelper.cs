@@ -2198,13 +2198,13 @@ last_modified = p.last_modified   // matches DB, no transformation
     }
 
     /// <summary>
-    /// Removes an entry from the online deleted-notices list. A null delid is sent as JSON null.
+    /// Removes an entry from the online deleted-notices list. A null deletedId is sent as JSON null.
     /// </summary>
-    public async Task DeleteDeletedNoticeRecordAsync(int? delid)
+    public async Task DeleteDeletedNoticeRecordAsync(int? deletedId)
     {
         var payload = new
         {
-            id = delid,
+            id = deletedId,
         };
 
         var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
@@ -2240,11 +2240,11 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// <summary>
     /// Removes an entry from the online deleted notice-employee list.
     /// </summary>
-    public async Task DeleteDeletedNoticeEmployeesRecordAsync(int? delid)
+    public async Task DeleteDeletedNoticeEmployeesRecordAsync(int? deletedId)
     {
         var payload = new
         {
-            id = delid,
+            id = deletedId,
         };
 
         var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
