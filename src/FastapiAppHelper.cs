@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,7 +13,7 @@ using NorreRio.Models;
 
 public class FastapiAppHelper
 {
-    private readonly System.Net.Http.HttpClient _httpClient;
+    private readonly HttpClient _httpClient;
     private readonly string _baseApiUrl;
     private readonly Action<string> _logActivity;
     public class RecordsResponse<T>
@@ -483,14 +482,14 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
         // A blank or whitespace id and employee key are turned into null, so the JSON carries null
         // instead of "" or spaces.
         var cleanId = string.IsNullOrWhiteSpace(id) ? null : id;
-        var cleaneKey = string.IsNullOrWhiteSpace(employeekey) ? null : employeekey;
+        var cleanEmployeeKey = string.IsNullOrWhiteSpace(employeekey) ? null : employeekey;
         try
         {
             var payload = new
             {
                 id = cleanId,
                 melreria_id = melreria_id,
-                employeekey = cleaneKey,
+                employeekey = cleanEmployeeKey,
             };
             var json = JsonConvert.SerializeObject(payload, Formatting.Indented);
             var content = new StringContent(json, Encoding.UTF8, "application/json");
@@ -650,18 +649,16 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
 
     /// <summary>
     /// Removes an entry from the online deleted-leave list once the deletion has been applied
-    /// locally. Only deletedLeaveRecord_id identifies the row, and melreria_id is always sent as
+    /// locally. Only deletedLeaveRecordId identifies the row, and melreria_id is always sent as
     /// 0.
     /// </summary>
-    public async Task DeleteDeletedLeaveRecordAsync(string deletedLeaveRecord_id)
+    public async Task DeleteDeletedLeaveRecordAsync(string deletedLeaveRecordId)
     {
-        string? id = "";
-        var cleanId = string.IsNullOrWhiteSpace(id) ? null : id;
         var payload = new
         {
-            id = deletedLeaveRecord_id,
+            id = deletedLeaveRecordId,
             melreria_id = 0,
-            employeekey = cleanId,
+            employeekey = (string?)null,
         };
 
         var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
@@ -1043,14 +1040,14 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
     /// <summary>
     /// Uploads goal progress under "GoalProgress", leaving nulls out.
     /// </summary>
-    public async Task UpdateGoalProgressAsync(List<GoalProgress> updatelist)
+    public async Task UpdateGoalProgressAsync(List<GoalProgress> goalProgress)
     {
         var jsonSettings = new JsonSerializerSettings
         {
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        var json = JsonConvert.SerializeObject(new { GoalProgress = updatelist }, Formatting.Indented, jsonSettings);
+        var json = JsonConvert.SerializeObject(new { GoalProgress = goalProgress }, Formatting.Indented, jsonSettings);
         var content = new StringContent(json, Encoding.UTF8, "application/json");
 
         var response = await _httpClient.PostAsync($"{_baseApiUrl}/goal-progress/update/", content);
@@ -1060,11 +1057,11 @@ last_modified = leaveRecord.last_modified?.ToString("yyyy-MM-ddTHH:mm:ss")
     /// Uploads employee goals. Nulls are serialised as JSON null here, because no NullValueHandling
     /// is set, so the server can tell a cleared field from an absent one.
     /// </summary>
-    public async Task UpdateEmployeeGoalsAsync(List<EmployeeGoal> updatelist)
+    public async Task UpdateEmployeeGoalsAsync(List<EmployeeGoal> goals)
     {
         var payload = new
         {
-            employee_goals = updatelist.Select(p => new
+            employee_goals = goals.Select(p => new
             {
 id = p.id,
 EMPLOYEE_GOAL_ID = p.EMPLOYEE_GOAL_ID,
@@ -1103,11 +1100,11 @@ last_modified = p.last_modified ?? DateTime.UtcNow
     /// Uploads goal reviews with nulls kept in the JSON. On failure the server body goes into both
     /// the message and Data["responseContent"].
     /// </summary>
-    public async Task UpdateEmployeeGoalsReviewsAsync(List<EmployeeGoalReview> updatelist)
+    public async Task UpdateEmployeeGoalsReviewsAsync(List<EmployeeGoalReview> reviews)
     {
         var payload = new
         {
-            employee_goal_reviews = updatelist.Select(p => new
+            employee_goal_reviews = reviews.Select(p => new
             {
 id = p.id,
 REVIEW_ID = p.REVIEW_ID,
@@ -1198,9 +1195,9 @@ last_modified = p.last_modified ?? DateTime.UtcNow
     /// <summary>
     /// Uploads suggestions as a bare JSON array with no wrapper object. Nulls are kept.
     /// </summary>
-    public async Task UpdateSuggestionsAsync(List<Suggestion> updatelist)
+    public async Task UpdateSuggestionsAsync(List<Suggestion> suggestions)
     {
-        var payload = updatelist.Select(p => new
+        var payload = suggestions.Select(p => new
         {
 id = p.id,
 Suggestions_ID = p.Suggestions_ID,
@@ -2136,7 +2133,7 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// Builds the upload shape for one notice. Only these fields are sent, and
     /// Online_MESSAGE_Modified stays local.
     /// </summary>
-    private object ToOnlineUpload(Notices n) => new
+    private object ToOnlineNoticeUpload(Notices n) => new
     {
         n.CompanyKey,
         n.DivisionKey,
@@ -2155,7 +2152,7 @@ last_modified = p.last_modified   // matches DB, no transformation
     public async Task UpdateNoticesAsync(List<Notices> notices)
     {
         var notificationList = notices
-    .Select(n => ToOnlineUpload(n))
+    .Select(n => ToOnlineNoticeUpload(n))
     .ToList();
 
         var payload = JsonConvert.SerializeObject(new
@@ -2201,13 +2198,13 @@ last_modified = p.last_modified   // matches DB, no transformation
     }
 
     /// <summary>
-    /// Removes an entry from the online deleted-notices list. A null delid is sent as JSON null.
+    /// Removes an entry from the online deleted-notices list. A null deletedId is sent as JSON null.
     /// </summary>
-    public async Task DeleteDeletedNoticeRecordAsync(int? delid)
+    public async Task DeleteDeletedNoticeRecordAsync(int? deletedId)
     {
         var payload = new
         {
-            id = delid,
+            id = deletedId,
         };
 
         var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
@@ -2243,11 +2240,11 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// <summary>
     /// Removes an entry from the online deleted notice-employee list.
     /// </summary>
-    public async Task DeleteDeletedNoticeEmployeesRecordAsync(int? delid)
+    public async Task DeleteDeletedNoticeEmployeesRecordAsync(int? deletedId)
     {
         var payload = new
         {
-            id = delid,
+            id = deletedId,
         };
 
         var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
@@ -2315,7 +2312,7 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// Builds the upload shape for one notice-employee link. Company and division are not included
     /// in each row.
     /// </summary>
-    private object ToOnlineNEUpload(Notice_Employees ne)
+    private object ToOnlineNoticeEmployeeUpload(Notice_Employees ne)
     {
         return new
         {
@@ -2333,9 +2330,9 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// Uploads notice-employee links under "notice_employees". On failure both the server body and
     /// the sent payload are kept in Exception.Data.
     /// </summary>
-    public async Task UpdateNoticeEmployeesAsync(List<Notice_Employees> notices)
+    public async Task UpdateNoticeEmployeesAsync(List<Notice_Employees> noticeEmployees)
     {
-        var rows = notices.Select(ToOnlineNEUpload).ToList();
+        var rows = noticeEmployees.Select(ToOnlineNoticeEmployeeUpload).ToList();
         var payload = JsonConvert.SerializeObject(new { notice_employees = rows }, Formatting.Indented);
 
         var content = new StringContent(payload, Encoding.UTF8, "application/json");
@@ -2390,7 +2387,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/posting-group/get/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<PostingGroups>();
 
         if (!response.IsSuccessStatusCode)
@@ -2418,7 +2415,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/edcode/get/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<EDCodes>();
 
         if (!response.IsSuccessStatusCode)
@@ -2446,7 +2443,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/benefitcode/get/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<BenefitCodes>();
 
         if (!response.IsSuccessStatusCode)
@@ -2475,7 +2472,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/masterdata/get/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<MasterData>();
 
         if (!response.IsSuccessStatusCode)
@@ -2502,7 +2499,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/benefit-postings/get-unsynced/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<BenefitPostings>();
 
         if (!response.IsSuccessStatusCode)
@@ -2529,7 +2526,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/tran/get-unsynced/", content);
 
         string responseContent = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<TranPostings>();
 
         if (!response.IsSuccessStatusCode)
@@ -2917,7 +2914,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/department/get/", content);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<DepartmentReadDto>();
 
         string responseContent = await response.Content.ReadAsStringAsync();
@@ -2967,7 +2964,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/pay-point/get/", content);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<PayPointReadDto>();
 
         string responseContent = await response.Content.ReadAsStringAsync();
@@ -3071,7 +3068,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/pension-provider/get/", content);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<PensionProvidersReadDto>();
 
         string responseContent = await response.Content.ReadAsStringAsync();
@@ -3132,7 +3129,7 @@ last_modified = p.last_modified   // matches DB, no transformation
         var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
         var response = await _httpClient.PostAsync($"{_baseApiUrl.TrimEnd('/')}/currency/get/", content);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
             return new List<CurrencyOnlineDto>();
 
         string responseContent = await response.Content.ReadAsStringAsync();
@@ -3158,10 +3155,10 @@ last_modified = p.last_modified   // matches DB, no transformation
     /// Records on the server when this division last synced. The run stamp is read in the
     /// callers' yyyyMMdd_HHmmss form; text in any other form records the time of this call.
     /// </summary>
-    public async Task UpdateDivisionLastSyncAsync(string companyKey, string divisionKey, string synced_At)
+    public async Task UpdateDivisionLastSyncAsync(string companyKey, string divisionKey, string syncedAt)
     {
         // Parse and format the exact DateTime string
-        if (!DateTime.TryParseExact(synced_At, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedSyncTime))
+        if (!DateTime.TryParseExact(syncedAt, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedSyncTime))
         {
             // The fallback is local time now, not UTC, so a failed parse records the moment of
             // this call.
@@ -3352,11 +3349,11 @@ last_modified = p.last_modified   // matches DB, no transformation
 
     // UPDATE
 
-    public async Task UpdateAssignmentClientsAsync(List<AssignmentClient> updatelist)
+    public async Task UpdateAssignmentClientsAsync(List<AssignmentClient> clients)
     {
         var payload = new
         {
-            assignment_clients = updatelist.Select(p => new
+            assignment_clients = clients.Select(p => new
             {
 ID = p.ID ?? p.Melreria_id,
 CompanyKey = p.CompanyKey,
@@ -3388,11 +3385,11 @@ ASSIGNMENT_CLIENTS_LAST_MODIFIED = p.ASSIGNMENT_CLIENTS_LAST_MODIFIED ?? p.last_
     /// <summary>
     /// Uploads work assignments with the same ID and timestamp fallbacks as assignment clients.
     /// </summary>
-    public async Task UpdateWorkAssignmentsAsync(List<WorkAssignment> updatelist)
+    public async Task UpdateWorkAssignmentsAsync(List<WorkAssignment> assignments)
     {
         var payload = new
         {
-            work_assignments = updatelist.Select(p => new
+            work_assignments = assignments.Select(p => new
             {
 ID = p.ID ?? p.Melreria_id,
 CompanyKey = p.CompanyKey,
@@ -3856,9 +3853,9 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
     }
 
     // UPDATE — push goal category changes to cloud
-    public async Task UpdateGoalCategoriesAsync(List<GoalCategory> updatelist)
+    public async Task UpdateGoalCategoriesAsync(List<GoalCategory> categories)
     {
-        var payload = new { goal_categories = updatelist };
+        var payload = new { goal_categories = categories };
 
         var content = new StringContent(
             JsonConvert.SerializeObject(payload),
@@ -3908,9 +3905,9 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
     }
 
     // UPDATE — push goal type changes to cloud
-    public async Task UpdateGoalTypesAsync(List<GoalType> updatelist)
+    public async Task UpdateGoalTypesAsync(List<GoalType> goalTypes)
     {
-        var payload = new { goal_types = updatelist };
+        var payload = new { goal_types = goalTypes };
 
         var content = new StringContent(
             JsonConvert.SerializeObject(payload),
@@ -3951,7 +3948,7 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
 
         response.EnsureSuccessStatusCode();
 
-        var parsed = JsonConvert.DeserializeObject<FastapiAppHelper.RecordsResponse<DeletedEmployeeGoal>>(responseContent);
+        var parsed = JsonConvert.DeserializeObject<RecordsResponse<DeletedEmployeeGoal>>(responseContent);
         return parsed?.records ?? new List<DeletedEmployeeGoal>();
     }
 
@@ -4002,7 +3999,7 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
 
         response.EnsureSuccessStatusCode();
 
-        var parsed = JsonConvert.DeserializeObject<FastapiAppHelper.RecordsResponse<DeletedGoalType>>(responseContent);
+        var parsed = JsonConvert.DeserializeObject<RecordsResponse<DeletedGoalType>>(responseContent);
         return parsed?.records ?? new List<DeletedGoalType>();
     }
 
@@ -4052,7 +4049,7 @@ ASSIGNMENT_VEHICLE_LAST_MODIFIED = p.ASSIGNMENT_VEHICLE_LAST_MODIFIED ?? DateTim
 
         response.EnsureSuccessStatusCode();
 
-        var parsed = JsonConvert.DeserializeObject<FastapiAppHelper.RecordsResponse<DeletedGoalCategory>>(responseContent);
+        var parsed = JsonConvert.DeserializeObject<RecordsResponse<DeletedGoalCategory>>(responseContent);
         return parsed?.records ?? new List<DeletedGoalCategory>();
     }
 
