@@ -3,10 +3,14 @@ using System.Windows;
 namespace NorreRio
 {
     /// <summary>
-    /// Interaction logic for App.xaml
+    /// Interaction logic for NorreRio.xaml
     /// </summary>
     public partial class App : Application
     {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+        }
     }
 
 }
