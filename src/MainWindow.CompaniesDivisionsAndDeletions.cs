@@ -39,7 +39,7 @@ public partial class MainWindow : Window
             );
         }
 
-        // 2) Define flags to keep track of who flagged full_sync / reset online
+        // Keys of the companies flagged online for full sync or reset
         var onlineFullSyncKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var resetKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
                     {
                         companies.Add(dbCompany);
                         LogActivity("Added new company: " + dbCompany.CompanyName);
-                        // ---------- subscription check ----------
+                        // Subscription check
                         string subscriptionStatus = "None";   // default if lookup fails
 
             try
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
                     {
                         dbCompany.ProcessLeave = false;           // block sync for other statuses
                     }
-                                // ---------- (2) REACT TO FULL_SYNC / RESET ----------
+                                // Online full-sync and reset requests
                                 if (subscriptionResult.full_sync)
                                 {
                                     // The key is added before the online flag is cleared. If
@@ -189,7 +189,7 @@ public partial class MainWindow : Window
                 dbCompany.ProcessLeave = false;
             }
 
-                        // ---------- pass data back to UI ----------
+                        // Company row for the grid
                         companyDisplays.Add(new CompanyDisplay
             {
                 CompanyName = dbCompany.CompanyName,
@@ -245,11 +245,11 @@ public partial class MainWindow : Window
             }
 
 
-            // 4) Bind the collections you just built to the two grids
+            // Bind the collections built above to the two grids
             CompaniesDataGrid.ItemsSource = companyDisplays;
             DivisionsDataGrid.ItemsSource = divisionDisplays;
 
-            // 5) Return the list for your sync code AND the flag list
+            // Return the companies to sync and the flagged key sets
             return (companies, onlineFullSyncKeys, resetKeys);
     }
 
@@ -631,7 +631,6 @@ public partial class MainWindow : Window
             LogActivity("Deleted records processed.");
         }
 
-    // ========================  Upload Divisions  =====================================
     // Upload divisions
     private async Task UploadDivisionsAsync(List<Company> companies)
     {

@@ -14,10 +14,6 @@ namespace NorreRio;
 /// </summary>
 public partial class MainWindow
 {
-    // ========================================================================
-    // Sync Logic
-    // ========================================================================
-
     private async Task SyncPayrollTranPostings(
         List<Company> companies,
         bool isManualSync,
