@@ -69,15 +69,13 @@ namespace NorreRio
                             division.DivisionKey,
                             employeeKeyWildcard);
 
-                        // =========================
-                        // STEP 1: MASTER TABLE SYNC
-                        // =========================
+                        // Master table sync
                         try
                         {
                             if (accessEmployees == null || !accessEmployees.Any())
                             {
                                 LogActivity($"No new employee records found for {company.CompanyName}, {division.DivisionName}");
-                                // Returning here skips steps 2 and 3 for this division, so
+                                // Continuing here skips the rest of this division, so
                                 // dependent tables are not uploaded and HR master flags are not
                                 // reset when Melreria returns no employees; processing moves on
                                 // to the next division.
@@ -223,9 +221,7 @@ namespace NorreRio
                             );
                         }
 
-                        // ============================
-                        // STEP 2: DEPENDENT TABLE SYNC
-                        // ============================
+                        // Dependent table sync
                         var allEmployeeKeys = accessEmployees
                             .Select(e => e.EmployeeKey)
                             .Union(onlinePersonal.Select(p => p.EmployeeKey))
@@ -312,9 +308,7 @@ namespace NorreRio
                                 label: "family", company, division, syncDateTime);
                         }
 
-                        // =================================
-                        // STEP 3: MARK AS SYNCED IN MELRERIA
-                        // =================================
+                        // Mark as synced in Melreria
                         try
                         {
                             // Flags are reset only when the employee upload and every dependent
@@ -511,7 +505,7 @@ namespace NorreRio
                                     // The time is captured before the upload so the reset covers
                                     // only records up to that moment; anything changed locally
                                     // during the upload keeps its flag for the next run.
-                                    var copiedTime = DateTime.UtcNow;
+                                    var uploadStartUtc = DateTime.UtcNow;
                                     await _fastapiAppHelper.UpdateLeaveRecordsAsync(toUpload);
                                     LogActivity($"Uploaded {toUpload.Count} leave records for company {company.CompanyName}, division {division.DivisionName}");
                                     try
@@ -519,7 +513,7 @@ namespace NorreRio
                                         // The reset runs only after the batch call returns; if the
                                         // batch throws, control jumps to the handlers below and no
                                         // reset is made.
-                                        await _melreriaApiHelper.ResetLeaveDaysAsync(company.CompanyKey, division.DivisionKey, 0, copiedTime);
+                                        await _melreriaApiHelper.ResetLeaveDaysAsync(company.CompanyKey, division.DivisionKey, 0, uploadStartUtc);
                                     }
                                     catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
                                     {
