@@ -178,12 +178,12 @@ namespace NorreRio
                     {
                         // "*" asks the online side for deletions across all employees of the
                         // division.
-                        string AllEmployee = "*";
+                        string allEmployees = "*";
                         LogActivity("Retrieving deleted advance records");
                         var deletedAdvanceRecords = await _fastapiAppHelper.GetDeletedAdvanceRecordsAsync(
                             company.CompanyKey,
                             division.DivisionKey,
-                            AllEmployee
+                            allEmployees
                         );
 
                         if (deletedAdvanceRecords.Count > 0)
@@ -277,7 +277,7 @@ namespace NorreRio
                             // example, a maternity carry-forward of 10 plus a paternity
                             // carry-forward of 5 is sent as 15. Every row gets the same upload
                             // time, cut to whole seconds.
-                            var leaveBalanceUpdate = leaveBalances.Select(lb => new LeaveBalanceUpdate
+                            var leaveBalanceUpdates = leaveBalances.Select(lb => new LeaveBalanceUpdate
                             {
                                 EmployeeKey = lb.employeeKey,
                                 Yearz = lb.yearz,
@@ -300,7 +300,7 @@ namespace NorreRio
                             try
                             {
                                 await _fastapiAppHelper.UpdateLeaveBalancesAsync(
-                                        leaveBalanceUpdate
+                                        leaveBalanceUpdates
                                 );
                                 LogActivity($"Uploaded {leaveBalances.Count} leave balances for company {company.CompanyName}, division {division.DivisionName}");
 
@@ -577,7 +577,6 @@ namespace NorreRio
         private void ResyncButton_Click(object sender, RoutedEventArgs e)
         {
             string syncDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            DateTime syncDateUtc = DateTime.UtcNow;
 
             // isManualSync false lets each pass send only changed rows, unless a company's key
             // forces a full pass.
@@ -587,7 +586,6 @@ namespace NorreRio
         private void ResyncButtonFull_Click(object sender, RoutedEventArgs e)
         {
             string syncDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            DateTime syncDateUtc = DateTime.UtcNow;
 
             // isManualSync true forces the full "*" mode for every company in the upload and
             // download passes.
@@ -611,7 +609,6 @@ namespace NorreRio
         private void ResyncMenuItem_Click(object sender, RoutedEventArgs e)
         {
             string syncDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            DateTime syncDateUtc = DateTime.UtcNow;
 
             PerformSync(syncDateTime, isManualSync: false);
         }
@@ -817,15 +814,15 @@ namespace NorreRio
         {
             ActivityLogTextBox.AppendText($"{DateTime.Now}: === Restart requested ===\n");
 
-            // 1) Candidate paths
+            // Candidate paths
             var asm = Assembly.GetExecutingAssembly();
             string? asmLocation = asm.Location;
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            string process = AppDomain.CurrentDomain.FriendlyName;
+            string friendlyName = AppDomain.CurrentDomain.FriendlyName;
 
             LogActivity($"Assembly.Location = {asmLocation}");
             LogActivity($"BaseDirectory     = {baseDir}");
-            LogActivity($"FriendlyName      = {process}");
+            LogActivity($"FriendlyName      = {friendlyName}");
 
             // Prefer Assembly.Location
             string? exePath = asmLocation;
