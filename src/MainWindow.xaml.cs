@@ -28,7 +28,6 @@ namespace NorreRio
         private bool _reallyClose;
         private System.Diagnostics.Process? _restartProcess;
         private bool localApiOk;
-        private bool resethr = true;
 
 
         public MainWindow()
