@@ -77,7 +77,7 @@ namespace NorreRio
                             .Union(onlineFamily.Select(f => f.EmployeeKey))
                             .Distinct();
 
-                        var employeesToUpload = new List<Employee>();
+                        var employeesToDownload = new List<Employee>();
                         var resetInputs = new List<SyncResetInput>();
 
                         foreach (var key in allEmployeeKeys)
@@ -122,7 +122,7 @@ namespace NorreRio
                                 online_j > local_j ||
                                 online_f > local_f)
                             {
-                                employeesToUpload.Add(new Employee
+                                employeesToDownload.Add(new Employee
                                 {
                                     CompanyKey = company.CompanyKey,
                                     DivisionKey = division.DivisionKey,
@@ -202,15 +202,15 @@ namespace NorreRio
 
               
 
-                        if (employeesToUpload.Any())
+                        if (employeesToDownload.Any())
                         {
-                            LogActivity($"Downloading and resetting sync for {employeesToUpload.Count} employees in {company.CompanyName}, {division.DivisionName}");
+                            LogActivity($"Downloading and resetting sync for {employeesToDownload.Count} employees in {company.CompanyName}, {division.DivisionName}");
                             // The local write comes first and the online flags are reset after it.
                             // If the write throws, no flags are cleared and the same records come
                             // back next time. If one reset call fails, the later resets are
                             // skipped, and those records are simply evaluated again on the next
                             // run.
-                            await _melreriaApiHelper.AddEmployeeRecordsBatchAsync(employeesToUpload, company.DatabasePath, syncDateTime);
+                            await _melreriaApiHelper.AddEmployeeRecordsBatchAsync(employeesToDownload, company.DatabasePath, syncDateTime);
                             await _fastapiAppHelper.ResetPersonalSyncAsync(resetInputs);
                             await _fastapiAppHelper.ResetJobSyncAsync(resetInputs);
                             await _fastapiAppHelper.ResetFamilySyncAsync(resetInputs);
@@ -257,14 +257,14 @@ namespace NorreRio
 
                     // Both branches of this conditional give "*", so local retrieval here always
                     // uses "*", whatever the manual flag says.
-                    var RetrievalWildcard = isManualForThisCompany ? "*" : "*";
+                    var retrievalWildcard = isManualForThisCompany ? "*" : "*";
 
                     //------- Banks and Branches ------------
 
                     try
                     {
-                        var accessBanks = await _melreriaApiHelper.GetBanksAsync(company.CompanyKey, division.DivisionKey, RetrievalWildcard);
-                        var accessBranches = await _melreriaApiHelper.GetBankBranchesAsync(company.CompanyKey, division.DivisionKey, RetrievalWildcard);
+                        var accessBanks = await _melreriaApiHelper.GetBanksAsync(company.CompanyKey, division.DivisionKey, retrievalWildcard);
+                        var accessBranches = await _melreriaApiHelper.GetBankBranchesAsync(company.CompanyKey, division.DivisionKey, retrievalWildcard);
 
                         // Fetch from FastAPI
                         var onlineBanks = await _fastapiAppHelper.GetBanksAsync(company.CompanyKey, division.DivisionKey);
@@ -374,10 +374,10 @@ namespace NorreRio
 
                     try
                     {
-                        var accessPayroll = await _melreriaApiHelper.GetPayrollAsync(company.CompanyKey, division.DivisionKey, RetrievalWildcard);
+                        var accessPayroll = await _melreriaApiHelper.GetPayrollAsync(company.CompanyKey, division.DivisionKey, retrievalWildcard);
 
 
-                        var onlinePayroll = await _fastapiAppHelper.GetUnsyncedPayrollAsync(company.CompanyKey, division.DivisionKey, RetrievalWildcard);
+                        var onlinePayroll = await _fastapiAppHelper.GetUnsyncedPayrollAsync(company.CompanyKey, division.DivisionKey, retrievalWildcard);
                         // The union of local and online keys means every key has at least one side
                         // present. Because of that, both accessItem and onlineItem cannot be null
                         // at once.
