@@ -29,12 +29,12 @@ namespace NorreRio
 
                 foreach (var division in company.Divisions)
                 {
-                    string fullSyncFlag = isManualForThisCompany ? "*" : "~";
+                    string syncFlag = isManualForThisCompany ? "*" : "~";
 
                     try
                     {
                         // Fetch local trainings filtered by the sync flag
-                        var accessTrainings = await _melreriaApiHelper.GetTrainingsAsync(company.CompanyKey, division.DivisionKey, fullSyncFlag);
+                        var accessTrainings = await _melreriaApiHelper.GetTrainingsAsync(company.CompanyKey, division.DivisionKey, syncFlag);
 
                         // Fetch remote trainings from FastAPI
                         var onlineTrainings = await _fastapiAppHelper.GetTrainingsAsync(company.CompanyKey, division.DivisionKey);
