@@ -50,9 +50,9 @@ namespace NorreRio
                         // id end the whole division in the catch block. Ids of zero or null are
                         // left out, so unlinked rows never collide on 0.
                         var onlineByApiId = onlineAdvances.Where(a => a.id.GetValueOrDefault() > 0).ToDictionary(a => a.id!.Value, a => a);
-                        var onlineByWmId = onlineAdvances.Where(a => a.Melreria_id.GetValueOrDefault() > 0).ToDictionary(a => a.Melreria_id!.Value, a => a);
-                        var accessApiById = accessAdvances.Where(a => a.API_ID.GetValueOrDefault() > 0).ToDictionary(a => a.API_ID!.Value, a => a);
-                        var accessWmById = accessAdvances.Where(a => a.Melreria_id.GetValueOrDefault() > 0).ToDictionary(a => a.Melreria_id!.Value, a => a);
+                        var onlineByMelreriaId = onlineAdvances.Where(a => a.Melreria_id.GetValueOrDefault() > 0).ToDictionary(a => a.Melreria_id!.Value, a => a);
+                        var accessByApiId = accessAdvances.Where(a => a.API_ID.GetValueOrDefault() > 0).ToDictionary(a => a.API_ID!.Value, a => a);
+                        var accessByMelreriaId = accessAdvances.Where(a => a.Melreria_id.GetValueOrDefault() > 0).ToDictionary(a => a.Melreria_id!.Value, a => a);
 
                         // An online row with no Melreria_id, or with 0, has never been written
                         // to the desktop database. This set is worked out once and is not
@@ -71,7 +71,7 @@ namespace NorreRio
                                 // New rows are inserted with Melreria_id 0, which leaves the
                                 // desktop database to assign the real id. Both timestamps take the
                                 // online last_modified, so the next comparison sees them as equal.
-                                var dwnEntries = newOnline.Select(o => new AdvanceUploadToAccess
+                                var newAccessEntries = newOnline.Select(o => new AdvanceUploadToAccess
                                 {
                                     CompanyKey = o.CompanyKey,
                                     DivisionKey = o.DivisionKey,
@@ -88,7 +88,7 @@ namespace NorreRio
                                 }).ToList();
 
                                 // The insert may leave rows flagged as unsynced.
-                                await _melreriaApiHelper.AddAdvancesBatchAsync(dwnEntries, company.DatabasePath, syncDateTime);
+                                await _melreriaApiHelper.AddAdvancesBatchAsync(newAccessEntries, company.DatabasePath, syncDateTime);
                                 // After the insert, the online sync flags are cleared for these
                                 // rows. They still carry the Melreria_id they had before the
                                 // insert, which is null or 0.
@@ -102,7 +102,7 @@ namespace NorreRio
                                 // The re-read always uses "*" whatever the mode, so the rows just
                                 // inserted are found together with the ids they were given.
                                 accessAdvances = await _melreriaApiHelper.GetAdvancesAsync(company.CompanyKey, division.DivisionKey, "*");
-                                var upLines = new List<AdvanceUploadToOnline>();
+                                var linkUpdates = new List<AdvanceUploadToOnline>();
                                 // Tracks the desktop rows already tied to an online row, so that
                                 // one desktop row is never linked to two online requests.
                                 var usedAccess = new HashSet<int>();
@@ -140,7 +140,7 @@ namespace NorreRio
                                         // Writes the desktop-assigned Melreria_id and timestamp
                                         // onto the online row with that id, which completes the
                                         // link in both directions.
-                                        upLines.Add(new AdvanceUploadToOnline
+                                        linkUpdates.Add(new AdvanceUploadToOnline
                                         {
                                             EmployeeKey = acc.EmployeeKey,
                                             Yearz = acc.Yearz,
@@ -155,9 +155,9 @@ namespace NorreRio
                                     }
                                 }
 
-                                if (upLines.Any())
+                                if (linkUpdates.Any())
                                 {
-                                    await _fastapiAppHelper.UpdateAdvancesAsync(upLines);
+                                    await _fastapiAppHelper.UpdateAdvancesAsync(linkUpdates);
                                 }
 
                                 // Online data is fetched again and the lookups rebuilt so the
@@ -165,7 +165,7 @@ namespace NorreRio
                                 // refreshed above.
                                 onlineAdvances = await _fastapiAppHelper.GetUnsyncedAdvancesAsync(company.CompanyKey, division.DivisionKey, mode);
                                 onlineByApiId = onlineAdvances.Where(a => a.id.GetValueOrDefault() > 0).ToDictionary(a => a.id!.Value, a => a);
-                                onlineByWmId = onlineAdvances.Where(a => a.Melreria_id.GetValueOrDefault() > 0).ToDictionary(a => a.Melreria_id!.Value, a => a);
+                                onlineByMelreriaId = onlineAdvances.Where(a => a.Melreria_id.GetValueOrDefault() > 0).ToDictionary(a => a.Melreria_id!.Value, a => a);
                             }
                         }
 
@@ -192,7 +192,7 @@ namespace NorreRio
                         {
                             if (seenAccess.Contains(acc)) continue;
                             var melreriaId = acc.Melreria_id ?? 0;
-                            if (melreriaId > 0 && onlineByWmId.TryGetValue(melreriaId, out var onl) && !seenOnline.Contains(onl))
+                            if (melreriaId > 0 && onlineByMelreriaId.TryGetValue(melreriaId, out var onl) && !seenOnline.Contains(onl))
                             {
                                 matched.Add((acc, onl));
                                 seenAccess.Add(acc);
@@ -208,7 +208,7 @@ namespace NorreRio
 
                         var toUpload = new List<AdvanceUploadToOnline>();
                         var toDownload = new List<AdvancesData>();
-                        var resetClient = new List<SyncResetAdvancesInput>();
+                        var onlineResets = new List<SyncResetAdvancesInput>();
 
                         foreach (var (acc, onl) in matched)
                         {
@@ -252,7 +252,7 @@ namespace NorreRio
                                 else
                                 {
                                     toDownload.Add(onl);
-                                    resetClient.Add(new SyncResetAdvancesInput
+                                    onlineResets.Add(new SyncResetAdvancesInput
                                     {
                                         CompanyKey = onl.CompanyKey,
                                         DivisionKey = onl.DivisionKey,
@@ -296,7 +296,7 @@ namespace NorreRio
                             else
                             {
                                 toDownload.Add(onl);
-                                resetClient.Add(new SyncResetAdvancesInput
+                                onlineResets.Add(new SyncResetAdvancesInput
                                 {
                                     CompanyKey = onl.CompanyKey,
                                     DivisionKey = onl.DivisionKey,
@@ -323,7 +323,7 @@ namespace NorreRio
                         // sent as 0. The online flags are cleared only after the insert returns.
                         if (toDownload.Any())
                         {
-                            var download2 = toDownload.Select(o => new AdvanceUploadToAccess
+                            var downloadEntries = toDownload.Select(o => new AdvanceUploadToAccess
                             {
                                 CompanyKey = o.CompanyKey,
                                 DivisionKey = o.DivisionKey,
@@ -339,9 +339,9 @@ namespace NorreRio
                                 API_ID = o.id
                             }).ToList();
 
-                            await _melreriaApiHelper.AddAdvancesBatchAsync(download2, company.DatabasePath, syncDateTime);
-                            LogActivity($"Downloaded {download2.Count} advances into Access.");
-                            await _fastapiAppHelper.ResetAdvancesSyncAsync(resetClient);
+                            await _melreriaApiHelper.AddAdvancesBatchAsync(downloadEntries, company.DatabasePath, syncDateTime);
+                            LogActivity($"Downloaded {downloadEntries.Count} advances into Access.");
+                            await _fastapiAppHelper.ResetAdvancesSyncAsync(onlineResets);
                         }
 
                         // The log reports no changes only when nothing happened in any stage,
