@@ -217,39 +217,39 @@ namespace NorreRio
                         {
                             // With duplicate keys on one side only the first match is compared;
                             // other rows with that key are not looked at.
-                            var a = accessRows.FirstOrDefault(x => Key(x) == key);
-                            var e = fastapiRows.FirstOrDefault(x => Key(x) == key);
+                            var accessRow = accessRows.FirstOrDefault(x => Key(x) == key);
+                            var onlineRow = fastapiRows.FirstOrDefault(x => Key(x) == key);
 
                             // A missing timestamp becomes DateTime.MinValue, so a row without one
                             // loses to any dated row on the other side.
-                            DateTime aTs = DateTime.SpecifyKind(a?.last_modified ?? DateTime.MinValue, DateTimeKind.Utc);
+                            DateTime accessTs = DateTime.SpecifyKind(accessRow?.last_modified ?? DateTime.MinValue, DateTimeKind.Utc);
                             // Only the online timestamp is cut to whole seconds, so sub-second
                             // precision online cannot make an unchanged row look newer;
                             // 10:00:00.700 online against 10:00:00 in Access compares equal and
                             // neither side moves.
-                            DateTime eTs = DateTime.SpecifyKind(
-                                TruncateToSeconds(e?.last_modified ?? DateTime.MinValue),
+                            DateTime onlineTs = DateTime.SpecifyKind(
+                                TruncateToSeconds(onlineRow?.last_modified ?? DateTime.MinValue),
                                 DateTimeKind.Utc);
 
-                            if (a != null && e == null)
+                            if (accessRow != null && onlineRow == null)
                             {
-                                toUpload.Add(a);
+                                toUpload.Add(accessRow);
                             }
-                            else if (e != null && a == null)
+                            else if (onlineRow != null && accessRow == null)
                             {
-                                toDownload.Add(e);
+                                toDownload.Add(onlineRow);
                             }
-                            else if (a != null && e != null)
+                            else if (accessRow != null && onlineRow != null)
                             {
                                 // Equal timestamps go neither way, so a row unchanged on both
                                 // sides is not copied back and forth.
-                                if (aTs > eTs)
+                                if (accessTs > onlineTs)
                                 {
-                                    toUpload.Add(a);
+                                    toUpload.Add(accessRow);
                                 }
-                                else if (eTs > aTs)
+                                else if (onlineTs > accessTs)
                                 {
-                                    toDownload.Add(e);
+                                    toDownload.Add(onlineRow);
                                 }
                             }
                         }
@@ -421,31 +421,31 @@ namespace NorreRio
 
                         foreach (string key in allKeys)
                         {
-                            var a = accessRows.FirstOrDefault(x => Key(x) == key);
-                            var e = fastapiRows.FirstOrDefault(x => Key(x) == key);
+                            var accessRow = accessRows.FirstOrDefault(x => Key(x) == key);
+                            var onlineRow = fastapiRows.FirstOrDefault(x => Key(x) == key);
 
-                            DateTime aTs = DateTime.SpecifyKind(a?.last_modified ?? DateTime.MinValue, DateTimeKind.Utc);
-                            DateTime eTs = DateTime.SpecifyKind(
-                                TruncateToSeconds(e?.last_modified ?? DateTime.MinValue),
+                            DateTime accessTs = DateTime.SpecifyKind(accessRow?.last_modified ?? DateTime.MinValue, DateTimeKind.Utc);
+                            DateTime onlineTs = DateTime.SpecifyKind(
+                                TruncateToSeconds(onlineRow?.last_modified ?? DateTime.MinValue),
                                 DateTimeKind.Utc);
 
-                            if (a != null && e == null)
+                            if (accessRow != null && onlineRow == null)
                             {
-                                toUpload.Add(a);
+                                toUpload.Add(accessRow);
                             }
-                            else if (e != null && a == null)
+                            else if (onlineRow != null && accessRow == null)
                             {
-                                toDownload.Add(e);
+                                toDownload.Add(onlineRow);
                             }
-                            else if (a != null && e != null)
+                            else if (accessRow != null && onlineRow != null)
                             {
-                                if (aTs > eTs)
+                                if (accessTs > onlineTs)
                                 {
-                                    toUpload.Add(a);
+                                    toUpload.Add(accessRow);
                                 }
-                                else if (eTs > aTs)
+                                else if (onlineTs > accessTs)
                                 {
-                                    toDownload.Add(e);
+                                    toDownload.Add(onlineRow);
                                 }
                             }
                         }
