@@ -40,7 +40,7 @@ namespace NorreRio
         {
             LogActivity("SUGGESTIONS - Synchronizing employee (two-way)…");
             isManualSync = true;
-            // A True manual/full sync (manual=true)
+            // Suggestions are always synced in full
             
             foreach (var company in companies)
             {
@@ -67,7 +67,7 @@ namespace NorreRio
                             if (s.id.GetValueOrDefault() > 0)
                                 onlineIdsToReset.Add(s.id.Value);
 
-                        // ---- BUILD MAPS ONCE ---------------------------------------------------
+                        // Lookup maps, built once
                         var accessByApiId = accessSuggestions
                             .Where(s => s.API_ID.GetValueOrDefault() > 0)
                             .ToDictionary(s => s.API_ID!.Value, s => s);
@@ -92,28 +92,28 @@ namespace NorreRio
                                         !string.IsNullOrWhiteSpace(s.EmployeeKey))
                             .ToDictionary(s => (s.Suggestions_ID!.Value, s.EmployeeKey!), s => s);
 
-                        // PAIRED = proven 1:1 links (avoid accidental diffs for 0-child employees)
-                        var pairedSs = new List<(Suggestion A, Suggestion O)>();
+                        // Access and online rows proven to be linked one to one
+                        var pairedBySuggestionAndEmployee = new List<(Suggestion A, Suggestion O)>();
                         // The first pairing links an Access row and an online row that share both
                         // Suggestions_ID and EmployeeKey.
                         foreach (var kv in accessBySugEmp)
                         {
-                            if (onlineBySugEmp.TryGetValue(kv.Key, out var o)) pairedSs.Add((kv.Value, o));
+                            if (onlineBySugEmp.TryGetValue(kv.Key, out var o)) pairedBySuggestionAndEmployee.Add((kv.Value, o));
                         }
 
-                        var pairedBy = new List<(Suggestion A, Suggestion O)>();
+                        var pairedByApiId = new List<(Suggestion A, Suggestion O)>();
                         // The second pairing matches the online id against the API_ID an Access
                         // row keeps of its online record, so a row can appear in both pairing
                         // lists.
                         foreach (var kv in onlineById)
                         {
-                            if (accessByApiId.TryGetValue(kv.Key, out var a)) pairedBy.Add((a, kv.Value));
+                            if (accessByApiId.TryGetValue(kv.Key, out var a)) pairedByApiId.Add((a, kv.Value));
                         }
 
                         // Pairing uses Suggestion reference identity, through the default
                         // equality. A row is "paired" if either pairing claimed it.
-                        var pairedAccess = new HashSet<Suggestion>(pairedSs.Select(t => t.A).Concat(pairedBy.Select(t => t.A)));
-                        var pairedOnline = new HashSet<Suggestion>(pairedSs.Select(t => t.O).Concat(pairedBy.Select(t => t.O)));
+                        var pairedAccess = new HashSet<Suggestion>(pairedBySuggestionAndEmployee.Select(t => t.A).Concat(pairedByApiId.Select(t => t.A)));
+                        var pairedOnline = new HashSet<Suggestion>(pairedBySuggestionAndEmployee.Select(t => t.O).Concat(pairedByApiId.Select(t => t.O)));
 
                         // Rows without a partner on the other side
                         var accessOnly = accessSuggestions
@@ -124,7 +124,7 @@ namespace NorreRio
                         var onlineOnly = onlineSuggestions
                             .Where(s => !pairedOnline.Contains(s)).ToList();
 
-                        // NEW-ONLY work (no API_ID on Access / no Suggestions_ID online)
+                        // New rows only (no API_ID on Access / no Suggestions_ID online)
                         var newAccessItems = accessOnly
                             .Where(s => !(s.API_ID.GetValueOrDefault() > 0)).ToList();
 
@@ -172,25 +172,25 @@ namespace NorreRio
                         }
 
                         // Access rows never uploaded -> UPLOAD
-                        foreach (var o in newAccessItems)
+                        foreach (var acc in newAccessItems)
                         {
                             // The item copies API_ID. newAccessItems only holds rows without a
                             // positive API_ID, so the id is null or zero here.
                             itemsToUpload.Add(new Suggestion
                             {
-                                id = o.API_ID, // null so the API treats as new
-                                Suggestions_ID = o.Suggestions_ID,
-                                CompanyKey = o.CompanyKey,
-                                DivisionKey = o.DivisionKey,
-                                EmployeeKey = o.EmployeeKey,
-                                NUM = o.NUM,
-                                SUGGESTION_DATE = o.SUGGESTION_DATE,
-                                DESC = o.DESC,
-                                SUGGESTION = o.SUGGESTION,
-                                FOLLOWUP_DETAILS = o.FOLLOWUP_DETAILS,
-                                ACTION_REQUIRED = o.ACTION_REQUIRED,
-                                ACTION_REMINDER_DATE = o.ACTION_REMINDER_DATE,
-                                last_modified = TruncateToSeconds(o.SUGGESTIONS_Last_Modified)
+                                id = acc.API_ID, // null so the API treats as new
+                                Suggestions_ID = acc.Suggestions_ID,
+                                CompanyKey = acc.CompanyKey,
+                                DivisionKey = acc.DivisionKey,
+                                EmployeeKey = acc.EmployeeKey,
+                                NUM = acc.NUM,
+                                SUGGESTION_DATE = acc.SUGGESTION_DATE,
+                                DESC = acc.DESC,
+                                SUGGESTION = acc.SUGGESTION,
+                                FOLLOWUP_DETAILS = acc.FOLLOWUP_DETAILS,
+                                ACTION_REQUIRED = acc.ACTION_REQUIRED,
+                                ACTION_REMINDER_DATE = acc.ACTION_REMINDER_DATE,
+                                last_modified = TruncateToSeconds(acc.SUGGESTIONS_Last_Modified)
                             });
                         }
 
@@ -282,8 +282,8 @@ namespace NorreRio
                             }
                         }
 
-                        // ---------- BOTH EXIST: paired by Suggestions_ID + EmployeeKey ----------
-                        foreach (var pair in pairedSs)
+                        // Both exist: paired by Suggestions_ID + EmployeeKey
+                        foreach (var pair in pairedBySuggestionAndEmployee)
                         {
                             // Upload is checked first. A pair is never both uploaded and
                             // downloaded in one run.
@@ -335,7 +335,7 @@ namespace NorreRio
                         }
 
                         // Same treatment for the second pairing
-                        foreach (var pair in pairedBy)
+                        foreach (var pair in pairedByApiId)
                         {
                             // The second pairing follows the same upload-before-download rule as
                             // the first.
@@ -386,7 +386,7 @@ namespace NorreRio
                             }
                         }
 
-                        // ---------- ONLY ACCESS PRESENT (with suggestion + employee) ----------
+                        // Only Access present (with suggestion + employee)
                         foreach (var acc in accessOnly
                             .Where(s => s.Suggestions_ID.GetValueOrDefault() > 0 &&
                                         !string.IsNullOrWhiteSpace(s.EmployeeKey)))
@@ -458,7 +458,7 @@ namespace NorreRio
                             downloadedCount = itemsToDownload.Count;
                             LogActivity($"Downloaded {downloadedCount} suggestions to Access for {company.CompanyName}/{division.DivisionName}");
 
-                            // === Backmap downloads to Online by API_ID ===
+                            // Back-map downloads to Online by API_ID
                             var newDownloadApiIds = itemsToDownload
                                 .Where(s => s.API_ID.HasValue)
                                 .Select(s => s.API_ID!.Value)
@@ -562,7 +562,7 @@ namespace NorreRio
                                 if (x.id.GetValueOrDefault() > 0)
                                     onlineIdsToReset.Add(x.id.Value);
 
-                            // === Backmap NEW access uploads so Access stores the generated API_ID ===
+                            // Back-map new Access uploads so Access stores the generated API_ID
                             if (newAccessSugEmpKeysFinal.Count > 0)
                             {
                                 // The queue is fetched again so server-assigned ids for the new
