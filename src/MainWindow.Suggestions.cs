@@ -421,24 +421,24 @@ namespace NorreRio
                         }
 
                         // De-dupe downloads by payload
-                        var seenDl = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                        var seenDownloadKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                         // The key is the online id|Suggestions_ID|EmployeeKey|trimmed
                         // SUGGESTION|trimmed FOLLOWUP_DETAILS, compared case-insensitively. The
                         // first entry wins. For example, "57|12|E7|Fix door|" and
                         // "57|12|e7|fix door |" collapse to one; two online rows with the same
                         // text keep their own ids and are both downloaded.
-                        itemsToDownload = itemsToDownload.Where(x => seenDl.Add(
+                        itemsToDownload = itemsToDownload.Where(x => seenDownloadKeys.Add(
                             $"{x.API_ID}|{x.Suggestions_ID}|{x.EmployeeKey}|{(x.SUGGESTION ?? "").Trim()}|{(x.FOLLOWUP_DETAILS ?? "").Trim()}"
                         )).ToList();
 
                         // De-dupe uploads by payload
-                        var seenUl = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                        var seenUploadKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                         // The same key without the online id, and the same first-wins rule, for
                         // uploads. Order matters: items queued earlier, such as manual-sync new
                         // items, win over later updates with the same payload.
-                        itemsToUpload = itemsToUpload.Where(x => seenUl.Add(
+                        itemsToUpload = itemsToUpload.Where(x => seenUploadKeys.Add(
                             $"{x.Suggestions_ID}|{x.EmployeeKey}|{(x.SUGGESTION ?? "").Trim()}|{(x.FOLLOWUP_DETAILS ?? "").Trim()}"
                         )).ToList();
 
@@ -484,7 +484,7 @@ namespace NorreRio
                                     // The queue is fetched again after the download, because the
                                     // earlier snapshot may no longer match. A duplicate id here
                                     // throws and the division goes to the catch block.
-                                    var latestElig = latestQueue
+                                    var latestById = latestQueue
                                         .Where(s => s.id.GetValueOrDefault() > 0)
                                         .ToDictionary(s => s.id!.Value, s => s);
 
@@ -493,11 +493,11 @@ namespace NorreRio
                                     var mapUpdates = new List<Suggestion>();
                                     foreach (var m in backMap.Where(m => m.API_ID > 0 && m.Suggestion_ID > 0))
                                     {
-                                        // o0 supplies the current online payload, so only the
+                                        // latestOnline supplies the current online payload, so only the
                                         // Access id and employee are changed.
-                                        if (latestElig.TryGetValue(m.API_ID, out var o0))
+                                        if (latestById.TryGetValue(m.API_ID, out var latestOnline))
                                         {
-                                            // The payload and last_modified are copied from o0, so
+                                            // The payload and last_modified are copied from latestOnline, so
                                             // the update does not look like a content edit.
                                             mapUpdates.Add(new Suggestion
                                             {
@@ -505,13 +505,13 @@ namespace NorreRio
                                                 Suggestions_ID = m.Suggestion_ID,
                                                 EmployeeKey = m.EmployeeKey,
                                                 // keep original payload so no edit event
-                                                SUGGESTION_DATE = o0.SUGGESTION_DATE,
-                                                DESC = o0.DESC,
-                                                SUGGESTION = o0.SUGGESTION,
-                                                FOLLOWUP_DETAILS = o0.FOLLOWUP_DETAILS,
-                                                ACTION_REQUIRED = o0.ACTION_REQUIRED,
-                                                ACTION_REMINDER_DATE = o0.ACTION_REMINDER_DATE,
-                                                last_modified = o0.last_modified
+                                                SUGGESTION_DATE = latestOnline.SUGGESTION_DATE,
+                                                DESC = latestOnline.DESC,
+                                                SUGGESTION = latestOnline.SUGGESTION,
+                                                FOLLOWUP_DETAILS = latestOnline.FOLLOWUP_DETAILS,
+                                                ACTION_REQUIRED = latestOnline.ACTION_REQUIRED,
+                                                ACTION_REMINDER_DATE = latestOnline.ACTION_REMINDER_DATE,
+                                                last_modified = latestOnline.last_modified
                                             });
 
                                             // The id is recorded for reset even if the update call
@@ -528,7 +528,7 @@ namespace NorreRio
                                         // The update is sent first and then those rows are reset,
                                         // using the same last_modified values.
                                         await _fastapiAppHelper.UpdateSuggestionsAsync(mapUpdates); // upserts Access_SUGGESTION_ID
-                                        var resetList = (mapUpdates)
+                                        var resetList = mapUpdates
                                             .Select(s => new ResetOnlineSuggestions { API_ID = s.id!.Value, last_modified = s.last_modified })
                                             .ToList();
                                         await _fastapiAppHelper.ResetSuggestionsSyncAsync(resetList);
