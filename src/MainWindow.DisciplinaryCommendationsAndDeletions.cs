@@ -17,11 +17,6 @@ namespace NorreRio
 {
     public partial class MainWindow : System.Windows.Window
     {
-        #region Declarations
-        #endregion
-
-        #region Receipts and Accounts
-
         #region Disciplinary
 
         /// <summary>
@@ -35,7 +30,7 @@ namespace NorreRio
 
             foreach (var company in companies)
             {
-                // Check if this company needs full sync (array-based)
+                // Check if this company needs full sync
                 bool isManualForThisCompany = isManualSync || (onlineFullSyncKeys?.Contains(company.CompanyKey) ?? false);
 
                 // Each division is fetched, compared and reset on its own, so an error here never
@@ -43,12 +38,12 @@ namespace NorreRio
                 foreach (var division in company.Divisions)
                 {
                     // Determine last modified value
-                    string lastModified = isManualForThisCompany ? "*" : "*";
+                    string syncFlag = isManualForThisCompany ? "*" : "*";
                     try
                     {
                         // Local records come first. The online list is fetched only to decide
                         // which local rows are new or newer.
-                        var accessDisciplinary = await _melreriaApiHelper.GetDisciplinary(company.CompanyKey, division.DivisionKey, lastModified); // Get disciplinary records from local database
+                        var accessDisciplinary = await _melreriaApiHelper.GetDisciplinary(company.CompanyKey, division.DivisionKey, syncFlag); // Get disciplinary records from local database
                         var onlineDisciplinary = await _fastapiAppHelper.GetDisciplinarysAsync(company.CompanyKey, division.DivisionKey);
 
                         // When the local query returns nothing, the reset call is skipped as well,
@@ -102,7 +97,7 @@ namespace NorreRio
                                     SUSPENSION_DAYS = ap.SUSPENSION_DAYS,
                                     ACTION = ap.ACTION,
                                     last_modified = ap.DISCIPLINARYS_Last_Modified == null
-                                        ? (DateTime?)null
+                                        ? null
                                         : DateTime.SpecifyKind(ap.DISCIPLINARYS_Last_Modified.Value, DateTimeKind.Utc)
                                 })
                                 .ToList();
@@ -122,7 +117,7 @@ namespace NorreRio
                                 LogActivity($"No new disciplinary records found for {company.CompanyName}, division {division.DivisionName}");
                             }
 
-                            // Reset DISCIPLINARYS_Last_Modified for all records SyncManager processed
+                            // Reset DISCIPLINARYS_Last_Modified for all records just processed
                             await _melreriaApiHelper.ResetDisciplinarysAsync(company.CompanyKey, division.DivisionKey);
                         }
                         else
@@ -156,16 +151,16 @@ namespace NorreRio
 
             foreach (var company in companies)
             {
-                // Check if this company needs full sync (array-based)
+                // Check if this company needs full sync
                 bool isManualForThisCompany = isManualSync || (onlineFullSyncKeys?.Contains(company.CompanyKey) ?? false);
 
                 foreach (var division in company.Divisions)
                 {
                     // Determine last modified value
-                    string lastModified = isManualForThisCompany ? "*" : "*";
+                    string syncFlag = isManualForThisCompany ? "*" : "*";
                     try
                     {
-                        var accessCommendations = await _melreriaApiHelper.GetCommendation(company.CompanyKey, division.DivisionKey, lastModified); // Get commendation records from local database
+                        var accessCommendations = await _melreriaApiHelper.GetCommendation(company.CompanyKey, division.DivisionKey, syncFlag); // Get commendation records from local database
                         var onlineCommendations = await _fastapiAppHelper.GetCommendationsAsync(company.CompanyKey, division.DivisionKey);
 
                         if (accessCommendations.Any())
@@ -216,7 +211,7 @@ namespace NorreRio
                                 LogActivity($"No new commendation records found for {company.CompanyName}, division {division.DivisionName}");
                             }
 
-                            // Reset COMMENDATIONS_Last_Modified for all records SyncManager processed
+                            // Reset COMMENDATIONS_Last_Modified for all records just processed
                             await _melreriaApiHelper.ResetCommendationsAsync(company.CompanyKey, division.DivisionKey);
                         }
                         else
@@ -255,11 +250,11 @@ namespace NorreRio
                         LogActivity("Retrieving deleted Goal Review records");
                         // A 404 from this call is caught below and treated as "nothing to delete",
                         // not as an error.
-                        var onlinegoalReview = await _fastapiAppHelper.GetDeletedGoalReviewsAsync(company.CompanyKey, division.DivisionKey);
+                        var deletedGoalReviews = await _fastapiAppHelper.GetDeletedGoalReviewsAsync(company.CompanyKey, division.DivisionKey);
 
-                        if (onlinegoalReview.Count > 0)
+                        if (deletedGoalReviews.Count > 0)
                         {
-                            foreach (var goalreviewRecord in onlinegoalReview)
+                            foreach (var goalreviewRecord in deletedGoalReviews)
                             {
                                 LogActivity($"Deleting record for Review ID {goalreviewRecord.REVIEW_ID}");
                                 // Only HTTP failures are caught per record, so one bad review does
@@ -321,11 +316,11 @@ namespace NorreRio
                     try
                     {
                         LogActivity("Retrieving deleted Suggestion records");
-                        var onlineSuggestion = await _fastapiAppHelper.GetDeletedSuggestionsAsync(company.CompanyKey, division.DivisionKey);
+                        var deletedSuggestions = await _fastapiAppHelper.GetDeletedSuggestionsAsync(company.CompanyKey, division.DivisionKey);
 
-                        if (onlineSuggestion.Count > 0)
+                        if (deletedSuggestions.Count > 0)
                         {
-                            foreach (var suggestionRecord in onlineSuggestion)
+                            foreach (var suggestionRecord in deletedSuggestions)
                             {
                                 LogActivity($"Deleting record for Suggestion ID {suggestionRecord.Suggestions_ID}");
                                 try
@@ -369,7 +364,6 @@ namespace NorreRio
             }
             LogActivity("Deleted Suggestion records processed");
         }
-        #endregion
         #endregion
     }
 }
