@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Data.OleDb;
 using System.Linq;
 using System.Net.Http.Json;
-using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
 using System.Windows.Threading;
@@ -43,7 +42,7 @@ namespace NorreRio
                     var skippedApiIds = new HashSet<int>();
                     try
                     {
-                        // 1) Load all rows from both sources
+                        // Load all rows from both sources
                         // Use "*" in manual mode so NEW rows (API_ID==0) are included
                         var reviewsModeAccess = isManualForThisCompany ? "*" : "~";
                         // In "~" mode Access returns only changed rows. A row with no API_ID is
@@ -83,15 +82,15 @@ namespace NorreRio
                         // First pass pairs rows that both carry the same Access REVIEW_ID.
                         var pairedByReviewId = new List<(EmployeeGoalReview Access, EmployeeGoalReview Online)>();
                         foreach (var kv in accessByReviewId)
-                            if (onlineByReviewId.TryGetValue(kv.Key, out var o2))
-                                pairedByReviewId.Add((kv.Value, o2));
+                            if (onlineByReviewId.TryGetValue(kv.Key, out var onlineMatch))
+                                pairedByReviewId.Add((kv.Value, onlineMatch));
 
                         // Second pass pairs on the online id against the Access API_ID. One row
                         // pair can land in both lists, and each list is resolved on its own below.
                         var pairedByApiId = new List<(EmployeeGoalReview Access, EmployeeGoalReview Online)>();
                         foreach (var kv in onlineByOnlineId)
-                            if (accessByApiId.TryGetValue(kv.Key, out var a3))
-                                pairedByApiId.Add((a3, kv.Value));
+                            if (accessByApiId.TryGetValue(kv.Key, out var accessMatch))
+                                pairedByApiId.Add((accessMatch, kv.Value));
 
                         // Sets of rows already paired by either key. Anything not in them is
                         // treated as new on its own side.
@@ -112,7 +111,7 @@ namespace NorreRio
                         var onlineOnly = onlineReviews.Where(o => !pairedOnline.Contains(o)).ToList();
 
 
-                        // 2) Build direction-specific buckets
+                        // Build direction-specific buckets
 
                         // ACCESS -> ONLINE (upload): Access row has REVIEW_ID, Online has no API_ID yet
                         var toUpload = new List<EmployeeGoalReview>();
@@ -157,7 +156,7 @@ namespace NorreRio
                                      oRow.id.GetValueOrDefault() > 0 &&
                                      oRow.goal.HasValue && oRow.goal.Value > 0))
                         {
-                            // IMPORTANT: pass all FK fields on the same object we send down
+                            // All foreign-key fields travel on the same object sent down
                             toDownload.Add(new EmployeeGoalReview
                             {
                                 EMPLOYEE_GOAL_ID = o.goal,
@@ -185,7 +184,7 @@ namespace NorreRio
                         }
 
 
-                        // 3) LWW for paired rows (Access matched to Online via REVIEW_ID)
+                        // Last writer wins for paired rows (Access matched to Online via REVIEW_ID)
                         foreach (var pair in pairedByReviewId)
                         {
                             // Last-writer-wins. Only one side is written per pair. When neither
@@ -252,7 +251,7 @@ namespace NorreRio
                         }
 
 
-                        // 4) LWW for paired-by-API rows (Online matched to Access via API_ID)
+                        // Last writer wins for paired-by-API rows (Online matched to Access via API_ID)
                         foreach (var pair in pairedByApiId)
                         {
                             // Same resolution as above, for pairs found through the API id.
@@ -316,7 +315,7 @@ namespace NorreRio
                         }
 
 
-                        // 5) Push changes to both sides
+                        // Push changes to both sides
                         int downloadedCount = 0;
                         // These two counts only feed the "no changes" log line.
                         int uploadedCount = 0;
