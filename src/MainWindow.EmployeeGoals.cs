@@ -34,7 +34,7 @@ namespace NorreRio
                     // continues with the next division and company.
                     try
                     {
-                        // 1) Fetch both sides (Access + Online)
+                        // Fetch both sides (Access + Online)
                         var accessEmployeeGoals = await _melreriaApiHelper
                             .GetEmployeeGoals(company.CompanyKey, division.DivisionKey,
                                               isManualForThisCompany ? "*" : "~");
@@ -44,7 +44,7 @@ namespace NorreRio
                             .GetUnsyncedEmployeeGoalsAsync(company.CompanyKey, division.DivisionKey,
                                                           isManualForThisCompany ? "*" : "~");
 
-                        // 2) Union of every key on either side
+                        // Union of every key on either side
                         var allKeys = accessEmployeeGoals
                             .Select(GetEmployeeGoalKey)
                             .Union(onlineEmployeeGoals.Select(GetEmployeeGoalKey))
@@ -57,80 +57,79 @@ namespace NorreRio
                         var toDownload = new System.Collections.Generic.List<NorreRio.Models.EmployeeGoal>();
                         var resetList = new System.Collections.Generic.List<NorreRio.Models.SyncResetInputID>();
 
-                        // 3) Compare timestamps and decide direction
+                        // Compare timestamps and decide direction
                         foreach (var key in allKeys)
                         {
-                            // onlineRecord is taken from the Access list and desktopRecord from
-                            // the online list. Everything below keeps that pairing, so swapping
-                            // the sources would reverse every upload and download decision.
-                            var onlineRecord = accessEmployeeGoals
+                            // accessRecord is taken from the Access list and onlineRecord from
+                            // the online list.
+                            var accessRecord = accessEmployeeGoals
                                 .FirstOrDefault(a => GetEmployeeGoalKey(a) == key);
-                            var desktopRecord = onlineEmployeeGoals
+                            var onlineRecord = onlineEmployeeGoals
                                 .FirstOrDefault(o => GetEmployeeGoalKey(o) == key);
 
                             // Raw timestamps
-                            var onlineDate = onlineRecord?.EMPLOYEE_GOALS_Last_Modified ?? DateTime.MinValue;
+                            var accessDate = accessRecord?.EMPLOYEE_GOALS_Last_Modified ?? DateTime.MinValue;
                             // A missing record or timestamp becomes DateTime.MinValue, so any real
                             // timestamp on the other side compares as newer.
-                            var desktopDate = desktopRecord?.last_modified ?? DateTime.MinValue;
+                            var onlineDate = onlineRecord?.last_modified ?? DateTime.MinValue;
                             // This is the online time last written into Access. An Access edit
                             // must beat it, so a record that was just downloaded is not sent
                             // straight back online.
-                            var onlineModified = onlineRecord?.Online_EMPLOYEE_GOALS_Modified ?? DateTime.MinValue;
+                            var onlineModified = accessRecord?.Online_EMPLOYEE_GOALS_Modified ?? DateTime.MinValue;
 
-                            // Truncate desktopDate to seconds
-                            var desktopDateTrunc = TruncateToSeconds(desktopDate);
+                            // Truncate onlineDate to seconds
+                            var onlineDateTrunc = TruncateToSeconds(onlineDate);
 
                             // Normalize as UTC
-                            var desktopUtc = DateTime.SpecifyKind(onlineDate, DateTimeKind.Utc);
+                            var accessUtc = DateTime.SpecifyKind(accessDate, DateTimeKind.Utc);
                             // SpecifyKind only relabels the value and does not shift it. For
                             // example, 10:00 local becomes 10:00 UTC. The comparisons therefore
                             // assume both sides already store the same clock.
-                            var desktopDateUtc = DateTime.SpecifyKind(desktopDateTrunc, DateTimeKind.Utc);
+                            var onlineUtc = DateTime.SpecifyKind(onlineDateTrunc, DateTimeKind.Utc);
                             var onlineModifiedUtc = DateTime.SpecifyKind(onlineModified, DateTimeKind.Utc);
 
-                            // DesktopNewer = Access record exists and is strictly newer than both the online copy and its last online timestamp
-                            bool DesktopNewer = (onlineRecord != null)
-                                                 && (desktopRecord == null
-                                                     || (desktopUtc > desktopDateUtc
-                                                         && desktopUtc > onlineModifiedUtc));
-
-                            // OnlineNewer = online record exists and is strictly newer than both the Access copy and its last online timestamp
-                            bool OnlineNewer = (desktopRecord != null)
+                            // accessNewer = Access record exists and is strictly newer than both the online copy and its last online timestamp
+                            bool accessNewer = (accessRecord != null)
                                                  && (onlineRecord == null
-                                                     || (desktopDateUtc > desktopUtc
-                                                         && desktopDateUtc > onlineModifiedUtc));
+                                                     || (accessUtc > onlineUtc
+                                                         && accessUtc > onlineModifiedUtc));
+
+                            // onlineNewer = online record exists and is strictly newer than both the Access copy and its last online timestamp
+                            bool onlineNewer = (onlineRecord != null)
+                                                 && (accessRecord == null
+                                                     || (onlineUtc > accessUtc
+                                                         && onlineUtc > onlineModifiedUtc));
 
                             // If neither side is strictly newer, for example on equal timestamps,
-                            // the key is skipped. DesktopNewer is tested first, so it wins if both
+                            // the key is skipped. accessNewer is tested first, so it wins if both
                             // flags were ever true.
-                            if (DesktopNewer && onlineRecord != null)
+                            if (accessNewer && accessRecord != null)
                             {
                                 // Build the Online-bound object with Access’s timestamp
                                 toUpload.Add(new NorreRio.Models.EmployeeGoal
                                 {
-                                    id = onlineRecord.id,
-                                    EMPLOYEE_GOAL_ID = onlineRecord.EMPLOYEE_GOAL_ID,
-                                    CompanyKey = onlineRecord.CompanyKey,
-                                    DivisionKey = onlineRecord.DivisionKey,
-                                    EmployeeKey = onlineRecord.EmployeeKey,
-                                    goal_type = onlineRecord.goal_type,
-                                    ASSIGNED_DATE = onlineRecord.ASSIGNED_DATE,
-                                    REVIEW_DATE = onlineRecord.REVIEW_DATE,
-                                    PROGRESS = onlineRecord.PROGRESS,
-                                    COMMENTS = onlineRecord.COMMENTS,
-                                    COMPLETED = onlineRecord.COMPLETED,
-                                    WEIGHT = onlineRecord.WEIGHT,
-                                    SCORE = onlineRecord.SCORE,
-                                    PERIOD_START_DATE = onlineRecord.PERIOD_START_DATE,
-                                    PERIOD_END_DATE = onlineRecord.PERIOD_END_DATE,
-                                    last_modified = desktopUtc
+                                    id = accessRecord.id,
+                                    EMPLOYEE_GOAL_ID = accessRecord.EMPLOYEE_GOAL_ID,
+                                    CompanyKey = accessRecord.CompanyKey,
+                                    DivisionKey = accessRecord.DivisionKey,
+                                    EmployeeKey = accessRecord.EmployeeKey,
+                                    goal_type = accessRecord.goal_type,
+                                    ASSIGNED_DATE = accessRecord.ASSIGNED_DATE,
+                                    REVIEW_DATE = accessRecord.REVIEW_DATE,
+                                    PROGRESS = accessRecord.PROGRESS,
+                                    COMMENTS = accessRecord.COMMENTS,
+                                    COMPLETED = accessRecord.COMPLETED,
+                                    WEIGHT = accessRecord.WEIGHT,
+                                    SCORE = accessRecord.SCORE,
+                                    PERIOD_START_DATE = accessRecord.PERIOD_START_DATE,
+                                    PERIOD_END_DATE = accessRecord.PERIOD_END_DATE,
+                                    last_modified = accessUtc
                                 });
                             }
-                            else if (OnlineNewer && desktopRecord != null)
+                            else if (onlineNewer && onlineRecord != null)
                             {
-                                // We’ll download the desktopRecord into Access
-                                toDownload.Add(desktopRecord);
+                                // Download the onlineRecord into Access
+                                toDownload.Add(onlineRecord);
                                 // Only downloads add a reset entry. The online pending flag is
                                 // cleared per record by API_ID, while Access is cleared per
                                 // division.
@@ -138,13 +137,13 @@ namespace NorreRio
                                 {
                                     CompanyKey = company.CompanyKey,
                                     DivisionKey = division.DivisionKey,
-                                    EmployeeKey = desktopRecord.EmployeeKey,
-                                    API_ID = desktopRecord.id
+                                    EmployeeKey = onlineRecord.EmployeeKey,
+                                    API_ID = onlineRecord.id
                                 });
                             }
                         }
 
-                        // 4) Perform sync in one bulk call each
+                        // Perform sync in one bulk call each
                         if (toUpload.Any())
                         {
                             LogActivity($"Uploading {toUpload.Count} goals to Online");
