@@ -16,7 +16,7 @@ using System.Security.Policy;
 namespace NorreRio
 {
     /// <summary>
-    /// Interaction logic for MainWindow.xaml
+    /// Employee upload and leave record sync for the main window.
     /// </summary>
     public partial class MainWindow : Window
     {

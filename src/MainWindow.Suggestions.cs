@@ -27,7 +27,7 @@ using MessageBoxResult = System.Windows.MessageBoxResult;
 namespace NorreRio
 {
     /// <summary>
-    /// Interaction logic for MainWindow.xaml
+    /// Two-way suggestion sync for the main window.
     /// </summary>
     public partial class MainWindow : Window
     {
