@@ -384,7 +384,7 @@ namespace NorreRio
                                     input = ap.INPUT,
                                     disp_units = ap.DISP_UNITS,
                                     allow_api_update = ap.ALLOW_API_UPDATE,
-                                    last_modified = ap.EDCODES_Last_Modified.HasValue ? UtcOrNow(ap.EDCODES_Last_Modified) : (DateTime?)null
+                                    last_modified = ap.EDCODES_Last_Modified.HasValue ? UtcOrNow(ap.EDCODES_Last_Modified) : null
                                 })
                                 .ToList();
 
@@ -490,7 +490,7 @@ namespace NorreRio
                                     car_benefit = ap.CAR_BENEFIT,
                                     meal_benefit = ap.MEAL_BENEFIT,
                                     allow_api_update = ap.ALLOW_API_UPDATE,
-                                    last_modified = ap.BENEFIT_CODES_Last_Modified.HasValue ? UtcOrNow(ap.BENEFIT_CODES_Last_Modified) : (DateTime?)null
+                                    last_modified = ap.BENEFIT_CODES_Last_Modified.HasValue ? UtcOrNow(ap.BENEFIT_CODES_Last_Modified) : null
                                 })
                                 .ToList();
 
