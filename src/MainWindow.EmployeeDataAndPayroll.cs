@@ -106,21 +106,21 @@ namespace NorreRio
                             // SpecifyKind only relabels the Kind and does not shift the clock.
                             // Both sides get the same label, so the comparisons below run on the
                             // raw stored values.
-                            var local_p = DateTime.SpecifyKind(localPersonalModified, DateTimeKind.Utc);
-                            var online_p = DateTime.SpecifyKind(onlinePersonalModified, DateTimeKind.Utc);
-                            var local_j = DateTime.SpecifyKind(localJobModified, DateTimeKind.Utc);
-                            var online_j = DateTime.SpecifyKind(onlineJobModified, DateTimeKind.Utc);
-                            var local_f = DateTime.SpecifyKind(localFamilyModified, DateTimeKind.Utc);
-                            var online_f = DateTime.SpecifyKind(onlineFamilyModified, DateTimeKind.Utc);
+                            var localPersonalUtc = DateTime.SpecifyKind(localPersonalModified, DateTimeKind.Utc);
+                            var onlinePersonalUtc = DateTime.SpecifyKind(onlinePersonalModified, DateTimeKind.Utc);
+                            var localJobUtc = DateTime.SpecifyKind(localJobModified, DateTimeKind.Utc);
+                            var onlineJobUtc = DateTime.SpecifyKind(onlineJobModified, DateTimeKind.Utc);
+                            var localFamilyUtc = DateTime.SpecifyKind(localFamilyModified, DateTimeKind.Utc);
+                            var onlineFamilyUtc = DateTime.SpecifyKind(onlineFamilyModified, DateTimeKind.Utc);
 
 
                             // If any one of the three sections is newer online, the whole employee
                             // is written locally, personal, job and family together. A section
                             // with no online record arrives as nulls in this payload.
                             if (accessEntry == null ||
-                                online_p > local_p ||
-                                online_j > local_j ||
-                                online_f > local_f)
+                                onlinePersonalUtc > localPersonalUtc ||
+                                onlineJobUtc > localJobUtc ||
+                                onlineFamilyUtc > localFamilyUtc)
                             {
                                 employeesToDownload.Add(new Employee
                                 {
