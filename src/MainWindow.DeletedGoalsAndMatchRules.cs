@@ -261,7 +261,7 @@ public partial class MainWindow : Window
     /// The local message stamp takes priority over the online one. With neither set the result is
     /// DateTime.MinValue, which sorts before every real stamp.
     /// </summary>
-    internal static DateTime Maths(Models.Notices n) =>
+    internal static DateTime NoticeModifiedTime(Models.Notices n) =>
         TruncateToSeconds(n.MESSAGE_Last_Modified ?? n.Online_MESSAGE_Modified ?? DateTime.MinValue);
 
 }

@@ -105,8 +105,8 @@ namespace NorreRio
                         // 5) Compare matched pairs
                         foreach (var (A, O) in pairs)
                         {
-                            var accessLM = Maths(A);
-                            var onlineLM = Maths(O);
+                            var accessLM = NoticeModifiedTime(A);
+                            var onlineLM = NoticeModifiedTime(O);
 
                             // When both timestamps are equal, the pair is left alone on both
                             // sides.
@@ -168,13 +168,13 @@ namespace NorreRio
                                     MESSAGE_SUBJECT = accessRow.MESSAGE_SUBJECT,
                                     MESSAGE = accessRow.MESSAGE,
                                     API_ID = null,
-                                    MESSAGE_Last_Modified = Maths(accessRow)
+                                    MESSAGE_Last_Modified = NoticeModifiedTime(accessRow)
                                 });
                                 continue;
                             }
 
-                            var accessLM = Maths(accessRow);
-                            var onlineLM = Maths(matched);
+                            var accessLM = NoticeModifiedTime(accessRow);
+                            var onlineLM = NoticeModifiedTime(matched);
 
                             if (accessLM > onlineLM)
                             {
@@ -287,8 +287,8 @@ namespace NorreRio
                                 DESC = o.DESC,
                                 MESSAGE_SUBJECT = o.MESSAGE_SUBJECT,
                                 MESSAGE = o.MESSAGE,
-                                MESSAGE_Last_Modified = Maths(o),
-                                Online_MESSAGE_Modified = Maths(o),
+                                MESSAGE_Last_Modified = NoticeModifiedTime(o),
+                                Online_MESSAGE_Modified = NoticeModifiedTime(o),
                                 API_ID = o.API_ID
                             }).ToList();
 
@@ -323,7 +323,7 @@ namespace NorreRio
                                         DESC = a.DESC,
                                         MESSAGE_SUBJECT = a.MESSAGE_SUBJECT,
                                         MESSAGE = a.MESSAGE,
-                                        MESSAGE_Last_Modified = Maths(a)
+                                        MESSAGE_Last_Modified = NoticeModifiedTime(a)
                                     })
                                     .ToList();
 
