@@ -64,7 +64,7 @@ namespace NorreRio
                             MovementID = del.MovementID,
                             PreviousPeriodFlag = del.PreviousPeriodFlag,
                             RecreatedFlag = del.RecreatedFlag,
-                            ClientID = clientid,
+                            ClientID = ClientId,
                             InstallationCode = cfg == null ? "0" : cfg.InstallationCode,
                         });
                     }
@@ -124,7 +124,7 @@ namespace NorreRio
                             MovementID = row.MovementID,
                             PreviousPeriod = row.PreviousPeriod,
                             Superseded = row.Superseded,
-                            ClientID = clientid,
+                            ClientID = ClientId,
                             InstallationCode = cfg == null ? "0" : cfg.InstallationCode,
                         });
                     }
@@ -146,10 +146,9 @@ namespace NorreRio
 
         /// <summary>
         /// Cloud-off (local / server-hosted) full transaction sync: reads every company's Tran MDB rows,
-        /// writes them into the local SQL mirror database, marks them SyncStatus = 0
-        /// (replacing legacy <see cref="ApiSync_WM_TrMasterByEmployeeFile_0"/> marking).
+        /// writes them into the local SQL mirror database, marks them SyncStatus = 0.
         /// </summary>
-        private async Task ApiSync_WM_TrMasterByEmployeeFile_LocalSql_0(List<Company> companies)
+        private async Task ImportTranMasterToLocalSqlAsync(List<Company> companies)
         {
             foreach (var company in companies)
             {
@@ -174,23 +173,23 @@ namespace NorreRio
 
         /// <summary>
         /// Pulls modified transaction rows across all companies and pushes them to
-        /// the cloud ReceiveTran endpoint in batches of <see cref="ApiSync_PayrollTransactions_TransactionBatchMax"/>.
+        /// the cloud ReceiveTran endpoint in batches of <see cref="CloudTransactionBatchMax"/>.
         /// </summary>
-        private async Task<int> ApiSync_PayrollTransactions_2(List<Company> companies, string syncDateTime, string syncToken, string sql, int totalTransactionsSynced)
+        private async Task<int> SendPayrollTransactionsToCloudAsync(List<Company> companies, string syncDateTime, string syncToken, string sql, int totalTransactionsSynced)
         {
             var payrollTransactions = new PayrollSync(_http).ApiSync_PayrollTransactions_getList(companies);
             // The keys are built from the full list before batching, so the "transactions" call
             // covers every row read, including rows in batches whose send returned no count.
             var onlineFullSyncKeys = PayrollSync.BuildTranMasterSyncKeySet(payrollTransactions);
 
-            // Rows are grouped by index / ApiSync_PayrollTransactions_TransactionBatchMax; with a
+            // Rows are grouped by index / CloudTransactionBatchMax; with a
             // maximum of 500, 1,200 rows go out as batches of 500, 500 and 200.
             foreach (var batch in payrollTransactions
                 .Select((tran, index) => new { tran, index })
-                .GroupBy(x => x.index / ApiSync_PayrollTransactions_TransactionBatchMax)
+                .GroupBy(x => x.index / CloudTransactionBatchMax)
                 .Select(g => g.Select(x => x.tran).ToList()))
             {
-                totalTransactionsSynced += await DataOperations_SendTranMasterToCloudAsync_0(batch, syncDateTime, syncToken);
+                totalTransactionsSynced += await SendTranMasterBatchToCloudAsync(batch, syncDateTime, syncToken);
             }
 
             var resetKeys = GetCustomer_WM_Payroll_Sync_Reset();
@@ -203,7 +202,7 @@ namespace NorreRio
 
         private async void btnUploadUsersToCloud_Click(object sender, RoutedEventArgs e)
         {
-            if (isSetupCloud)
+            if (IsCloudSetUp)
             {
                 try
                 {
@@ -395,11 +394,11 @@ namespace NorreRio
                 allPostings.AddRange(filePostings);
             }
 
-            // Batches are grouped by index / ApiSync_PayrollTransactions_TransactionBatchMax and
+            // Batches are grouped by index / CloudTransactionBatchMax and
             // sent one after another, not in parallel.
             foreach (var batch in allPostings
                 .Select((tp, index) => new { tp, index })
-                .GroupBy(x => x.index / ApiSync_PayrollTransactions_TransactionBatchMax)
+                .GroupBy(x => x.index / CloudTransactionBatchMax)
                 .Select(g => g.Select(x => x.tp).ToList()))
             {
                 await new PayrollSync(_http).SendPostingsToCloud(batch);
@@ -430,7 +429,7 @@ namespace NorreRio
         /// <summary>
         /// At most 500 rows go to the cloud in one request.
         /// </summary>
-        private const int ApiSync_PayrollTransactions_TransactionBatchMax = 500;
+        private const int CloudTransactionBatchMax = 500;
         private const string EmployeeFileName = "Employee.db";
         private const string TranMasterFileName = MelreriaFileRepository.TranMasterFileName;
 
@@ -443,9 +442,9 @@ namespace NorreRio
         /// The cloud knows this installation by its Server ID.
         /// </summary>
         private string? _clientid;
-        private string clientid => _clientid ??= SettingsManager.LoadSettings().ServerId;
+        private string ClientId => _clientid ??= SettingsManager.LoadSettings().ServerId;
 
-        private bool isSetupCloud => !string.IsNullOrWhiteSpace(SettingsManager.LoadSettings().RemoteApiUrl);
+        private bool IsCloudSetUp => !string.IsNullOrWhiteSpace(SettingsManager.LoadSettings().RemoteApiUrl);
 
         /// <summary>
         /// Nothing in the program loads or creates a license, so the bidirectional mode stays
@@ -453,7 +452,7 @@ namespace NorreRio
         /// </summary>
         private readonly LicenseData? licdata = null;
 
-        private Task<int> DataOperations_SendTranMasterToCloudAsync_0(List<TranPostings> batch, string syncDateTime, string syncToken)
+        private Task<int> SendTranMasterBatchToCloudAsync(List<TranPostings> batch, string syncDateTime, string syncToken)
             => _http.ReceiveTranAsync(batch.Select(t => new TranMasterSyncDto(t)).ToList(), syncDateTime, syncToken);
 
         /// <summary>
