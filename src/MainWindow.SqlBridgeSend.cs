@@ -323,7 +323,7 @@ WHERE
             // Classification:
             // NEW:
             // - local API_ID is missing and business key does NOT exist remotely
-            // - PROD API already returned <1 for this local row (your original semantics)
+            // - PROD API already returned <1 for this local row
             // - local API_ID > 0 but remote row cannot be found by API_ID (stale local mapping)
             //   and also no business-key match exists remotely
             bool shouldIncludeNew =
@@ -552,7 +552,7 @@ WHERE
 
             // NEW:
             // - local API_ID is missing and business key does NOT exist remotely
-            // - PROD API exact lookup did not have this API_ID (your original semantics)
+            // - PROD API exact lookup did not have this API_ID
             // - local API_ID > 0 but remote row cannot be found by API_ID
             //   and also no business-key match exists remotely
             bool shouldIncludeNew =
@@ -892,11 +892,10 @@ SELECT * FROM @Result;";
                 if (response is not null && response.Count != 0)
                 {
                     await UpdateNoticesAPIAndResetDataChanged(response.Cast<object>().ToList());
-                    var responseValidate = response.Where(x => x.API_ID > 0).ToList();
-                    var responseIn = responseValidate;
-                    if (responseIn is not null && responseIn.Any())
+                    var validResponses = response.Where(x => x.API_ID > 0).ToList();
+                    if (validResponses is not null && validResponses.Any())
                     {
-                        ResetOriginalAPIKeyAfterNoticeSent(responseIn.Cast<object>().ToList());
+                        ResetOriginalAPIKeyAfterNoticeSent(validResponses.Cast<object>().ToList());
                     }
 
                         int completeCount = completeResp.Count;
@@ -1024,11 +1023,10 @@ SELECT * FROM @Result;";
                 if (response is not null && response.Count != 0)
                 {
                     await UpdateNoticeEmployeesAPIAndResetDataChanged(response.Cast<object>().ToList());
-                    var responseValidate = response.Where(x => x.API_ID > 0).ToList();
-                    var responseIn = responseValidate;
-                    if (responseIn is not null && responseIn.Any())
+                    var validResponses = response.Where(x => x.API_ID > 0).ToList();
+                    if (validResponses is not null && validResponses.Any())
                     {
-                        ResetOriginalAPIKeyAfterNoticeEmployeesSent(responseIn.Cast<object>().ToList());
+                        ResetOriginalAPIKeyAfterNoticeEmployeesSent(validResponses.Cast<object>().ToList());
                     }
 
 
@@ -1100,7 +1098,7 @@ SELECT * FROM @Result;";
                 foreach (var suggestion in suggestions)
                 {
                     // Start capturing a deep, non-null snapshot
-                    var snapshot = NormalizeRawNastyPayloadValue(
+                    var snapshot = NormalizeSnapshotStrings(
                         JsonHelper.DeepNonNullWithPath(suggestion, pathLimit: 10) as JObject
                         ?? new JObject()
                     );
@@ -1228,7 +1226,7 @@ SELECT * FROM @Result;";
                     procSQLScript += ";";
 
                     // Pre-row migration for PERFORMMANAGE_USER_WorkAssignments to deduplicate and index
-                    var migWasSQL = $@"
+                    var workAssignmentsMigrationSql = $@"
 /* Migrate PERFORMMANAGE_USER_WorkAssignments to support ON CONFLICT by deduplicating duplicates created by multiple instances */
 IF EXISTS (SELECT 1 FROM sys.tables WHERE name='PERFORMMANAGE_USER_WorkAssignments' AND schema_id=SCHEMA_ID('dbo')) 
 BEGIN
@@ -1258,7 +1256,7 @@ BEGIN
         UNIQUE (Employee_No, Company_Code, WAkey);
     END
 END;";
-                    var WasSQLScript = migWasSQL + "\n" + JSONMapper.Json2Sql(users, "PROSE" , "PERFORMMANAGE_USER_WorkAssignments", new[] { "id", "UserID", "API_ID", "_key" }) + ";";
+                    var workAssignmentsSql = workAssignmentsMigrationSql + "\n" + JSONMapper.Json2Sql(users, "PROSE" , "PERFORMMANAGE_USER_WorkAssignments", new[] { "id", "UserID", "API_ID", "_key" }) + ";";
 
                     // PERFORMMANAGE_Suggestions
                     var postDataArray = new JArray(postObj);
@@ -1287,7 +1285,7 @@ END;";
                     {
                         ["procSQL"] = procSQLScript,
                         ["Ids"] = string.Join(",", new JArray { suggestion.Suggestions_ID }),
-                        ["insertSQL"] = WasSQLScript, // Sparked Ids = Suggestions_ID
+                        ["insertSQL"] = workAssignmentsSql,
                         ["data"] = postDataArray
                     });
 
@@ -1351,20 +1349,19 @@ END;";
                 if (response is not null && response.Count >= 0)
                 {
                     await UpdateSuggestionAPIAndResetDataChanged(response.Cast<object>().ToList());
-                    var responseValidate = response.Where(x => x.API_ID > 0 && x.Suggestion_ID > 0).ToList();
-                    var responseIn = responseValidate;
+                    var validResponses = response.Where(x => x.API_ID > 0 && x.Suggestion_ID > 0).ToList();
 
-                    if (responseIn is not null && responseIn.Any())
+                    if (validResponses is not null && validResponses.Any())
                     {
-                        ResetOriginalAPIKeyAfterSuggestionSent(responseIn.Cast<object>().ToList());
+                        ResetOriginalAPIKeyAfterSuggestionSent(validResponses.Cast<object>().ToList());
                     }
 
 
-                    txtSummary.Text = $"✅ Suggestions synced successfully! {responseIn.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform";
-                    txtResult.Text = $"✅ Suggestions synced successfully! {responseIn.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform";
+                    txtSummary.Text = $"✅ Suggestions synced successfully! {validResponses.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform";
+                    txtResult.Text = $"✅ Suggestions synced successfully! {validResponses.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform";
 
                     await LogError("INFO",
-                        $"✅ Suggestions synced successfully! {responseIn.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform",
+                        $"✅ Suggestions synced successfully! {validResponses.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform",
                         json);
 
                     return;
@@ -1402,10 +1399,10 @@ END;";
                 return "";
             }).ToList();
 
-            updateApiReferencesAfterPost(originalKeys);
+            UpdateApiReferencesAfterPost(originalKeys);
         }
 
-        private async void updateApiReferencesAfterPost(List<string> originalKeys)
+        private async void UpdateApiReferencesAfterPost(List<string> originalKeys)
         {
             var verified = new List<int>();
 
@@ -1417,8 +1414,7 @@ END;";
                     continue;
                 }
 
-                var clean = key;
-                var split = clean.Split(',');
+                var split = key.Split(',');
 
                 var sqlID = split[0].Trim();
 
@@ -1454,8 +1450,7 @@ END;";
                     continue;
                 }
 
-                var clean = key;
-                var split = clean.Split(',');
+                var split = key.Split(',');
 
                 var sqlID = split[0].Trim();
 
@@ -1475,7 +1470,7 @@ END;";
 
             foreach (var sentSuggestion in apiResponse)
             {
-                await SqlHelper.ExecuteNonQueryAsync(@"" + $"UPDATE dbo.SUGGESTIONS SET API_ID={sentSuggestion.API_ID},DATA_CHANGED=0,NEW_SENT=1 WHERE AUTOKEY = {sentSuggestion.Suggestions_ID}" + @"
+                await SqlHelper.ExecuteNonQueryAsync($"UPDATE dbo.SUGGESTIONS SET API_ID={sentSuggestion.API_ID},DATA_CHANGED=0,NEW_SENT=1 WHERE AUTOKEY = {sentSuggestion.Suggestions_ID}" + @"
 DECLARE @AffectedUsers INT;
 SELECT @AffectedUsers = @@ROWCOUNT;
 SELECT @AffectedUsers AS RowsAffected;");
@@ -1491,13 +1486,13 @@ SELECT @AffectedUsers AS RowsAffected;");
             var updatedKeys = patchedAPIIds.Select(a => "('" + EscapeSqlText(a.GetType().GetProperty("API_ID")?.GetValue(a, null)) + "', '" +
             EscapeSqlText(a.GetType().GetProperty("EmployeeKey")?.GetValue(a, null)) + "')").ToList();
 
-            updateApiReferencesAfterPost(
+            UpdateApiReferencesAfterPost(
                 originalKeys,
                 updatedKeys
                 );
         }
 
-        private async void updateApiReferencesAfterPost(List<string> originalKeys, List<string> updatedKeys)
+        private async void UpdateApiReferencesAfterPost(List<string> originalKeys, List<string> updatedKeys)
         {
             string JoinCondition(IEnumerable<string> keys)
             {
@@ -1636,7 +1631,7 @@ SELECT @AffectedUsers AS RowsAffected;";
         /// <summary>
         /// Trims string values and turns a literal "null" or "undefined" into a JSON null.
         /// </summary>
-        private JObject NormalizeRawNastyPayloadValue(JObject snapshot)
+        private JObject NormalizeSnapshotStrings(JObject snapshot)
         {
             foreach (var property in snapshot.Properties().Where(p => p.Value.Type == JTokenType.String).ToList())
             {
