@@ -203,20 +203,20 @@ public partial class MainWindow : Window
     internal static bool ShouldDownloadSuggestion(Models.Suggestion? a, Models.Suggestion o, bool isDeltaMode)
     {
         // normalise → drop sub-second precision
-        var waseT = TruncateToSeconds(a?.Online_SUGGESTIONS_Modified);
+        var onlineModifiedT = TruncateToSeconds(a?.Online_SUGGESTIONS_Modified);
         var dbExpertModifiedT = TruncateToSeconds(a?.SUGGESTIONS_Last_Modified);
         var portalT = TruncateToSeconds(o.last_modified);
 
-        bool portalNewer = portalT.HasValue && (!waseT.HasValue || portalT.Value > waseT.Value);
-        bool dbExpertNewer = waseT.HasValue && dbExpertModifiedT.HasValue &&
-                             dbExpertModifiedT.Value > waseT.Value;
+        bool portalNewer = portalT.HasValue && (!onlineModifiedT.HasValue || portalT.Value > onlineModifiedT.Value);
+        bool dbExpertNewer = onlineModifiedT.HasValue && dbExpertModifiedT.HasValue &&
+                             dbExpertModifiedT.Value > onlineModifiedT.Value;
 
         // 1) portal wins: push Melreria ➜ API-DB
         if (portalNewer && !dbExpertNewer)
             return true;
 
         // 2) expert wins: don’t overwrite API-DB
-        if (!portalNewer & dbExpertNewer)
+        if (!portalNewer && dbExpertNewer)
             return false;    // expert won
 
         return false;        // nothing to push
@@ -230,16 +230,16 @@ public partial class MainWindow : Window
     /// </summary>
     internal static bool ShouldUploadSuggestion(Models.Suggestion a, Models.Suggestion? o, bool isDeltaMode)
     {
-        var waseT = TruncateToSeconds(a.Online_SUGGESTIONS_Modified);
+        var onlineModifiedT = TruncateToSeconds(a.Online_SUGGESTIONS_Modified);
         var dbExpertT = TruncateToSeconds(a.SUGGESTIONS_Last_Modified);
         var portalT = TruncateToSeconds(o?.last_modified);
 
-        bool portalNewer = waseT.HasValue && portalT.HasValue && portalT.Value > waseT.Value;
-        bool dbExpertNewer = waseT.HasValue && dbExpertT.HasValue &&
-                             dbExpertT.Value > waseT.Value;
+        bool portalNewer = onlineModifiedT.HasValue && portalT.HasValue && portalT.Value > onlineModifiedT.Value;
+        bool dbExpertNewer = onlineModifiedT.HasValue && dbExpertT.HasValue &&
+                             dbExpertT.Value > onlineModifiedT.Value;
 
         // 1) expert wins
-        if (!portalNewer & dbExpertNewer)
+        if (!portalNewer && dbExpertNewer)
             return true;   // push expert row
 
         // 2) portal wins
@@ -247,11 +247,11 @@ public partial class MainWindow : Window
             return false;  // skip – portal already holds the newer version
 
         // 3) both changed: still push to mirror
-        if (portalNewer & dbExpertNewer)
+        if (portalNewer && dbExpertNewer)
             return true;
 
         // 4) no portal row and no online stamp: push expert row
-        if (o == null && !waseT.HasValue && dbExpertT.HasValue)
+        if (o == null && !onlineModifiedT.HasValue && dbExpertT.HasValue)
             return true;
 
         return false;      // nothing to do
