@@ -70,7 +70,7 @@ namespace NorreRio
                         // Maps an online client row ID to its Melreria_id. Rows without both IDs
                         // are dropped, and for a duplicate ID the first row wins. Pass 2 uses this
                         // to turn an online CLIENT reference back into the value Access expects.
-                        var onlineClientIdByMelreriaId = onlineClients
+                        var melreriaIdByOnlineClientId = onlineClients
                             .Where(x => x.ID.GetValueOrDefault() > 0 && x.Melreria_id.GetValueOrDefault() > 0)
                             .GroupBy(x => x.ID!.Value)
                             .ToDictionary(group => group.Key, group => group.First().Melreria_id!.Value);
@@ -170,7 +170,7 @@ namespace NorreRio
                                     // row is skipped so no assignment is written with a client
                                     // Access cannot match. A CLIENT of zero or null is not looked
                                     // up and is written as 0.
-                                    if (onlineClientIdByMelreriaId.TryGetValue(onlineRow.CLIENT.Value, out int mappedOnlineClientId))
+                                    if (melreriaIdByOnlineClientId.TryGetValue(onlineRow.CLIENT.Value, out int mappedOnlineClientId))
                                         downloadedClientId = mappedOnlineClientId;
                                     else if (allOnlineClientMelreriaIds.Contains(onlineRow.CLIENT.Value))
                                         downloadedClientId = onlineRow.CLIENT.Value;
