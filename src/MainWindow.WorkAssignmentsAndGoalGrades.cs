@@ -170,8 +170,8 @@ namespace NorreRio
                                     // row is skipped so no assignment is written with a client
                                     // Access cannot match. A CLIENT of zero or null is not looked
                                     // up and is written as 0.
-                                    if (melreriaIdByOnlineClientId.TryGetValue(onlineRow.CLIENT.Value, out int mappedOnlineClientId))
-                                        downloadedClientId = mappedOnlineClientId;
+                                    if (melreriaIdByOnlineClientId.TryGetValue(onlineRow.CLIENT.Value, out int mappedMelreriaId))
+                                        downloadedClientId = mappedMelreriaId;
                                     else if (allOnlineClientMelreriaIds.Contains(onlineRow.CLIENT.Value))
                                         downloadedClientId = onlineRow.CLIENT.Value;
                                     else
