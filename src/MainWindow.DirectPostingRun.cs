@@ -172,8 +172,6 @@ namespace NorreRio
 
                     try
                     {
-                        int companyId = company.id;
-
                         // 1. Fetch Access Benefit Postings for this company
                         var accessPostings = _access.GetBenefitPostings(company.CompanyKey) ?? [];
                         int postingPrepCount = 0;
@@ -441,8 +439,6 @@ namespace NorreRio
 
                     try
                     {
-                        int companyId = company.id;
-
                         // 1. Fetch Access Tran Postings for this company
                         var accessPostings = _access.GetTranPostings(company.CompanyKey) ?? [];
                         int postingPrepCount = 0;
@@ -468,7 +464,7 @@ namespace NorreRio
                                 POSTING_INTEREST = access.POSTING_INTEREST,
                                 RECALC_NEEDED   = access.RECALC_NEEDED,
                                 last_modified   = access.TRAN_LAST_MODIFIED is {} transDateTime
-                                    ? (DateTime?)TruncateToSeconds(UtcOrNow(access.TRAN_LAST_MODIFIED)) : null,
+                                    ? TruncateToSeconds(UtcOrNow(access.TRAN_LAST_MODIFIED)) : null,
                                 DEPARTMENT      = access.DEPARTMENT,
                             }).ToList();
 
@@ -590,9 +586,9 @@ namespace NorreRio
                             // Check for Tran Postings deletions from web API
                             Log($"  🔍 Downloading deletedTran Postings from API...");
                             var tranDeletions = await ExecuteWithRetryAsync(() => _http.GetTranPostingDeletionsAsync(company.CompanyKey));
-                            int procesApiDelRecords = 0;
+                            int processedApiDelRecords = 0;
 
-                            foreach (var TransDeletionRecord in tranDeletions)
+                            foreach (var tranDeletionRecord in tranDeletions)
                             {
                                 if (_cancelRequested)
                                 {
@@ -605,11 +601,11 @@ namespace NorreRio
                                     // Record this deletion in local Access database
                                     var trandelAccess = new TranPostingDel_AccessDto
                                     {
-                                        CompanyKey = TransDeletionRecord.CompanyKey,
-                                        NUM = TransDeletionRecord.NUM,
-                                        YEARZ = TransDeletionRecord.YEARZ,
-                                        MONTHZ = TransDeletionRecord.MONTHZ,
-                                        Deleted_At = TransDeletionRecord.DELETED_AT,
+                                        CompanyKey = tranDeletionRecord.CompanyKey,
+                                        NUM = tranDeletionRecord.NUM,
+                                        YEARZ = tranDeletionRecord.YEARZ,
+                                        MONTHZ = tranDeletionRecord.MONTHZ,
+                                        Deleted_At = tranDeletionRecord.DELETED_AT,
                                         tp_deletion_processed = false
                                     };
 
@@ -618,27 +614,27 @@ namespace NorreRio
                                     // The returned summary is not used further.
                                     var deletionSummary = _access.DeleteTranPostingByKey(
                                         company.CompanyKey,
-                                        TransDeletionRecord.NUM,
-                                        TransDeletionRecord.YEARZ,
-                                        TransDeletionRecord.MONTHZ,
-                                        TransDeletionRecord.CODE);
+                                        tranDeletionRecord.NUM,
+                                        tranDeletionRecord.YEARZ,
+                                        tranDeletionRecord.MONTHZ,
+                                        tranDeletionRecord.CODE);
 
                                     // Remove the processed deletion record from local Access database
-                                    _access.DeleteProcessedRecord(_access.tableTranPostDelApi, int.Parse(TransDeletionRecord.NUM));
+                                    _access.DeleteProcessedRecord(_access.tableTranPostDelApi, int.Parse(tranDeletionRecord.NUM));
                                     
-                                    procesApiDelRecords++;
-                                    Log($"     ✅ Deleted Tran posting using web API (ID {TransDeletionRecord.NUM})");
+                                    processedApiDelRecords++;
+                                    Log($"     ✅ Deleted Tran posting using web API (ID {tranDeletionRecord.NUM})");
                                 }
                                 catch (Exception ex)
                                 {
-                                    Log($"     ⚠️ Error processing API deletion for Tran Posting {TransDeletionRecord.NUM}: {ex.Message}");
+                                    Log($"     ⚠️ Error processing API deletion for Tran Posting {tranDeletionRecord.NUM}: {ex.Message}");
                                     tranDelErrors++;
                                 }
                             }
-                            Log($"  ✅ Processed {procesApiDelRecords} Tran Posting deletions from API");
+                            Log($"  ✅ Processed {processedApiDelRecords} Tran Posting deletions from API");
                             
                             // Count API deletions as uploaded
-                            tranDelUploaded += procesApiDelRecords;
+                            tranDelUploaded += processedApiDelRecords;
                             
                             // Set summary flags
                             company.tran_deletions_found = tranDelFound;
@@ -755,14 +751,14 @@ namespace NorreRio
                                     .ToList();  // Fully materialize filtered results.
 
                                 // Keep only one row per posting identity
-                                var filtered2Postings = filteredPostings
+                                var periodPostings = filteredPostings
                                     .Where(x => x.YEARZ == division.YEARZ && x.MONTHZ == division.MONTHZ)
                                     .GroupBy(x => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE))
                                     .Select(g => g.First())
                                     .ToList();
 
-                                Log($"  Fetched {postings.Count} total, {filteredPostings.Count} match, {filtered2Postings.Count} for this division (YEARZ {division.YEARZ}, MONTHZ {division.MONTHZ})");
-                                Log($"  📌 Count in live API: {filtered2Postings.Count} Benefit Postings for divison {division.DivisionKey}");
+                                Log($"  Fetched {postings.Count} total, {filteredPostings.Count} match, {periodPostings.Count} for this division (YEARZ {division.YEARZ}, MONTHZ {division.MONTHZ})");
+                                Log($"  📌 Count in live API: {periodPostings.Count} Benefit Postings for divison {division.DivisionKey}");
 
                                 // This checks the division match before the period filter, so a
                                 // division with rows only in other months gets no warning.
@@ -772,7 +768,7 @@ namespace NorreRio
                                 }
 
                                 int benposDeleted = await ExecuteWithRetryAsync(() => _access.DeleteBenefitPostingsForThisDivision(
-                                    filtered2Postings,
+                                    periodPostings,
                                     company.CompanyKey,
                                     division.DivisionKey,
                                     company.full_sync_yearx,
@@ -881,15 +877,15 @@ namespace NorreRio
                                     .ToList();   // Fully materialize filtered results.
 
                                 // Keep only one row per posting identity
-                                var filtered2Postings = filteredPostings
+                                var periodPostings = filteredPostings
                                     .Where(x => x.YEARZ == division.YEARZ && x.MONTHZ == division.MONTHZ)
                                     .GroupBy(x => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE))
                                     .Select(g => g.First())
                                     .ToList();
 
-                                Log($"  Fetched {postings.Count} total, {filteredPostings.Count} match, {filtered2Postings.Count} for this division (YEARZ {division.YEARZ}, MONTHZ {division.MONTHZ})");
+                                Log($"  Fetched {postings.Count} total, {filteredPostings.Count} match, {periodPostings.Count} for this division (YEARZ {division.YEARZ}, MONTHZ {division.MONTHZ})");
 
-                                Log($"  📌 Count in live API: {filtered2Postings.Count} Tran Postings for divison {division.DivisionKey}");
+                                Log($"  📌 Count in live API: {periodPostings.Count} Tran Postings for divison {division.DivisionKey}");
 
                                 if (filteredPostings.Count == 0)
                                 {
@@ -897,7 +893,7 @@ namespace NorreRio
                                 }
 
                                 int tranpostDeleted = await ExecuteWithRetryAsync(() => _access.DeleteTranPostingsForThisDivision(
-                                    filtered2Postings,
+                                    periodPostings,
                                     company.CompanyKey,
                                     division.DivisionKey,
                                     company.full_sync_yearx,
