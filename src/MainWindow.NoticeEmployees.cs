@@ -25,12 +25,6 @@ namespace NorreRio
 
             foreach (var company in companies)
             {
-                // A full pass is forced for one company when the whole run is manual or the online
-                // side lists its key.
-                bool manual
-                    = isManualSync
-                    || onlineFullSyncKeys.Contains(company.CompanyKey);
-
                 foreach (var division in company.Divisions)
                 {
                     // The online ids of the rows this run could not place in Access (no
@@ -72,14 +66,6 @@ namespace NorreRio
                                 n => n.MESSAGE_ID!.Value,
                                 n => n.API_ID!.Value);
 
-                        if (mapOnlineId_to_AccessId.Count > 0)
-                        {
-                            var sample = string.Join(", ",
-                                mapOnlineId_to_AccessId
-                                    .Take(5)
-                                    .Select(kv => $"{kv.Key}->{kv.Value}"));
-                        }
-
                         // 1) ACCESS NE BEFORE
                         var accessNE = await _melreriaApiHelper.GetNoticeEmployeesAsync(
                             company.CompanyKey, division.DivisionKey, "*");
@@ -92,14 +78,6 @@ namespace NorreRio
                                     company.CompanyKey,
                                     division.DivisionKey,
                                     "*");
-
-                        if (onlineNE.Count > 0)
-                        {
-                            var sampleOnline = string.Join(", ",
-                                onlineNE.Take(5).Select(x =>
-                                    $"(NE.id:{x.API_ID.GetValueOrDefault()}, NOTICE_ID:{x.NOTICE_ID.GetValueOrDefault()}, " +
-                                    $"Emp:{x.EmployeeKey}, msgId:{x.MESSAGE_ID.GetValueOrDefault()})"));
-                        }
 
                         // (A) Normalize upload payload: ensure MESSAGE_ID is set (the online API is keyed by MESSAGE_ID)
                         int normOk = 0, normFail = 0;
@@ -187,21 +165,6 @@ namespace NorreRio
                         // they have an Access MESSAGE_ID.
                         var onlyOnline = onlineNE.Where(o => !seenOnline.Contains(o)).ToList();
 
-                        // === DIAGNOSTICS: Only Access / Only Online (awaiting mapping)
-                        if (onlyAccess.Any())
-                        {
-                            var sampleA = string.Join(", ",
-                                onlyAccess.Take(5)
-                                          .Select(x => $"(A.API:{x.API_ID.GetValueOrDefault()}, MSG:{x.MESSAGE_ID.GetValueOrDefault()}, Emp:{x.EmployeeKey})"));
-                        }
-
-                        if (onlyOnline.Any())
-                        {
-                            var sampleO = string.Join(", ",
-                                onlyOnline.Take(5)
-                                          .Select(x => $"(O.id:{x.API_ID.GetValueOrDefault()}, NOTICE_ID:{x.NOTICE_ID.GetValueOrDefault()}, Emp:{x.EmployeeKey}, msgId:{x.MESSAGE_ID.GetValueOrDefault()})"));
-                        }
-
                         // 4) RECONCILE MATCHED + COLLECT CREATES
                         var toUploadOnline = new List<Notice_Employees>();
                         var toDownloadToAccess = new List<Notice_Employees>();
@@ -251,8 +214,8 @@ namespace NorreRio
                             {
                                 // An online row without a positive MESSAGE_ID cannot be placed in
                                 // Access and is skipped. Its sync flag stays set.
-                                var accAccMsgId = o.MESSAGE_ID ?? 0; // Online NE has the Access MESSAGE_ID
-                                if (accAccMsgId > 0)
+                                var accessMsgId = o.MESSAGE_ID ?? 0; // Online NE has the Access MESSAGE_ID
+                                if (accessMsgId > 0)
                                 {
                                     // Online_MESSAGE_EMPLOYEES_Modified is set to the same second
                                     // as Last_Modified, so both timestamps agree once the row is
@@ -261,7 +224,7 @@ namespace NorreRio
                                     {
                                         CompanyKey = company.CompanyKey,
                                         DivisionKey = division.DivisionKey,
-                                        MESSAGE_ID = accAccMsgId,     // Access MESSAGE_ID
+                                        MESSAGE_ID = accessMsgId,     // Access MESSAGE_ID
                                         EmployeeKey = o.EmployeeKey,
                                         DATE_SENT = o.DATE_SENT,
                                         API_ID = o.API_ID,
@@ -335,7 +298,7 @@ namespace NorreRio
                             }
                         }
 
-                        // === DIAGNOSTICS: what did we learn about this DB/division?
+                        // Keys of the rows uploaded as new online rows
                         var uploadCreatesKeys = toUploadOnline
                             .Where(x => x.API_ID.GetValueOrDefault() == 0)
                             .Select(x => new { x.MESSAGE_ID, x.EmployeeKey })
