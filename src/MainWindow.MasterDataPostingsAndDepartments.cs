@@ -23,7 +23,6 @@ using Graphics = System.Drawing.Graphics;
 using Icon = System.Drawing.Icon;
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
-using Path = System.Windows.UIElement;
 using StartupEventArgs = System.Windows.StartupEventArgs;
 using NorreRio.Helpers;
 using NorreRio.Models;
