@@ -1117,8 +1117,8 @@ SELECT * FROM @Result;";
                         continue;
                     }
 
-                    if (_spMode == SendProgressMode.Paused ||
-                        _spCts.IsCancellationRequested ||
+                    if (_sendProgressMode == SendProgressMode.Paused ||
+                        _sendCts.IsCancellationRequested ||
                         SendOrchestration.ShouldHaltSending(btnDownloadData, this._cts))
                     {
                         unsentSyncResult.Add(snapshot);
@@ -1156,7 +1156,7 @@ SELECT * FROM @Result;";
                         continue;
                     }
 
-                    var cmaps = CapturedMap.FromJObject(map);
+                    var capturedMap = CapturedMap.FromJObject(map);
                     var suggestionText = suggestion.SUGGESTION;
                     if (suggestionText.Length > 500)
                     {
@@ -1174,13 +1174,13 @@ SELECT * FROM @Result;";
                             ["sugType"] = (await GetTableColumnValueAsync(suggestion.GetType(), suggestion, "SUGG_TYPE")) is bool b ? (b ? "Complaint" : "Compliment") : "",
                             ["CategoryId"] = categoryVal,
                             ["Note"] = suggestionText,
-                            ["CompanyCode"] = cmaps.CompanyCode,
-                            ["EmployeeNo"] = cmaps.EmployeeNo,
-                            ["apiMapKey"] = cmaps.EmployeeKey
+                            ["CompanyCode"] = capturedMap.CompanyCode,
+                            ["EmployeeNo"] = capturedMap.EmployeeNo,
+                            ["apiMapKey"] = capturedMap.EmployeeKey
                         }
                     };
 
-                    var empId = int.Parse(cmaps.EmployeeNo);
+                    var empId = int.Parse(capturedMap.EmployeeNo);
 
                     // Use per-row SUGG_TYPE if present, default false
                     bool isComplaint = false;
@@ -1200,7 +1200,7 @@ SELECT * FROM @Result;";
                         ["feedback"] = suggestion.SUGGESTION,
                         ["feedback_type"] = isComplaint ? "Complaint" : "Compliment",
                         ["category"] = suggestion.SuggestionCategory,
-                        ["employee_number"] = cmaps.EmployeeNo,
+                        ["employee_number"] = capturedMap.EmployeeNo,
                         ["is_anonymous"] = 0,
                         ["envphase"] = CommonData.DebugMode ? "STAGING" : "LIVE",
                         ["DB_NAME"] = CommonData.DatabaseName,
@@ -1263,8 +1263,8 @@ END;";
                     if (isEdit)
                     {
                         updateCount++;
-                        postDataArray[0]["Employee_No"] = cmaps.EmployeeNo;
-                        postDataArray[0]["CompanyCode"] = cmaps.CompanyCode;
+                        postDataArray[0]["Employee_No"] = capturedMap.EmployeeNo;
+                        postDataArray[0]["CompanyCode"] = capturedMap.CompanyCode;
                         postDataArray[0]["Suggestion_ID"] = suggestion.Suggestions_ID;
                         postDataArray[0]["API_ID"] = suggestion.API_ID;
                     }
@@ -1524,9 +1524,9 @@ SELECT @AffectedUsers AS RowsAffected;");
                     verified.Add((sqlIDInt, sqlKey));
                 }
 
-                var sqlMd = $@"(VALUES {string.Join(",\n", verified.Select(v => $"({v.sqlIDInt},'{EscapeSqlText(v.sqlKey)}')"))}) AS v(Suggestions_ID,EmployeeKey)";
+                var valuesClause = $@"(VALUES {string.Join(",\n", verified.Select(v => $"({v.sqlIDInt},'{EscapeSqlText(v.sqlKey)}')"))}) AS v(Suggestions_ID,EmployeeKey)";
 
-                return sqlMd;
+                return valuesClause;
             }
 
             static int IdOf(string key) => int.TryParse(key.Trim('(', ')').Split(',')[0].Trim().Trim('\''), out var id) ? id : 0;
@@ -1591,8 +1591,8 @@ SELECT @AffectedUsers AS RowsAffected;";
         private static string EscapeSqlText(object value) => value?.ToString()?.Replace("'", "''") ?? string.Empty;
 
         // Send state: the loop skips rows while paused or once either token source is cancelled.
-        private SendProgressMode _spMode;
-        private readonly CancellationTokenSource _spCts = new();
+        private SendProgressMode _sendProgressMode;
+        private readonly CancellationTokenSource _sendCts = new();
         private CancellationTokenSource? _cts;
 
         /// <summary>
