@@ -833,7 +833,7 @@ VALUES ";
                 if (!string.IsNullOrWhiteSpace(keyPropName))
                 {
                     noticeId = Convert.ToInt32(newOrUpdatedNotice.GetType().GetProperty("Notice_ID")?.GetValue(newOrUpdatedNotice, null));
-                    if (noticeId < 1)//changed_sent
+                    if (noticeId < 1)
                     {
                         noticeId = 0;
                     }
@@ -955,7 +955,7 @@ VALUES ";
                 if (!string.IsNullOrWhiteSpace(propName))
                 {
                     apiId = Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("API_ID")?.GetValue(newOrUpdatedNoticeEmployee, null));
-                    if (apiId < 1)//changed_sent
+                    if (apiId < 1)
                     {
                         apiId = 0;
                     }
@@ -968,7 +968,7 @@ VALUES ";
                 if (!string.IsNullOrWhiteSpace(noticeIdName))
                 {
                     noticeId = Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("Notice_ID")?.GetValue(newOrUpdatedNoticeEmployee, null));
-                    if (noticeId < 1)//changed_sent
+                    if (noticeId < 1)
                     {
                         noticeId = 0;
                     }
