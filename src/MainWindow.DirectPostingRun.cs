@@ -362,7 +362,7 @@ namespace NorreRio
                                             try
                                             {
                                                 // Record this deletion in local Access database
-                                                var trandelAccess = new BenefitPostingDel_AccessDto
+                                                var accessBenefitDeletion = new BenefitPostingDel_AccessDto
                                                 {
                                                     CompanyKey = apiDeletedRecord.CompanyKey,
                                                     NUM = apiDeletedRecord.NUM,
@@ -374,7 +374,7 @@ namespace NorreRio
                                                 // The deletion is logged locally before the posting
                                                 // row is removed, so the local record exists even if
                                                 // the next step throws.
-                                                _access.AddBenefitDeletionRecord(trandelAccess);
+                                                _access.AddBenefitDeletionRecord(accessBenefitDeletion);
                                                 
                                                 // The arguments are passed as month then year. The
                                                 // tran call below passes year then month, so each
@@ -599,7 +599,7 @@ namespace NorreRio
                                 try
                                 {
                                     // Record this deletion in local Access database
-                                    var trandelAccess = new TranPostingDel_AccessDto
+                                    var accessTranDeletion = new TranPostingDel_AccessDto
                                     {
                                         CompanyKey = tranDeletionRecord.CompanyKey,
                                         NUM = tranDeletionRecord.NUM,
@@ -609,7 +609,7 @@ namespace NorreRio
                                         tp_deletion_processed = false
                                     };
 
-                                     _access.AddTranDeletionRecord(trandelAccess);
+                                     _access.AddTranDeletionRecord(accessTranDeletion);
 
                                     // The returned summary is not used further.
                                     var deletionSummary = _access.DeleteTranPostingByKey(
