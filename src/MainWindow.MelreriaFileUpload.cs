@@ -154,16 +154,16 @@ namespace NorreRio
             {
                 // Every row is tagged with its source file before import, so the mirror can tell
                 // apart rows from different companies.
-                var localSql = _repo.GetTrMasterByEmployeeAndFile(company.MelreriaFile);
-                foreach (var tran in localSql) tran.DatabaseNameTrMaster = company.MelreriaFile;
+                var tranMasterRows = _repo.GetTrMasterByEmployeeAndFile(company.MelreriaFile);
+                foreach (var tran in tranMasterRows) tran.DatabaseNameTrMaster = company.MelreriaFile;
 
-                _api.DatabaseTrMasterImporter(EmployeeFileName, localSql);
+                _api.DatabaseTrMasterImporter(EmployeeFileName, tranMasterRows);
 
                 // If marking fails, the rows stay unsynced and are read and imported again on the
                 // next run.
                 try
                 {
-                    _repo.UpdateTransactionSyncedByFile(localSql.Select(t => t.TransactionID).ToList(), company.MelreriaFile);
+                    _repo.UpdateTransactionSyncedByFile(tranMasterRows.Select(t => t.TransactionID).ToList(), company.MelreriaFile);
                 }
                 catch
                 {
