@@ -24,12 +24,12 @@ public partial class MainWindow : Window
          {
             try
             {
-               var deletedemployeegoals = await _fastapiAppHelper!.GetDeletedEmployeeGoalsAsync(company.CompanyKey, division.DivisionKey);
+               var deletedEmployeeGoals = await _fastapiAppHelper!.GetDeletedEmployeeGoalsAsync(company.CompanyKey, division.DivisionKey);
 
-               if (deletedemployeegoals.Count == 0)
+               if (deletedEmployeeGoals.Count == 0)
                   continue;
 
-               foreach (DeletedEmployeeGoal deleted in deletedemployeegoals)
+               foreach (DeletedEmployeeGoal deleted in deletedEmployeeGoals)
                {
                   try
                   {
