@@ -317,7 +317,7 @@ namespace NorreRio
                         {
                             var _preview = JsonConvert.SerializeObject(new
                             {
-                                Notice_Employees = toUploadOnline.Select(ShapeOnlineNEUpload).ToList()
+                                Notice_Employees = toUploadOnline.Select(ShapeOnlineNoticeEmployeeUpload).ToList()
                             });
                             // Uploads are pushed before downloads, so rows created online in this
                             // step get API_IDs that the second pass can copy into Access.

@@ -376,7 +376,7 @@ namespace NorreRio
         /// Builds the anonymous object for a Notice_Employees upload. The property names, taken
         /// from the source members, become the serialized field names.
         /// </summary>
-        private static object ShapeOnlineNEUpload(Notice_Employees ne) => new
+        private static object ShapeOnlineNoticeEmployeeUpload(Notice_Employees ne) => new
         {
             ne.CompanyKey,
             ne.DivisionKey,
