@@ -323,7 +323,7 @@ WHERE
             // Classification:
             // NEW:
             // - local API_ID is missing and business key does NOT exist remotely
-            // - PROD API already returned <1 for this local row (your original semantics)
+            // - PROD API already returned <1 for this local row
             // - local API_ID > 0 but remote row cannot be found by API_ID (stale local mapping)
             //   and also no business-key match exists remotely
             bool shouldIncludeNew =
@@ -552,7 +552,7 @@ WHERE
 
             // NEW:
             // - local API_ID is missing and business key does NOT exist remotely
-            // - PROD API exact lookup did not have this API_ID (your original semantics)
+            // - PROD API exact lookup did not have this API_ID
             // - local API_ID > 0 but remote row cannot be found by API_ID
             //   and also no business-key match exists remotely
             bool shouldIncludeNew =
@@ -833,7 +833,7 @@ VALUES ";
                 if (!string.IsNullOrWhiteSpace(keyPropName))
                 {
                     noticeId = Convert.ToInt32(newOrUpdatedNotice.GetType().GetProperty("Notice_ID")?.GetValue(newOrUpdatedNotice, null));
-                    if (noticeId < 1)//changed_sent
+                    if (noticeId < 1)
                     {
                         noticeId = 0;
                     }
@@ -892,11 +892,10 @@ SELECT * FROM @Result;";
                 if (response is not null && response.Count != 0)
                 {
                     await UpdateNoticesAPIAndResetDataChanged(response.Cast<object>().ToList());
-                    var responseValidate = response.Where(x => x.API_ID > 0).ToList();
-                    var responseIn = responseValidate;
-                    if (responseIn is not null && responseIn.Any())
+                    var validResponses = response.Where(x => x.API_ID > 0).ToList();
+                    if (validResponses is not null && validResponses.Any())
                     {
-                        ResetOriginalAPIKeyAfterNoticeSent(responseIn.Cast<object>().ToList());
+                        ResetOriginalAPIKeyAfterNoticeSent(validResponses.Cast<object>().ToList());
                     }
 
                         int completeCount = completeResp.Count;
@@ -956,7 +955,7 @@ VALUES ";
                 if (!string.IsNullOrWhiteSpace(propName))
                 {
                     apiId = Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("API_ID")?.GetValue(newOrUpdatedNoticeEmployee, null));
-                    if (apiId < 1)//changed_sent
+                    if (apiId < 1)
                     {
                         apiId = 0;
                     }
@@ -969,7 +968,7 @@ VALUES ";
                 if (!string.IsNullOrWhiteSpace(noticeIdName))
                 {
                     noticeId = Convert.ToInt32(newOrUpdatedNoticeEmployee.GetType().GetProperty("Notice_ID")?.GetValue(newOrUpdatedNoticeEmployee, null));
-                    if (noticeId < 1)//changed_sent
+                    if (noticeId < 1)
                     {
                         noticeId = 0;
                     }
@@ -1024,11 +1023,10 @@ SELECT * FROM @Result;";
                 if (response is not null && response.Count != 0)
                 {
                     await UpdateNoticeEmployeesAPIAndResetDataChanged(response.Cast<object>().ToList());
-                    var responseValidate = response.Where(x => x.API_ID > 0).ToList();
-                    var responseIn = responseValidate;
-                    if (responseIn is not null && responseIn.Any())
+                    var validResponses = response.Where(x => x.API_ID > 0).ToList();
+                    if (validResponses is not null && validResponses.Any())
                     {
-                        ResetOriginalAPIKeyAfterNoticeEmployeesSent(responseIn.Cast<object>().ToList());
+                        ResetOriginalAPIKeyAfterNoticeEmployeesSent(validResponses.Cast<object>().ToList());
                     }
 
 
@@ -1100,7 +1098,7 @@ SELECT * FROM @Result;";
                 foreach (var suggestion in suggestions)
                 {
                     // Start capturing a deep, non-null snapshot
-                    var snapshot = NormalizeRawNastyPayloadValue(
+                    var snapshot = NormalizeSnapshotStrings(
                         JsonHelper.DeepNonNullWithPath(suggestion, pathLimit: 10) as JObject
                         ?? new JObject()
                     );
@@ -1119,8 +1117,8 @@ SELECT * FROM @Result;";
                         continue;
                     }
 
-                    if (_spMode == SendProgressMode.Paused ||
-                        _spCts.IsCancellationRequested ||
+                    if (_sendProgressMode == SendProgressMode.Paused ||
+                        _sendCts.IsCancellationRequested ||
                         SendOrchestration.ShouldHaltSending(btnDownloadData, this._cts))
                     {
                         unsentSyncResult.Add(snapshot);
@@ -1158,7 +1156,7 @@ SELECT * FROM @Result;";
                         continue;
                     }
 
-                    var cmaps = CapturedMap.FromJObject(map);
+                    var capturedMap = CapturedMap.FromJObject(map);
                     var suggestionText = suggestion.SUGGESTION;
                     if (suggestionText.Length > 500)
                     {
@@ -1176,13 +1174,13 @@ SELECT * FROM @Result;";
                             ["sugType"] = (await GetTableColumnValueAsync(suggestion.GetType(), suggestion, "SUGG_TYPE")) is bool b ? (b ? "Complaint" : "Compliment") : "",
                             ["CategoryId"] = categoryVal,
                             ["Note"] = suggestionText,
-                            ["CompanyCode"] = cmaps.CompanyCode,
-                            ["EmployeeNo"] = cmaps.EmployeeNo,
-                            ["apiMapKey"] = cmaps.EmployeeKey
+                            ["CompanyCode"] = capturedMap.CompanyCode,
+                            ["EmployeeNo"] = capturedMap.EmployeeNo,
+                            ["apiMapKey"] = capturedMap.EmployeeKey
                         }
                     };
 
-                    var empId = int.Parse(cmaps.EmployeeNo);
+                    var empId = int.Parse(capturedMap.EmployeeNo);
 
                     // Use per-row SUGG_TYPE if present, default false
                     bool isComplaint = false;
@@ -1202,7 +1200,7 @@ SELECT * FROM @Result;";
                         ["feedback"] = suggestion.SUGGESTION,
                         ["feedback_type"] = isComplaint ? "Complaint" : "Compliment",
                         ["category"] = suggestion.SuggestionCategory,
-                        ["employee_number"] = cmaps.EmployeeNo,
+                        ["employee_number"] = capturedMap.EmployeeNo,
                         ["is_anonymous"] = 0,
                         ["envphase"] = CommonData.DebugMode ? "STAGING" : "LIVE",
                         ["DB_NAME"] = CommonData.DatabaseName,
@@ -1228,7 +1226,7 @@ SELECT * FROM @Result;";
                     procSQLScript += ";";
 
                     // Pre-row migration for PERFORMMANAGE_USER_WorkAssignments to deduplicate and index
-                    var migWasSQL = $@"
+                    var workAssignmentsMigrationSql = $@"
 /* Migrate PERFORMMANAGE_USER_WorkAssignments to support ON CONFLICT by deduplicating duplicates created by multiple instances */
 IF EXISTS (SELECT 1 FROM sys.tables WHERE name='PERFORMMANAGE_USER_WorkAssignments' AND schema_id=SCHEMA_ID('dbo')) 
 BEGIN
@@ -1258,15 +1256,15 @@ BEGIN
         UNIQUE (Employee_No, Company_Code, WAkey);
     END
 END;";
-                    var WasSQLScript = migWasSQL + "\n" + JSONMapper.Json2Sql(users, "PROSE" , "PERFORMMANAGE_USER_WorkAssignments", new[] { "id", "UserID", "API_ID", "_key" }) + ";";
+                    var workAssignmentsSql = workAssignmentsMigrationSql + "\n" + JSONMapper.Json2Sql(users, "PROSE" , "PERFORMMANAGE_USER_WorkAssignments", new[] { "id", "UserID", "API_ID", "_key" }) + ";";
 
                     // PERFORMMANAGE_Suggestions
                     var postDataArray = new JArray(postObj);
                     if (isEdit)
                     {
                         updateCount++;
-                        postDataArray[0]["Employee_No"] = cmaps.EmployeeNo;
-                        postDataArray[0]["CompanyCode"] = cmaps.CompanyCode;
+                        postDataArray[0]["Employee_No"] = capturedMap.EmployeeNo;
+                        postDataArray[0]["CompanyCode"] = capturedMap.CompanyCode;
                         postDataArray[0]["Suggestion_ID"] = suggestion.Suggestions_ID;
                         postDataArray[0]["API_ID"] = suggestion.API_ID;
                     }
@@ -1287,7 +1285,7 @@ END;";
                     {
                         ["procSQL"] = procSQLScript,
                         ["Ids"] = string.Join(",", new JArray { suggestion.Suggestions_ID }),
-                        ["insertSQL"] = WasSQLScript, // Sparked Ids = Suggestions_ID
+                        ["insertSQL"] = workAssignmentsSql,
                         ["data"] = postDataArray
                     });
 
@@ -1351,20 +1349,19 @@ END;";
                 if (response is not null && response.Count >= 0)
                 {
                     await UpdateSuggestionAPIAndResetDataChanged(response.Cast<object>().ToList());
-                    var responseValidate = response.Where(x => x.API_ID > 0 && x.Suggestion_ID > 0).ToList();
-                    var responseIn = responseValidate;
+                    var validResponses = response.Where(x => x.API_ID > 0 && x.Suggestion_ID > 0).ToList();
 
-                    if (responseIn is not null && responseIn.Any())
+                    if (validResponses is not null && validResponses.Any())
                     {
-                        ResetOriginalAPIKeyAfterSuggestionSent(responseIn.Cast<object>().ToList());
+                        ResetOriginalAPIKeyAfterSuggestionSent(validResponses.Cast<object>().ToList());
                     }
 
 
-                    txtSummary.Text = $"✅ Suggestions synced successfully! {responseIn.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform";
-                    txtResult.Text = $"✅ Suggestions synced successfully! {responseIn.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform";
+                    txtSummary.Text = $"✅ Suggestions synced successfully! {validResponses.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform";
+                    txtResult.Text = $"✅ Suggestions synced successfully! {validResponses.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform";
 
                     await LogError("INFO",
-                        $"✅ Suggestions synced successfully! {responseIn.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform",
+                        $"✅ Suggestions synced successfully! {validResponses.Count}/{suggestions.Count} affected on this sync; {insertCount + updateCount} now ready on production platform",
                         json);
 
                     return;
@@ -1402,10 +1399,10 @@ END;";
                 return "";
             }).ToList();
 
-            updateApiReferencesAfterPost(originalKeys);
+            UpdateApiReferencesAfterPost(originalKeys);
         }
 
-        private async void updateApiReferencesAfterPost(List<string> originalKeys)
+        private async void UpdateApiReferencesAfterPost(List<string> originalKeys)
         {
             var verified = new List<int>();
 
@@ -1417,8 +1414,7 @@ END;";
                     continue;
                 }
 
-                var clean = key;
-                var split = clean.Split(',');
+                var split = key.Split(',');
 
                 var sqlID = split[0].Trim();
 
@@ -1454,8 +1450,7 @@ END;";
                     continue;
                 }
 
-                var clean = key;
-                var split = clean.Split(',');
+                var split = key.Split(',');
 
                 var sqlID = split[0].Trim();
 
@@ -1475,7 +1470,7 @@ END;";
 
             foreach (var sentSuggestion in apiResponse)
             {
-                await SqlHelper.ExecuteNonQueryAsync(@"" + $"UPDATE dbo.SUGGESTIONS SET API_ID={sentSuggestion.API_ID},DATA_CHANGED=0,NEW_SENT=1 WHERE AUTOKEY = {sentSuggestion.Suggestions_ID}" + @"
+                await SqlHelper.ExecuteNonQueryAsync($"UPDATE dbo.SUGGESTIONS SET API_ID={sentSuggestion.API_ID},DATA_CHANGED=0,NEW_SENT=1 WHERE AUTOKEY = {sentSuggestion.Suggestions_ID}" + @"
 DECLARE @AffectedUsers INT;
 SELECT @AffectedUsers = @@ROWCOUNT;
 SELECT @AffectedUsers AS RowsAffected;");
@@ -1491,13 +1486,13 @@ SELECT @AffectedUsers AS RowsAffected;");
             var updatedKeys = patchedAPIIds.Select(a => "('" + EscapeSqlText(a.GetType().GetProperty("API_ID")?.GetValue(a, null)) + "', '" +
             EscapeSqlText(a.GetType().GetProperty("EmployeeKey")?.GetValue(a, null)) + "')").ToList();
 
-            updateApiReferencesAfterPost(
+            UpdateApiReferencesAfterPost(
                 originalKeys,
                 updatedKeys
                 );
         }
 
-        private async void updateApiReferencesAfterPost(List<string> originalKeys, List<string> updatedKeys)
+        private async void UpdateApiReferencesAfterPost(List<string> originalKeys, List<string> updatedKeys)
         {
             string JoinCondition(IEnumerable<string> keys)
             {
@@ -1529,9 +1524,9 @@ SELECT @AffectedUsers AS RowsAffected;");
                     verified.Add((sqlIDInt, sqlKey));
                 }
 
-                var sqlMd = $@"(VALUES {string.Join(",\n", verified.Select(v => $"({v.sqlIDInt},'{EscapeSqlText(v.sqlKey)}')"))}) AS v(Suggestions_ID,EmployeeKey)";
+                var valuesClause = $@"(VALUES {string.Join(",\n", verified.Select(v => $"({v.sqlIDInt},'{EscapeSqlText(v.sqlKey)}')"))}) AS v(Suggestions_ID,EmployeeKey)";
 
-                return sqlMd;
+                return valuesClause;
             }
 
             static int IdOf(string key) => int.TryParse(key.Trim('(', ')').Split(',')[0].Trim().Trim('\''), out var id) ? id : 0;
@@ -1596,8 +1591,8 @@ SELECT @AffectedUsers AS RowsAffected;";
         private static string EscapeSqlText(object value) => value?.ToString()?.Replace("'", "''") ?? string.Empty;
 
         // Send state: the loop skips rows while paused or once either token source is cancelled.
-        private SendProgressMode _spMode;
-        private readonly CancellationTokenSource _spCts = new();
+        private SendProgressMode _sendProgressMode;
+        private readonly CancellationTokenSource _sendCts = new();
         private CancellationTokenSource? _cts;
 
         /// <summary>
@@ -1636,7 +1631,7 @@ SELECT @AffectedUsers AS RowsAffected;";
         /// <summary>
         /// Trims string values and turns a literal "null" or "undefined" into a JSON null.
         /// </summary>
-        private JObject NormalizeRawNastyPayloadValue(JObject snapshot)
+        private JObject NormalizeSnapshotStrings(JObject snapshot)
         {
             foreach (var property in snapshot.Properties().Where(p => p.Value.Type == JTokenType.String).ToList())
             {
