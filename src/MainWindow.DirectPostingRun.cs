@@ -140,7 +140,7 @@ namespace NorreRio
                 {
                     // Uses the generic retry, which does not check _cancelRequested between
                     // attempts.
-                    syncDateTime = await ExecuteWithRetryAsync(() => _http.GetCurrentDateTimeAsync()) ?? "";
+                    syncDateTime = await ExecuteWithRetryAsync(() => _fastapiAppHelper.GetCurrentDateTimeAsync()) ?? "";
                     Log($" Server datetime: {syncDateTime}");
                 }
                 catch (Exception ex)
@@ -266,7 +266,7 @@ namespace NorreRio
                         // A manual run sends only the rows in the full-sync window. A scheduled
                         // run passes null, which sends every prepared row.
                         var upsertResult = await ExecuteWithRetryAsync(
-                            () => _http.BulkUpsertBenefitPostingsAsync(
+                            () => _fastapiAppHelper.BulkUpsertBenefitPostingsAsync(
                                 onlinePostings,
                                 batchSize: _settings.BatchSize,
                                 cancellationToken: _cancelTokenSource!.Token,
@@ -324,7 +324,7 @@ namespace NorreRio
                                             // row is removed only after it succeeds. A failed call
                                             // leaves the row in place to be tried on the next
                                             // sync.
-                                            await _http.DeleteBenefitPostingAsync(deletedRecord);
+                                            await _fastapiAppHelper.DeleteBenefitPostingAsync(deletedRecord);
                                             // int.Parse throws on a NUM that is not numeric. The
                                             // catch below then counts that record as an error.
                                             _access.DeleteProcessedRecord(_access.tableBePostDel, int.Parse(deletedRecord.Num));
@@ -348,7 +348,7 @@ namespace NorreRio
 
                                         // Nested retry: each outer attempt may make up to five
                                         // calls here.
-                                        var benefitDeletions = await ExecuteWithRetryAsync(() => _http.GetBenefitPostingDeletionsAsync(company.CompanyKey));
+                                        var benefitDeletions = await ExecuteWithRetryAsync(() => _fastapiAppHelper.GetBenefitPostingDeletionsAsync(company.CompanyKey));
                                         int apiDelRecords = 0;
 
                                         foreach (var apiDeletedRecord in benefitDeletions)
@@ -514,7 +514,7 @@ namespace NorreRio
 
                         Log($"  📤 Prepared {onlinePostings.Count} postings - uploading now...");
                         var upsertResult = await ExecuteWithRetryAsync(
-                            () => _http.BulkUpsertTransactionsAsync(
+                            () => _fastapiAppHelper.BulkUpsertTransactionsAsync(
                                 onlinePostings,
                                 batchSize: _settings.BatchSize,
                                 cancellationToken: _cancelTokenSource!.Token,
@@ -564,7 +564,7 @@ namespace NorreRio
                                     try
                                     {
                                         deletedRecord.CompanyKey = company.CompanyKey;
-                                        await _http.DeleteTransactionAsync(deletedRecord);
+                                        await _fastapiAppHelper.DeleteTransactionAsync(deletedRecord);
                                         _access.DeleteProcessedRecord(_access.tableTranPostDel, int.Parse(deletedRecord.Num));
                                         Log($"     ✅ Processed Tran posting deletion (NUM {deletedRecord.Num}) from Access");
                                         tranDelUploaded++;
@@ -585,7 +585,7 @@ namespace NorreRio
 
                             // Check for Tran Postings deletions from web API
                             Log($"  🔍 Downloading deletedTran Postings from API...");
-                            var tranDeletions = await ExecuteWithRetryAsync(() => _http.GetTranPostingDeletionsAsync(company.CompanyKey));
+                            var tranDeletions = await ExecuteWithRetryAsync(() => _fastapiAppHelper.GetTranPostingDeletionsAsync(company.CompanyKey));
                             int processedApiDelRecords = 0;
 
                             foreach (var tranDeletionRecord in tranDeletions)
@@ -668,7 +668,7 @@ namespace NorreRio
                 {
                     // Reset keys use EmployeeKey, and a missing year, month or code becomes 0 or
                     // empty so that the key can still be built.
-                    var resets = await ExecuteWithRetryAsync(() => _http.GetPostingResetsAsync(company.CompanyKey, _cancelTokenSource!.Token));
+                    var resets = await ExecuteWithRetryAsync(() => _fastapiAppHelper.GetPostingResetsAsync(company.CompanyKey, _cancelTokenSource!.Token));
                     foreach (var r in resets)
                         resetKeys.Add(BuildPostingKey(r.EmployeeKey ?? "" , r.YEARZ ?? 0, r.MONTHZ ?? 0 , r.CODE ?? ""));
 
@@ -704,7 +704,7 @@ namespace NorreRio
                         // The online key set is read once for the company. With no since-time it
                         // is the full set, which the prune below needs.
                         var serverFullSyncKeys = new HashSet<string>(
-                            (await _http.GetBenefitPostingsAsync(company.id, since, divisionId: null, _cancelTokenSource?.Token ?? default))
+                            (await _fastapiAppHelper.GetBenefitPostingsAsync(company.id, since, divisionId: null, _cancelTokenSource?.Token ?? default))
                                 .Where(x => x.YEARZ > company.full_sync_yearx ||
                                             (x.YEARZ == company.full_sync_yearx && x.MONTHZ >= company.full_sync_monthx))
                                 .Select(x => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE)),
@@ -732,7 +732,7 @@ namespace NorreRio
                                 SetCurrentStep(2, totalSteps, "Downloading Benefit Postings");
 
                                 // Download from API
-                                var postings = await ExecuteWithRetryAsync(() => _http.GetBenefitPostingsAsync(
+                                var postings = await ExecuteWithRetryAsync(() => _fastapiAppHelper.GetBenefitPostingsAsync(
                                     company.id,
                                     since,
                                     divisionId: null,
@@ -835,7 +835,7 @@ namespace NorreRio
 
                         // Same since-time rule as serverFullSyncKeys.
                         var serverTranFullSyncKeys = new HashSet<string>(
-                            (await _http.GetTransactionsAsync(company.id, since, divisionId: null, _cancelTokenSource?.Token ?? default))
+                            (await _fastapiAppHelper.GetTransactionsAsync(company.id, since, divisionId: null, _cancelTokenSource?.Token ?? default))
                                 .Where(x => x.YEARZ > company.full_sync_yearx ||
                                             (x.YEARZ == company.full_sync_yearx && x.MONTHZ >= company.full_sync_monthx))
                                 .Select(x => BuildPostingKey(x.NUM ?? "", x.YEARZ, x.MONTHZ, x.CODE)),
@@ -860,7 +860,7 @@ namespace NorreRio
                                 // Download API and filter by company and division
                                 SetCurrentStep(2, totalSteps, "Downloading Tran Postings");
 
-                                var postings = await ExecuteWithRetryAsync(() => _http.GetTransactionsAsync(
+                                var postings = await ExecuteWithRetryAsync(() => _fastapiAppHelper.GetTransactionsAsync(
                                     company.id,
                                     since,
                                     divisionId: null,

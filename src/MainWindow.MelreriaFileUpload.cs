@@ -177,7 +177,7 @@ namespace NorreRio
         /// </summary>
         private async Task<int> SendPayrollTransactionsToCloudAsync(List<Company> companies, string syncDateTime, string syncToken, string sql, int totalTransactionsSynced)
         {
-            var payrollTransactions = new PayrollSync(_http).ApiSync_PayrollTransactions_getList(companies);
+            var payrollTransactions = new PayrollSync(_fastapiAppHelper).ApiSync_PayrollTransactions_getList(companies);
             // The keys are built from the full list before batching, so the "transactions" call
             // covers every row read, including rows in batches whose send returned no count.
             var onlineFullSyncKeys = PayrollSync.BuildTranMasterSyncKeySet(payrollTransactions);
@@ -381,7 +381,7 @@ namespace NorreRio
             var companies = _repo.DiscoverCompanies();
 
             // Working days are sent first, before any postings are uploaded.
-            await new PayrollSync(_http).EnsureWorkingDaysSentAsync(companies);
+            await new PayrollSync(_fastapiAppHelper).EnsureWorkingDaysSentAsync(companies);
 
             var allPostings = new List<TranPostings>();
             foreach (var company in companies)
@@ -401,7 +401,7 @@ namespace NorreRio
                 .GroupBy(x => x.index / CloudTransactionBatchMax)
                 .Select(g => g.Select(x => x.tp).ToList()))
             {
-                await new PayrollSync(_http).SendPostingsToCloud(batch);
+                await new PayrollSync(_fastapiAppHelper).SendPostingsToCloud(batch);
             }
 
             var allDeletions = await FetchDeletedRowsAsync(companies);
@@ -416,7 +416,7 @@ namespace NorreRio
             // Deletions are sent last, and only when there is at least one, so no empty deletion
             // request is made.
             if (allDeletions.Count > 0)
-                await new PayrollSync(_http).SendDeletedTransactionsToCloud(allDeletions);
+                await new PayrollSync(_fastapiAppHelper).SendDeletedTransactionsToCloud(allDeletions);
         }
 
         // The Melreria files, the local SQL mirror (a SQLite file in the user folder) and the
@@ -424,7 +424,7 @@ namespace NorreRio
         private MelreriaFileRepository? _melreriaFileRepository;
         private MelreriaFileRepository _repo => _melreriaFileRepository ??= new MelreriaFileRepository(LogActivity);
         private LocalSqlMirrorApi _api => new LocalSqlMirrorApi(UserDirectory);
-        private MirrorCloudSync _sync => new MirrorCloudSync(_http, System.IO.Path.Combine(UserDirectory, EmployeeFileName));
+        private MirrorCloudSync _sync => new MirrorCloudSync(_fastapiAppHelper, System.IO.Path.Combine(UserDirectory, EmployeeFileName));
 
         /// <summary>
         /// At most 500 rows go to the cloud in one request.
@@ -453,7 +453,7 @@ namespace NorreRio
         private readonly LicenseData? licdata = null;
 
         private Task<int> SendTranMasterBatchToCloudAsync(List<TranPostings> batch, string syncDateTime, string syncToken)
-            => _http.ReceiveTranAsync(batch.Select(t => new TranMasterSyncDto(t)).ToList(), syncDateTime, syncToken);
+            => _fastapiAppHelper.ReceiveTranAsync(batch.Select(t => new TranMasterSyncDto(t)).ToList(), syncDateTime, syncToken);
 
         /// <summary>
         /// The reset keys of every company's Melreria files.

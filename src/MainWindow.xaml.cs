@@ -16,7 +16,6 @@ namespace NorreRio
         private HttpClient _httpClient;
         private MelreriaApiHelper _melreriaApiHelper;
         private FastapiAppHelper _fastapiAppHelper;
-        private FastapiAppHelper _http => _fastapiAppHelper;
         private DispatcherTimer? _updateTimer;
         private bool _autoStick = true;
         private readonly TimeSpan _stickDelay = TimeSpan.FromSeconds(10); // idle time before resuming follow
