@@ -172,7 +172,7 @@ namespace NorreRio
 
                     try
                     {
-                        // 1. Fetch Access Benefit Postings for this company
+                        // Fetch Access Benefit Postings for this company
                         var accessPostings = _access.GetBenefitPostings(company.CompanyKey) ?? [];
                         int postingPrepCount = 0;
 
@@ -439,7 +439,7 @@ namespace NorreRio
 
                     try
                     {
-                        // 1. Fetch Access Tran Postings for this company
+                        // Fetch Access Tran Postings for this company
                         var accessPostings = _access.GetTranPostings(company.CompanyKey) ?? [];
                         int postingPrepCount = 0;
 

@@ -37,8 +37,8 @@ namespace NorreRio
                     // the loop moves on to the next.
                     try
                     {
-                        // 0) PREFETCH NOTICE HEADERS
-                        var onlineHeaders =
+                        // Prefetch the Access notice headers, which carry both ids
+                        var accessHeaders =
                             await _melreriaApiHelper
                                 .GetNoticesAsync(
                                     company.CompanyKey,
@@ -48,7 +48,7 @@ namespace NorreRio
                         // Only headers with both ids positive are mapped. ToDictionary throws
                         // ArgumentException on a duplicate API_ID, and the catch below then skips
                         // the whole division for this run.
-                        var mapOnlineId_to_AccessId = onlineHeaders
+                        var mapOnlineId_to_AccessId = accessHeaders
                             .Where(n =>
                                 n.API_ID.GetValueOrDefault() > 0 &&
                                 n.MESSAGE_ID.GetValueOrDefault() > 0)
@@ -58,7 +58,7 @@ namespace NorreRio
 
                         // This is the reverse of the map above. It throws the same way if two
                         // headers share a MESSAGE_ID.
-                        var mapAccessId_to_OnlineId = onlineHeaders
+                        var mapAccessId_to_OnlineId = accessHeaders
                             .Where(n =>
                                 n.API_ID.GetValueOrDefault() > 0 &&
                                 n.MESSAGE_ID.GetValueOrDefault() > 0)
@@ -66,12 +66,12 @@ namespace NorreRio
                                 n => n.MESSAGE_ID!.Value,
                                 n => n.API_ID!.Value);
 
-                        // 1) ACCESS NE BEFORE
+                        // Access notice employees
                         var accessNE = await _melreriaApiHelper.GetNoticeEmployeesAsync(
                             company.CompanyKey, division.DivisionKey, "*");
 
 
-                        // 2) ONLINE NE UNSYNCED
+                        // Unsynced online notice employees
                         var onlineNE =
                             await _fastapiAppHelper
                                 .GetUnsyncedNoticeEmployeesAsync(
@@ -101,7 +101,7 @@ namespace NorreRio
                             }
                         }
 
-                        // 3) BUILD LOOKUPS + 3-WAY MATCH (by API_ID when available, else by (MESSAGE_ID, EmployeeKey))
+                        // Build lookups and a three-way match (by API_ID when available, else by (MESSAGE_ID, EmployeeKey))
                         var mapOnlineById = onlineNE
                             .Where(o => o.API_ID.GetValueOrDefault() > 0)
                             .ToDictionary(o => o.API_ID!.Value, o => o);
@@ -165,7 +165,7 @@ namespace NorreRio
                         // they have an Access MESSAGE_ID.
                         var onlyOnline = onlineNE.Where(o => !seenOnline.Contains(o)).ToList();
 
-                        // 4) RECONCILE MATCHED + COLLECT CREATES
+                        // Reconcile matched rows and collect creates
                         var toUploadOnline = new List<Notice_Employees>();
                         var toDownloadToAccess = new List<Notice_Employees>();
                         var resetOnline = new List<SyncResetApiID>();
@@ -312,7 +312,7 @@ namespace NorreRio
                             .Select(x => x.API_ID!.Value)
                             .ToHashSet();
 
-                        // 5) PUSH UPLOADS FIRST (Access -> Online) and handle online-created rows
+                        // Push uploads first (Access -> Online) and handle online-created rows
                         if (toUploadOnline.Any())
                         {
                             var _preview = JsonConvert.SerializeObject(new
@@ -396,7 +396,7 @@ namespace NorreRio
                             await _melreriaApiHelper.ResetNoticeEmployeesAsync(company.CompanyKey, division.DivisionKey);
                         }
 
-                        // 6) PULL CREATES INTO ACCESS (Online -> Access)
+                        // Pull creates into Access (Online -> Access)
                         if (toDownloadToAccess.Any())
                         {
                             // Downloads are written only after any upload, so Access rows created

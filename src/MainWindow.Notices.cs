@@ -38,12 +38,12 @@ namespace NorreRio
 
                     try
                     {
-                        // 1) Pull Access by mode, all Online rows and Online rows by mode
+                        // Pull Access by mode, all Online rows and Online rows by mode
                         var noticesAccessFull = await _melreriaApiHelper.GetNoticesAsync(company.CompanyKey, division.DivisionKey, onlineMode);
                         var onlineAll = await _fastapiAppHelper.GetUnsyncedNoticesAsync(company.CompanyKey, division.DivisionKey, "*");
                         var onlineNarrow = await _fastapiAppHelper.GetUnsyncedNoticesAsync(company.CompanyKey, division.DivisionKey, onlineMode);
 
-                        // 2) Build indexes from all Online rows
+                        // Build indexes from all Online rows
                         var onlineByApi = onlineAll
                             .Where(o => o.API_ID is > 0)
                             .ToDictionary(o => o.API_ID!.Value, o => o);
@@ -53,7 +53,7 @@ namespace NorreRio
                             .Where(o => o.MESSAGE_ID is > 0)
                             .ToDictionary(o => o.MESSAGE_ID!.Value, o => o);
 
-                        // 3) Build matched pairs (by API first, then MESSAGE_ID)
+                        // Build matched pairs (by API first, then MESSAGE_ID)
                         var pairs = new List<(Notices A, Notices O)>();
                         var seenAccess = new HashSet<Notices>();
                         var seenOnline = new HashSet<Notices>();
@@ -83,7 +83,7 @@ namespace NorreRio
                             }
                         }
 
-                        // 4) Unmatched on either side
+                        // Unmatched on either side
                         var unmatchedAccess = noticesAccessFull.Where(a => !seenAccess.Contains(a)).ToList();
                         // Candidates come from the narrow Online set only. A row is also dropped
                         // if any Access row shares its API_ID or MESSAGE_ID, even when that Access
@@ -102,7 +102,7 @@ namespace NorreRio
                         var toDownloadToAccess = new List<Notices>();
                         var resetOnline = new List<SyncResetApiID>();
 
-                        // 5) Compare matched pairs
+                        // Compare matched pairs
                         foreach (var (A, O) in pairs)
                         {
                             var accessLM = NoticeModifiedTime(A);
@@ -141,7 +141,7 @@ namespace NorreRio
                             }
                         }
 
-                        // 6) Unmatched Access -> try link by API/MESSAGE_ID; else create online
+                        // Unmatched Access -> try link by API/MESSAGE_ID; else create online
                         foreach (var accessRow in unmatchedAccess)
                         {
                             // An unmatched Access row is looked up again by API_ID, then by
@@ -193,7 +193,7 @@ namespace NorreRio
                             }
                         }
 
-                        // 7) Unmatched Online only -> download to Access
+                        // Unmatched Online only -> download to Access
                         foreach (var on in unmatchedOnline)
                         {
                             toDownloadToAccess.Add(on);

@@ -65,11 +65,11 @@ public partial class MainWindow : Window
                 // on to the next division and company.
                 try
                 {
-                    // 1) Desktop Paypoints
+                    // Desktop Paypoints
                     var accessRecords = await _melreriaApiHelper.GetPayPointsAsync(
                         company.CompanyKey, division.DivisionKey, syncMode);
 
-                    // 2) Online Paypoints (for compare)
+                    // Online Paypoints (for compare)
                     var onlineList = await _fastapiAppHelper.GetPayPointsAsync(
                         company.CompanyKey, division.DivisionKey, syncMode);
 
@@ -179,11 +179,11 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    // 1) Desktop PensionProviders
+                    // Desktop PensionProviders
                     var accessRecords = await _melreriaApiHelper.GetPensionProvidersAsync(
                         company.CompanyKey, division.DivisionKey, syncMode);
 
-                    // 2) Online PensionProviders (for compare)
+                    // Online PensionProviders (for compare)
                     var onlineList = await _fastapiAppHelper.GetPensionProvidersAsync(
                         company.CompanyKey, division.DivisionKey, syncMode);
 
@@ -293,11 +293,11 @@ public partial class MainWindow : Window
                 try
                 {
 
-                    // 1) Desktop currencies
+                    // Desktop currencies
                     var accessRecords = await _melreriaApiHelper.GetCurrencyAsync(
                 company.CompanyKey, division.DivisionKey, syncMode);
 
-                    // 2) Online currencies (for compare)
+                    // Online currencies (for compare)
                     var onlineList = await _fastapiAppHelper.GetCurrencyAsync(
                         company.CompanyKey, division.DivisionKey, syncMode);
 

@@ -278,7 +278,7 @@ WHERE
                 .Distinct()
                 .ToList();
 
-            // 1) Existing API rows in PROD (upsert path must check existence by API_ID in WebAPI backend)
+            // Existing API rows in PROD (upsert path must check existence by API_ID in WebAPI backend)
             var apiNoticesIds = noticesData
                 .Where(a => a.API_ID.GetValueOrDefault() > 0)
                 .Select(a => a.API_ID!.Value)
@@ -293,7 +293,7 @@ WHERE
                 apiNoticesQuery
             ) ?? new List<ExistingRecord>();
 
-            // 2) For local rows WITHOUT API_ID, try business-key match in PROD: (Notice_ID)
+            // For local rows WITHOUT API_ID, try business-key match in PROD: (Notice_ID)
             List<Notices> noticeMatches = new();
 
             if (localNoticeIds.Count > 0)
@@ -504,7 +504,7 @@ WHERE
                 .Distinct()
                 .ToList();
 
-            // 1) Existing API rows in PROD (upsert path must check existence by API_ID in WebAPI backend)
+            // Existing API rows in PROD (upsert path must check existence by API_ID in WebAPI backend)
             var apiNoticeEmployeesIds = noticesEmployeesData
                 .Where(a => a.API_ID.GetValueOrDefault() > 0)
                 .Select(a => a.API_ID!.Value)
@@ -519,7 +519,7 @@ WHERE
                 apiNoticeEmployeesQuery
             ) ?? new List<ExistingRecord>();
 
-            // 2) For local rows WITHOUT API_ID, try business-key match in PROD: (Notice_ID, employee)
+            // For local rows WITHOUT API_ID, try business-key match in PROD: (Notice_ID, employee)
             List<Notice_Employees> noticeEmployeeMatches = new();
 
             if (localNoticeIds.Count > 0)
