@@ -7,10 +7,6 @@ namespace NorreRio
     /// </summary>
     public partial class App : Application
     {
-        protected override void OnStartup(StartupEventArgs e)
-        {
-            base.OnStartup(e);
-        }
     }
 
 }
