@@ -893,7 +893,7 @@ SELECT * FROM @Result;";
                 {
                     await UpdateNoticesAPIAndResetDataChanged(response.Cast<object>().ToList());
                     var validResponses = response.Where(x => x.API_ID > 0).ToList();
-                    if (validResponses is not null && validResponses.Any())
+                    if (validResponses.Any())
                     {
                         ResetOriginalAPIKeyAfterNoticeSent(validResponses.Cast<object>().ToList());
                     }
@@ -1024,7 +1024,7 @@ SELECT * FROM @Result;";
                 {
                     await UpdateNoticeEmployeesAPIAndResetDataChanged(response.Cast<object>().ToList());
                     var validResponses = response.Where(x => x.API_ID > 0).ToList();
-                    if (validResponses is not null && validResponses.Any())
+                    if (validResponses.Any())
                     {
                         ResetOriginalAPIKeyAfterNoticeEmployeesSent(validResponses.Cast<object>().ToList());
                     }
@@ -1351,7 +1351,7 @@ END;";
                     await UpdateSuggestionAPIAndResetDataChanged(response.Cast<object>().ToList());
                     var validResponses = response.Where(x => x.API_ID > 0 && x.Suggestion_ID > 0).ToList();
 
-                    if (validResponses is not null && validResponses.Any())
+                    if (validResponses.Any())
                     {
                         ResetOriginalAPIKeyAfterSuggestionSent(validResponses.Cast<object>().ToList());
                     }
